@@ -1,0 +1,5 @@
+using Selrelia.Core.Model;
+
+namespace Selrelia.Core.Authoring;
+
+public enum Severity { Error, Warning }
