@@ -120,8 +120,8 @@ public static class Validator
             foreach (var s in p.Sections)
             {
                 if (string.IsNullOrWhiteSpace(s.Title)) E("sec.title", Loc.S("У раздела нет названия."), sec: s.Id);
-                if (s.Kind is SectionKind.Info or SectionKind.Rule && string.IsNullOrWhiteSpace(s.Body)) E("sec.body", Loc.F("Раздел «{0}»: пустой текст.", s.Title), sec: s.Id);
-                if (s.Kind is SectionKind.Questions or SectionKind.Repeat or SectionKind.Final && s.QuestionIds.Count == 0) E("sec.noq", Loc.F("Раздел «{0}»: не выбраны вопросы.", s.Title), sec: s.Id);
+                if (s.Kind is SectionKind.Explanation or SectionKind.Example && string.IsNullOrWhiteSpace(s.Body)) E("sec.body", Loc.F("Раздел «{0}»: пустой текст.", s.Title), sec: s.Id);
+                if (s.Kind is SectionKind.Exercises or SectionKind.MiniTest or SectionKind.Final && s.QuestionIds.Count == 0) E("sec.noq", Loc.F("Раздел «{0}»: не выбраны вопросы.", s.Title), sec: s.Id);
                 foreach (var id in s.QuestionIds.Where(id => p.Q(id) is null)) E("sec.qmissing", Loc.F("Раздел «{0}»: вопрос из банка не найден.", s.Title), sec: s.Id);
                 foreach (var id in s.ImageIds.Where(id => !MExist(id))) E("sec.image", Loc.F("Раздел «{0}»: изображение недоступно.", s.Title), sec: s.Id);
             }

@@ -72,7 +72,7 @@ public sealed class NetSync
         }
         catch (ClientException ex) when (ex.IsRetryable)
         {
-            _s.SetStatus(SaveStatus.WillRetry, ex.Message);
+            _s.SetStatus(SaveStatus.Offline, ex.Message);
             return false;
         }
     }

@@ -7,67 +7,6 @@ namespace Selrelia.Core.Analytics;
 
 public enum RetakeRule { All, First, Last, Best }
 
-/// <summary>R2.2 · Фильтры аналитики: одна публикация или сессия, группа, вариант, период.</summary>
-public sealed class AnalyticsFilter
-{
-    public string? SessionId;
-    public string? Group;
-    public string? SetId;
-    public int? VersionNo;
-    public DateTime? From, To;
-    /// <summary>R4 · Фильтр аналитики до одного участника (по ключу).</summary>
-    public string? ParticipantKey;
-    public bool IncludeInProgress;
-    public RetakeRule Rule = RetakeRule.All;
-}
-
-public sealed class AttemptRow
-{
-    public AttemptRecord Rec = null!;
-    public GradeResult Grade = null!;
-    public bool Counted;   // учитывается в правиле пересдач
-    public string Status => Rec.State == "voided" ? "аннулирована" : Grade.PendingReview ? "ожидает проверки" : Grade.Passed ? "зачёт" : "незачёт";
-}
-
-public sealed class QuestionStat
-{
-    public string QuestionId = "", Text = "", Topic = "";
-    public Difficulty Difficulty;
-    public int Attempts;            // учтённых попыток, в публикации которых есть вопрос
-    public int Shown;               // сколько раз участникам фактически показан (по сохранённым показам)
-    public int NotDrawn => Attempts - Shown;   // вопрос не выпал в варианте
-    public int Correct, Partial, Wrong, Skipped, Pending;
-    public int Answered;            // фактически отвечено (верно/частично/неверно/ждёт)
-    public double CorrectOfAnswered => Answered == 0 ? 0 : Math.Round((double)Correct / Answered * 100, 1);
-    /// <summary>Доля верных от показанных: вопрос участник не увидел — это его риск, не плохой вопрос (ТЗ 6.3.7).</summary>
-    public double CorrectOfShown => Shown == 0 ? 0 : Math.Round((double)Correct / Shown * 100, 1);
-    /// <summary>Выбор участников по вариантам ответа (id варианта -> сколько раз отмечен) и их подписи — для аналитики вопроса.</summary>
-    public Dictionary<string, int> OptionPicks = new();
-    public Dictionary<string, string> OptionTexts = new();
-}
-
-public sealed class TopicStat
-{
-    public string Topic = "";
-    public int Earned, Max, Questions;
-    public double Percent => Max == 0 ? 0 : Math.Round(100.0 * Earned / Max, 1);
-}
-
-public sealed class AnalyticsResult
-{
-    public List<AttemptRow> Rows = new();
-    public int Starts, Participants, Submitted, InProgress, Voided, PendingReview;
-    public double Mean, Median, Min, Max;
-    public double PassRate;
-    public int Passed;
-    public int Failed => Submitted - Passed - PendingReview;
-    public double AvgDurationSec, MedianDurationSec;
-    public int[] Distribution = new int[10]; // корзины 0–10,…,90–100
-    public List<QuestionStat> Questions = new();
-    public List<TopicStat> Topics = new();
-    public string Note = "";      // пояснения вроде «есть попытки с ожидающей ручной проверкой»
-}
-
 public static class AnalyticsEngine
 {
     /// <summary>R2.2 · R6 · Аналитика по публикации и попыткам. Правило пересдач по участнику.

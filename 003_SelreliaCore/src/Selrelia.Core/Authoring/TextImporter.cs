@@ -134,7 +134,7 @@ public static class TextImporter
                 break;
             case "зачёт" or "зачет" or "scoring":
                 target.Scoring = val.StartsWith("част", StringComparison.OrdinalIgnoreCase) || val.StartsWith("part", StringComparison.OrdinalIgnoreCase)
-                    ? ScoringMode.Partial : ScoringMode.AllOrNothing;
+                    ? ScoringMode.Partial : ScoringMode.Full;
                 break;
             case "теги" or "tags":
                 target.Tags = val.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList();

@@ -51,21 +51,21 @@ public static class DemoContent
             ["Win+Shift+S", "PrtScn", "Ctrl+Alt+Del", "Alt+Tab"], [0, 1], "Win+Shift+S — выбор области, PrtScn — весь экран. Остальные сочетания не создают снимков.", 2));
         var qa = new Question { Type = QuestionType.Area, Text = "На скриншоте окна «Параметры» нажмите на раздел, где проверяют наличие обновлений системы.",
             Topic = "Интерфейс", Difficulty = 2, Points = 2, ImageId = m1.Id, Explanation = "Обновления находятся в разделе «Центр обновления Windows» в самом низу списка." };
-        var ud = DemoLayout.UpdateItem; qa.Regions.Add(new AreaRegion { X = ud.x, Y = ud.y, W = ud.w, H = ud.h }); qs.Add(qa);
+        var ud = DemoLayout.UpdateItem; qa.Regions.Add(new AreaRegion { X = ud.X, Y = ud.Y, W = ud.W, H = ud.H }); qs.Add(qa);
         var qpin = new Question { Type = QuestionType.Pins, Text = "Поставьте метки на скриншоте окна «Параметры»: где находится каждый раздел?",
             Topic = "Интерфейс", Difficulty = 2, Points = 3, Scoring = ScoringMode.Partial, ImageId = m1.Id,
             Explanation = "«Система» — первый пункт списка, «Персонализация» — четвёртый, «Центр обновления Windows» — последний." };
         foreach (var (idx, id) in new[] { (0, "Система"), (3, "Персонализация"), (10, "Центр обновления Windows") })
         {
             var d = DemoLayout.NavItem(idx);
-            qpin.Regions.Add(new AreaRegion { X = d.x, Y = d.y, W = d.w, H = d.h, Label = id });
+            qpin.Regions.Add(new AreaRegion { X = d.X, Y = d.Y, W = d.W, H = d.H, Label = id });
         }
         qs.Add(qpin);
         var qa2 = new Question { Type = QuestionType.Area, Text = "В окне «Проводник» нажмите кнопку создания нового файла или папки.",
             Topic = "Интерфейс", Difficulty = 1, Points = 1, ImageId = m3.Id,
             Explanation = "Кнопка «Создать» расположена в левой части командной панели." };
         var c2 = DemoLayout.ExplorerNew;
-        qa2.Regions.Add(new AreaRegion { X = c2.x, Y = c2.y, W = c2.w, H = c2.h, Shape = "ellipse" }); qs.Add(qa2);
+        qa2.Regions.Add(new AreaRegion { X = c2.X, Y = c2.Y, W = c2.W, H = c2.H, Shape = "ellipse" }); qs.Add(qa2);
         // Кейс с диспетчером задач
         pf.Project.Cases.Add(new CaseBlock { Id = "case-taskmgr", Title = "Кейс: компьютер тормозит",
             Text = "Студент жалуется, что компьютер работает медленно. Он открыл диспетчер задач и прислал скриншот вкладки «Процессы».", ImageId = m2.Id });

@@ -38,5 +38,5 @@ public static class StudentView
     }
 
     public static string ComputeHash(Project p) =>
-        Ids.Sha256Hex(Json.Ser(p, indented: false));
+        Ids.Sha256Hex(Json.Ser(p, pretty: false));
 }

@@ -1,7 +1,5 @@
 namespace Selrelia.Core.Model;
 
-/// <summary>Input type of a question.</summary>
-public enum QuestionType { Single, Multiple, ShortText, Open, Screenshot, Matching, Ordering, Area, Pins }
 
 public static class QuestionTypeInfo
 {

@@ -132,7 +132,7 @@ public sealed class PlaySession
     private void Touch(bool pending = false)
     {
         if (Preview) { Changed?.Invoke(); return; }
-        if (S.Mode == "network") Status = Status == SaveStatus.Offline ? SaveStatus.Offline : SaveStatus.Pending;
+        if (S.Mode == "network") Status = Status == SaveStatus.Offline ? SaveStatus.Offline : SaveStatus.PendingSync;
         else Status = SaveStatus.Saved;
         try { Persist?.Invoke(S); }
         catch (IOException ex) { Status = SaveStatus.Error; StatusDetail = Loc.S("Не удалось сохранить на диск: ") + ex.Message; }
@@ -304,7 +304,7 @@ public sealed class PlaySession
     public CaseBlock? CaseOf(Question q) => string.IsNullOrEmpty(q.CaseId) ? null : Pub.Project.Cases.FirstOrDefault(c => c.Id == q.CaseId);
     public Choice? ChoiceById(Question q, string id) => q.Choices.FirstOrDefault(c => c.Id == id);
     public string OrderItemText(Question q, string id) => q.Choices.FirstOrDefault(c => c.Id == id)?.Text ?? "";
-    public string RightText(Question q, string id) => StudentView.RightItems(Pub, q).FirstOrDefault(x => x.Key == id).Value ?? "";
+    public string RightText(Question q, string id) => StudentView.RightItems(Pub, q).FirstOrDefault(x => x.id == id).text ?? "";
 
     public static string Fmt(TimeSpan t) => t.TotalHours >= 1 ? $"{(int)t.TotalHours}:{t.Minutes:00}:{t.Seconds:00}" : $"{t.Minutes:00}:{t.Seconds:00}";
 }

@@ -48,7 +48,7 @@ public class LicenseState
     public string Message { get; set; } = "";
     public int DaysLeft { get; set; }
     public LicenseLimits Effective { get; set; } = Plans.Trial;
-    public bool CanCreate => Status is LicenseStatus.Valid or LicenseStatus.Unlicensed or LicenseStatus.Missing;
+    public bool CanCreate => Status is LicenseStatus.Valid or LicenseStatus.Missing;
     public bool IsTrial => Payload == null;
 }
 

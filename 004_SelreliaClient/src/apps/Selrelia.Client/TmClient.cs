@@ -127,7 +127,7 @@ public sealed class TmClient : IDisposable
             "rate_limited" => ErrorKind.RateLimited,
             "license_expired" or "license_limit" => ErrorKind.LicenseLimit,
             "disk_full" => ErrorKind.DiskFull,
-            _ => status >= 500 ? ErrorKind.Server : ErrorKind.Invalid,
+            _ => status >= 500 ? ErrorKind.Server : ErrorKind.Rejected,
         };
         return new ClientException(kind, e.Message, e.Code, status, e.RetryAfter);
     }

@@ -190,7 +190,7 @@ public static class VariantBuilder
         if (baseOpts.Count < 2) return baseOpts;
         var map = new Rng(orderSeed + "#o" + q.Id);
 
-        if (q.Type is QuestionType.Matching or QuestionType.Fill)
+        if (q.Type is QuestionType.Matching)
         {
             var sorted = baseOpts.OrderBy(x => x, StringComparer.Ordinal).ToList();
             map.Shuffle(sorted);

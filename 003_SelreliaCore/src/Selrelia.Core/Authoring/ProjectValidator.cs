@@ -1,5 +1,0 @@
-using Selrelia.Core.Model;
-
-namespace Selrelia.Core.Authoring;
-
-public enum Severity { Error, Warning }
