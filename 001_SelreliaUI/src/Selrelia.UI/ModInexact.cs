@@ -48,8 +48,8 @@ public sealed class ModuleHost
         Show(first < 0 ? 0 : first);
     }
 
-    static string Icon(SectionKind k) => k switch { SectionKind.Explanation => "📖", SectionKind.Example => "💡", SectionKind.Workshop => "✏", SectionKind.MiniTest => "☑", _ => "🏁" };
-    static string KindName(SectionKind k) => k switch { SectionKind.Explanation => Loc.S("Пояснение"), SectionKind.Example => Loc.S("Пример"), SectionKind.Workshop => Loc.S("Упражнения"), SectionKind.MiniTest => Loc.S("Мини-тест"), _ => Loc.S("Итоговая проверка") };
+    static string Icon(SectionKind k) => k switch { SectionKind.Explanation => "📖", SectionKind.Example => "💡", SectionKind.Exercises => "✏", SectionKind.MiniTest => "☑", _ => "🏁" };
+    static string KindName(SectionKind k) => k switch { SectionKind.Explanation => Loc.S("Пояснение"), SectionKind.Example => Loc.S("Пример"), SectionKind.Exercises => Loc.S("Упражнения"), SectionKind.MiniTest => Loc.S("Мини-тест"), _ => Loc.S("Итоговая проверка") };
 
     void RenderNav()
     {
@@ -87,10 +87,10 @@ public sealed class ModuleHost
         var sec = _p.Sections[_cur];
         RenderNav();
 
-        if (sec.Kind is SectionKind.MiniTest or SectionKind.Workshop or SectionKind.FinalTest)
+        if (sec.Kind is SectionKind.MiniTest or SectionKind.Exercises or SectionKind.Final)
         {
             var ids = sec.QuestionIds.ToHashSet();
-            bool final = sec.Kind == SectionKind.FinalTest;
+            bool final = sec.Kind == SectionKind.Final;
             var opts = new PlayerOptions
             {
                 Title = sec.Title,
@@ -98,7 +98,7 @@ public sealed class ModuleHost
                 Preview = _o.Preview,
                 Compact = false,
                 Filter = it => ids.Contains(it.Q.Id),
-                AllowCheck = sec.Kind == SectionKind.Workshop,       // «Перевірити» — тільки в практикумі
+                AllowCheck = sec.Kind == SectionKind.Exercises,       // «Перевірити» — тільки в практикумі
                 Blocked = _o.Blocked, BlockedText = _o.BlockedText,
                 SectionMode = !final,                                // мини-тест — без обязательных вопросов
                 OnTimeUp = _o.OnTimeUp,
@@ -106,6 +106,7 @@ public sealed class ModuleHost
                 {
                     if (final) { _onFinal(); return; }
                     _s.S.ModuleDone.Add(sec.Id);
+                    _s.Persist?.Invoke(_s.S);
                     ShowSectionResult(sec);
                 }
             };

@@ -74,7 +74,7 @@ public class PlayerView : UserControl
 
         // ПОДВАЛ СТРАНИЦЫ: Назад/Далее/… слева; «Завершить…» справа
         _prev = Ui.Btn(Loc.S("← Назад"), () => Go(_vi - 1), "secondary", "Ctrl+←");
-        _next = Ui.Btn(Loc.S("Далее →"), () => Go(_vi + 1), "primary", "Ctrl+→");
+        _next = Ui.Btn(Loc.S("Далее →"), () => { if (_vi < _view.Count - 1) Go(_vi + 1); else Finish(); }, "primary", "Ctrl+→"); // на последнем — «К итогу →»
         _check = Ui.Btn(Loc.S("Проверить"), Check, "secondary", Loc.S("Проверить ответ сейчас (тренировка)"));
         var skip = Ui.Btn(Loc.S("Пропустить"), Skip, "secondary", Loc.S("Ctrl+S: перейти дальше, ответ будет отмечен как пропущенный"));
         var later = Ui.Btn(Loc.S("⚑ Вернуться позже"), () => { _s.ToggleFlag(_view[_vi].Q.Id); RenderMap(); }, "secondary", "Ctrl+F");
@@ -102,8 +102,8 @@ public class PlayerView : UserControl
         inner.Children.Add(card);
 
         // оверлей «нет связи / приём сдан»
-        var msg = Ui.V(Ui.H(Loc.S("Показ заданий приостановлен"), 20), Ui.Also(Ui.T("", 14, false, "Ink", true), t => t.Name = "msg"));
-        _overlay.Children.Add(Ui.Also(Ui.Card(msg, 28, "Surface", 14, "Line"), c => { c.HorizontalAlignment = HorizontalAlignment.Center; c.VerticalAlignment = VerticalAlignment.Center; c.MaxWidth = 520; }));
+        var msg = Ui.V(Ui.H(Loc.S("Показ заданий приостановлен"), 20), Ui.T("", 14, false, "Ink", true).Also(t => t.Name = "msg"));
+        _overlay.Children.Add(Ui.Card(msg, 28, "Surface", 14, "Line").Also(c => { c.HorizontalAlignment = HorizontalAlignment.Center; c.VerticalAlignment = VerticalAlignment.Center; c.MaxWidth = 520; }));
         _overlay.SetResourceReference(Panel.BackgroundProperty, "Bg");
 
         var outer = new DockPanel();
@@ -124,9 +124,9 @@ public class PlayerView : UserControl
         var (text, color) = _s.Status switch
         {
             SaveStatus.Saved => (Loc.S("✓ Сохранено"), "Ok"),
-            SaveStatus.Pending => (Loc.S("… Ожидает отправки"), "Warn"),
+            SaveStatus.PendingSync => (Loc.S("… Ожидает отправки"), "Warn"),
             SaveStatus.Offline => (Loc.S("⚠ Нет связи — ответы на этом компьютере"), "Err"),
-            SaveStatus.Finished => (Loc.S("Сдано"), "Ok"),
+            SaveStatus.Submitted => (Loc.S("Сдано"), "Ok"),
             _ => (Loc.S("⚠ Ошибка сохранения"), "Err"),
         };
         if (_o.Preview)
@@ -313,7 +313,7 @@ public class PlayerView : UserControl
                 case Key.F: _s.ToggleFlag(_view[_vi].Q.Id); RenderMap(); e.Handled = true; break;
                 case Key.S: Skip(); e.Handled = true; break;
                 case Key.Enter: Finish(); e.Handled = true; break;
-                case Key.V when _view[_vi].Q.Type == QuestionType.Image && Clipboard.ContainsImage(): _panel?.PasteClipboard(); e.Handled = true; break;
+                case Key.V when _view[_vi].Q.Type == QuestionType.Screenshot && Clipboard.ContainsImage(): _panel?.PasteClipboard(); e.Handled = true; break;
                 case Key.OemPlus or Key.Add: ChangeScale(0.1); e.Handled = true; break;
                 case Key.OemMinus or Key.Subtract: ChangeScale(-0.1); e.Handled = true; break;
             }

@@ -60,20 +60,20 @@ public sealed partial class QuestionPanel
         Root.Children.Add(Ui.M(head, 0, 0, 0, 8));
         Root.Children.Add(Ui.M(Ui.T(q.Text, 18, true, "Ink"), 0, 0, 0, 10));
         // Изображение показывается под формулировкой; вопросы «на плане» рисуют его в своей панели.
-        if (q.ImageId is not null && q.Type is not QuestionType.AreaOnPlan and not QuestionType.Locator)
+        if (q.ImageId is not null && q.Type is not QuestionType.Area and not QuestionType.Pins)
             Root.Children.Add(Ui.M(Ui.Picture(_s.MediaBytes(q.ImageId), Loc.S("Изображение к вопросу"), 340), 0, 0, 0, 12));
 
         switch (q.Type)
         {
-            case QuestionType.SingleChoice: BuildChoices(false); break;
-            case QuestionType.MultipleChoice: BuildChoices(true); Root.Children.Add(Ui.M(Ui.Muted(Loc.S("Можно выбрать несколько вариантов.")), 0, 4, 0, 0)); break;
-            case QuestionType.ShortAnswer: BuildText(false); break;
-            case QuestionType.LongAnswer: BuildText(true); break;
-            case QuestionType.ScreenshotAnswer: BuildText(true); BuildAttach(); break;
+            case QuestionType.Single: BuildChoices(false); break;
+            case QuestionType.Multiple: BuildChoices(true); Root.Children.Add(Ui.M(Ui.Muted(Loc.S("Можно выбрать несколько вариантов.")), 0, 4, 0, 0)); break;
+            case QuestionType.ShortText: BuildText(false); break;
+            case QuestionType.Open: BuildText(true); break;
+            case QuestionType.Screenshot: BuildText(true); BuildAttach(); break;
             case QuestionType.Matching: BuildMatching(); break;
             case QuestionType.Ordering: BuildOrdering(); break;
-            case QuestionType.AreaOnPlan: BuildArea(); break;
-            case QuestionType.Locator: BuildPins(); break;
+            case QuestionType.Area: BuildArea(); break;
+            case QuestionType.Pins: BuildPins(); break;
         }
 
         if (_reveal is not null) BuildReveal();
@@ -118,7 +118,7 @@ public sealed partial class QuestionPanel
             }
             string idc = id; ToggleButton captured = item;
             item.Checked += (_, _) => { if (!Locked) { _s.SetChoice(Q.Id, idc, true, !multi); Changed(); } };
-            item.Unchecked += (_, _) => { if (!Locked && multi) { _s.SetChoice(Q.Id, idc, false); Changed(); } };
+            item.Unchecked += (_, _) => { if (!Locked && multi) { _s.SetChoice(Q.Id, idc, false, false); Changed(); } };
             item.IsEnabled = !Locked;
 
             // Вся строка — одна цель: человек целится в прямоугольник, а не в кружок.
@@ -139,7 +139,7 @@ public sealed partial class QuestionPanel
 
     private void BuildText(bool multiline)
     {
-        TextBox tb = Ui.Input(A?.Text ?? "", prompt: multiline ? Loc.S("Введите ответ") : Loc.S("Введите короткий ответ"), multiline: multiline);
+        TextBox tb = Ui.Input(A?.Text ?? "", hint: multiline ? Loc.S("Введите ответ") : Loc.S("Введите короткий ответ"), multiline: multiline);
         tb.FontSize = 15 * Ui.Scale;
         tb.IsEnabled = !Locked;
         AutomationProperties.SetName(tb, multiline ? Loc.S("Поле ответа") : Loc.S("Короткий ответ"));
@@ -190,7 +190,7 @@ public sealed partial class QuestionPanel
     /// <summary>Вставляет изображение из буфера обмена обычным Вставить, без пути на диск.</summary>
     public bool PasteClipboard()
     {
-        if (Q.Type != QuestionType.ScreenshotAnswer || Locked) return false;
+        if (Q.Type != QuestionType.Screenshot || Locked) return false;
         try
         {
             if (!Clipboard.ContainsImage())
@@ -600,6 +600,13 @@ public sealed partial class QuestionPanel
         FocusTarget = grid;
     }
 
+    /// <summary>Ближайший предок типа T (или сам d) вверх по дереву: визуальному, а для строк текста — логическому.</summary>
+    private static T? FindParent<T>(DependencyObject? d) where T : DependencyObject
+    {
+        while (d is not null and not T) d = d is Visual ? VisualTreeHelper.GetParent(d) : LogicalTreeHelper.GetParent(d);
+        return d as T;
+    }
+
     /// <summary>Ответ строкой для результата и отчёта.</summary>
     private static string DescribePins(Question q, AnswerData? a)
     {
@@ -627,28 +634,28 @@ public sealed partial class QuestionPanel
             QStatus.Correct => Loc.S("Верно!"),
             QStatus.Partial => Loc.F("Частично верно: {0:0.##} из {1:0.##}", res.Earned, res.Max),
             QStatus.Wrong => Loc.S("Неверно."),
-            QStatus.Manual => Loc.S("Ответ отправлен на проверку преподавателю."),
+            QStatus.Pending => Loc.S("Ответ отправлен на проверку преподавателю."),
             _ => Loc.S("Ответ не дан."),
         };
         StackPanel box = Ui.V(Ui.T(title, 15, true, kind));
-        if (res.Status is QStatus.Partial or QStatus.Wrong or QStatus.Unanswered && _s.HasKey)
+        if (res.Status is QStatus.Partial or QStatus.Wrong or QStatus.Skipped && _s.HasKey)
         {
             string right = CorrectText();
-            if (!string.IsNullOrEmpty(right)) box.Children.Add(Ui.M(Ui.T(Loc.S("Правильный ответ: ") + right, 14, ink: "Ink"), 0, 4, 0, 0));
+            if (!string.IsNullOrEmpty(right)) box.Children.Add(Ui.M(Ui.T(Loc.S("Правильный ответ: ") + right, 14, color: "Ink"), 0, 4, 0, 0));
         }
         if (!string.IsNullOrWhiteSpace(Q.Explanation))
-            box.Children.Add(Ui.M(Ui.T(Loc.S("Пояснение: ") + Q.Explanation, 14, ink: "Ink"), 0, 6, 0, 0));
+            box.Children.Add(Ui.M(Ui.T(Loc.S("Пояснение: ") + Q.Explanation, 14, color: "Ink"), 0, 6, 0, 0));
         Root.Children.Add(Ui.M(Ui.Banner("", kind == "Muted" ? "Warn" : kind).Also(b => b.Child = box), 0, 12, 0, 0));
     }
 
     private string CorrectText() => Q.Type switch
     {
-        QuestionType.SingleChoice or QuestionType.MultipleChoice => string.Join("; ", Q.Choices.Where(c => c.Correct).Select(c => c.Text)),
-        QuestionType.ShortAnswer => string.Join(" / ", Q.AcceptedAnswers),
+        QuestionType.Single or QuestionType.Multiple => string.Join("; ", Q.Choices.Where(c => c.Correct).Select(c => c.Text)),
+        QuestionType.ShortText => string.Join(" / ", Q.AcceptedAnswers),
         QuestionType.Matching => string.Join("; ", Q.Pairs.Select(p => p.Left + " → " + p.Right)),
         QuestionType.Ordering => string.Join(" → ", Q.Choices.Select(c => c.Text)),
-        QuestionType.AreaOnPlan => Loc.S("область отмечена зелёным на изображении"),
-        QuestionType.Locator => Loc.S("зоны отмечены зелёным на изображении"),
+        QuestionType.Area => Loc.S("область отмечена зелёным на изображении"),
+        QuestionType.Pins => Loc.S("зоны отмечены зелёным на изображении"),
         _ => "",
     };
 
@@ -657,13 +664,13 @@ public sealed partial class QuestionPanel
         if (a is null || a.IsEmpty) return a?.Skipped == true ? Loc.S("пропущено") : Loc.S("нет ответа");
         return q.Type switch
         {
-            QuestionType.SingleChoice or QuestionType.MultipleChoice => string.Join("; ", (a.Choices ?? new()).Select(id => q.Choices.FirstOrDefault(c => c.Id == id)?.Text ?? "?")),
-            QuestionType.ShortAnswer or QuestionType.LongAnswer => a.Text ?? "",
-            QuestionType.ScreenshotAnswer => (a.Text ?? "") + (a.Attachments?.Count > 0 ? Loc.F("  [вложений: {0}]", a.Attachments.Count) : ""),
+            QuestionType.Single or QuestionType.Multiple => string.Join("; ", (a.Choices ?? new()).Select(id => q.Choices.FirstOrDefault(c => c.Id == id)?.Text ?? "?")),
+            QuestionType.ShortText or QuestionType.Open => a.Text ?? "",
+            QuestionType.Screenshot => (a.Text ?? "") + (a.Attachments?.Count > 0 ? Loc.F("  [вложений: {0}]", a.Attachments.Count) : ""),
             QuestionType.Matching => string.Join("; ", (a.Matches ?? new()).Select(kv => q.Pairs.FirstOrDefault(p => p.Id == kv.Key)?.Left + " → " + s.RightText(q, kv.Value))),
             QuestionType.Ordering => string.Join(" → ", (a.Order ?? new()).Select(id => s.OrderItemText(q, id))),
-            QuestionType.AreaOnPlan => a.X is { } x ? Loc.F("точка ({0:0}%, {1:0}%)", x * 100, a.Y * 100) : Loc.S("нет"),
-            QuestionType.Locator => DescribePins(q, a),
+            QuestionType.Area => a.X is { } x ? Loc.F("точка ({0:0}%, {1:0}%)", x * 100, a.Y * 100) : Loc.S("нет"),
+            QuestionType.Pins => DescribePins(q, a),
             _ => "",
         };
     }

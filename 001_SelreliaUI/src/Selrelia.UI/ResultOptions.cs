@@ -105,24 +105,24 @@ public class ResultView : System.Windows.Controls.UserControl
                 if (q == null) continue;
                 var ans = s.Answer(q.Id);
                 var color = r.Status switch { QStatus.Correct => "Ok", QStatus.Partial => "Warn", QStatus.Wrong => "Err", _ => "Muted" };
-                var mark = r.Status switch { QStatus.Correct => "✓", QStatus.Partial => "◐", QStatus.Wrong => "✗", QStatus.PendingReview => "…", _ => "–" };
+                var mark = r.Status switch { QStatus.Correct => "✓", QStatus.Partial => "◐", QStatus.Wrong => "✗", QStatus.Pending => "…", _ => "–" };
                 var head = Ui.Cols((Ui.Px(Ui.T(mark, 18, true, color), 30)),
                     (Ui.Star(Ui.T($"{n}. {q.Text}", 14, true), 1)),
-                    (Ui.Auto(Ui.T(r.Status == QStatus.PendingReview ? S("ждёт проверки") : $"{r.Earned:0.##}/{r.Max:0.##}", 13, true, color, false))));
+                    (Ui.Auto(Ui.T(r.Status == QStatus.Pending ? S("ждёт проверки") : $"{r.Earned:0.##}/{r.Max:0.##}", 13, true, color, false))));
                 var det = Ui.V(Ui.M(Ui.T(S("Ваш ответ: ") + QuestionPanel.DescribeAnswer(s, q, ans), 13), 30, 4));
-                if (s.HasKey && r.Status != QStatus.Correct && r.Status != QStatus.PendingReview)
+                if (s.HasKey && r.Status != QStatus.Correct && r.Status != QStatus.Pending)
                 {
                     var truth = q.Type switch
                     {
-                        QuestionType.SingleChoice or QuestionType.MultipleChoice => string.Join("; ", q.Choices.Where(c => c.Correct).Select(c => c.Text)),
-                        QuestionType.TextInput => string.Join(" / ", q.AcceptedAnswers),
+                        QuestionType.Single or QuestionType.Multiple => string.Join("; ", q.Choices.Where(c => c.Correct).Select(c => c.Text)),
+                        QuestionType.ShortText => string.Join(" / ", q.AcceptedAnswers),
                         QuestionType.Matching => string.Join("; ", q.Pairs.Select(p => p.Left + " → " + p.Right)),
                         QuestionType.Ordering => string.Join(" → ", q.Choices.Select(c => c.Text)),
                         _ => ""
                     };
                     if (truth != "") det.Children.Add(Ui.M(Ui.T(S("Правильно: ") + truth, 13, color: "Ok"), 30, 2));
                 }
-                if (!s.HasKey && r.Status != QStatus.Correct && r.Status != QStatus.PendingReview && o.CorrectFor?.Invoke(q) is { Length: > 0 } correct)
+                if (!s.HasKey && r.Status != QStatus.Correct && r.Status != QStatus.Pending && o.CorrectFor?.Invoke(q) is { Length: > 0 } correct)
                     det.Children.Add(Ui.M(Ui.T(S("Правильно: ") + correct, 13, color: "Ok"), 30, 2));
                 var exp = !s.HasKey ? o.Explanations?.GetValueOrDefault(q.Id) : q.Explanation;
                 if (!string.IsNullOrWhiteSpace(exp)) det.Children.Add(Ui.M(Ui.T(S("Пояснение: ") + exp, 13, color: "Muted"), 30, 2));

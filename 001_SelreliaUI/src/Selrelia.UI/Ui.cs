@@ -42,6 +42,7 @@ public static class Ui
             Set("Bg", "#0F1420"); Set("Surface", "#182032"); Set("Ink", "#E8EDF6");
             Set("Muted", "#9AA6BB"); Set("Line", "#2A3550");
             Set("OkSoft", "#16382A"); Set("WarnSoft", "#3F3017"); Set("ErrSoft", "#4A2020");
+            Set("Ok", "#4CC38A"); Set("Warn", "#F0B04A"); Set("Err", "#FF7B7B");
             res["AccentSoft"] = new SolidColorBrush(Color.FromArgb(56, accent.R, accent.G, accent.B));
         }
         else
@@ -49,6 +50,7 @@ public static class Ui
             Set("Bg", "#F4F6FB"); Set("Surface", "#FFFFFF"); Set("Ink", "#1C2433");
             Set("Muted", "#5B6679"); Set("Line", "#D8DEEA");
             Set("OkSoft", "#E3F5EA"); Set("WarnSoft", "#FFF1D9"); Set("ErrSoft", "#FBE4E4");
+            Set("Ok", "#1A7F46"); Set("Warn", "#A86200"); Set("Err", "#C62828");
             res["AccentSoft"] = new SolidColorBrush(Color.FromArgb(38, accent.R, accent.G, accent.B));
         }
         res["Accent"] = new SolidColorBrush(accent);
@@ -56,10 +58,40 @@ public static class Ui
         double lum = (0.299 * accent.R + 0.587 * accent.G + 0.114 * accent.B) / 255.0;
         res["AccentInk"] = new SolidColorBrush(lum > 0.62 ? Color.FromRgb(0x10, 0x14, 0x20) : Colors.White);
         Scale = Math.Clamp(t.FontScale, 0.8, 1.8);
+
+        // Стили кнопок Ui.Btn: цвета — ссылками на кисти выше, так что смена темы перекрашивает и кнопки.
+        var flat = (ControlTemplate)System.Windows.Markup.XamlReader.Parse(FlatButton);
+        Style ButtonStyle(string bg, string fg, string bd)
+        {
+            var st = new Style(typeof(Button));
+            st.Setters.Add(new Setter(Control.TemplateProperty, flat));
+            st.Setters.Add(new Setter(Control.BackgroundProperty, bg == "" ? (object)Brushes.Transparent : new DynamicResourceExtension(bg)));
+            st.Setters.Add(new Setter(Control.ForegroundProperty, new DynamicResourceExtension(fg)));
+            st.Setters.Add(new Setter(Control.BorderBrushProperty, bd == "" ? (object)Brushes.Transparent : new DynamicResourceExtension(bd)));
+            st.Setters.Add(new Setter(Control.BorderThicknessProperty, new Thickness(1)));
+            st.Setters.Add(new Setter(Control.PaddingProperty, new Thickness(14, 6, 14, 6)));
+            st.Setters.Add(new Setter(Control.HorizontalContentAlignmentProperty, HorizontalAlignment.Center));
+            st.Setters.Add(new Setter(Control.VerticalContentAlignmentProperty, VerticalAlignment.Center));
+            st.Setters.Add(new Setter(FrameworkElement.CursorProperty, System.Windows.Input.Cursors.Hand));
+            return st;
+        }
+        res["PrimaryButton"] = ButtonStyle("Accent", "AccentInk", "Accent");
+        res["DangerButton"] = ButtonStyle("ErrSoft", "Err", "Err");
+        res["GhostButton"] = ButtonStyle("", "Accent", "");
     }
 
+    /// <summary>Плоский шаблон кнопки: фон, рамка и отступы — из свойств кнопки; наведение и нажатие — лёгкой подсветкой.</summary>
+    private const string FlatButton =
+        "<ControlTemplate xmlns='http://schemas.microsoft.com/winfx/2006/xaml/presentation' TargetType='Button'><Grid SnapsToDevicePixels='True'>" +
+        "<Border Background='{TemplateBinding Background}' BorderBrush='{TemplateBinding BorderBrush}' BorderThickness='{TemplateBinding BorderThickness}' CornerRadius='8'/>" +
+        "<Border Name='hl' Background='{DynamicResource Ink}' CornerRadius='8' Opacity='0'/>" +
+        "<ContentPresenter Margin='{TemplateBinding Padding}' HorizontalAlignment='{TemplateBinding HorizontalContentAlignment}' VerticalAlignment='{TemplateBinding VerticalContentAlignment}' RecognizesAccessKey='True'/></Grid>" +
+        "<ControlTemplate.Triggers><Trigger Property='IsMouseOver' Value='True'><Setter TargetName='hl' Property='Opacity' Value='0.08'/></Trigger>" +
+        "<Trigger Property='IsPressed' Value='True'><Setter TargetName='hl' Property='Opacity' Value='0.16'/></Trigger>" +
+        "<Trigger Property='IsEnabled' Value='False'><Setter Property='Opacity' Value='0.45'/></Trigger></ControlTemplate.Triggers></ControlTemplate>";
+
     // ── Quick element factories ─────────────────────────────────────
-    public static TextBlock T(string s, double size = 14, bool bold = false, string fg = "Ink", bool wrap = true)
+    public static TextBlock T(string s, double size = 14, bool bold = false, string color = "Ink", bool wrap = true)
     {
         var t = new TextBlock
         {
@@ -69,12 +101,12 @@ public static class Ui
             FontFamily = new FontFamily(Font),
         };
         if (bold) t.FontWeight = FontWeights.SemiBold;
-        t.SetResourceReference(TextBlock.ForegroundProperty, fg);
+        t.SetResourceReference(TextBlock.ForegroundProperty, color);
         return t;
     }
 
-    public static TextBlock H(string s, double size = 22) => T(s, size, bold: true, fg: "Ink");
-    public static TextBlock Muted(string s, double size = 13) => T(s, size, fg: "Muted");
+    public static TextBlock H(string s, double size = 22) => T(s, size, bold: true, color: "Ink");
+    public static TextBlock Muted(string s, double size = 13) => T(s, size, color: "Muted");
 
     public static Button Btn(string text, Action? click = null, string kind = "secondary", string? tip = null)
     {
@@ -100,8 +132,8 @@ public static class Ui
     public static StackPanel Hs(params UIElement[] c) { var p = new StackPanel { Orientation = Orientation.Horizontal }; foreach (var e in c) p.Children.Add(e); return p; }
     public static WrapPanel Wrap(params UIElement[] c) { var p = new WrapPanel(); foreach (var e in c) { if (e is FrameworkElement fe) fe.Margin = new Thickness(fe.Margin.Left, fe.Margin.Top, Math.Max(fe.Margin.Right, 8), Math.Max(fe.Margin.Bottom, 8)); p.Children.Add(e); } return p; }
 
-    public static T M<T>(this T e, double l, double t = 0, double r = 0, double b = 0) where T : FrameworkElement { e.Margin = new Thickness(l, t, r, b); return e; }
-    public static T M<T>(this T e, double all) where T : FrameworkElement { e.Margin = new Thickness(all); return e; }
+    public static T M<T>(T e, double left = 0, double top = 0, double right = 0, double bottom = 0) where T : FrameworkElement { e.Margin = new Thickness(left, top, right, bottom); return e; }
+    public static T M<T>(T e, double all) where T : FrameworkElement { e.Margin = new Thickness(all); return e; }
 
     /// <summary>Grid with columns: items are (element, widthGrid).</summary>
     public static Grid Cols(params (UIElement el, GridLength w)[] items)
@@ -151,15 +183,15 @@ public static class Ui
     /// <summary>Label + control in a block (for form rows).</summary>
     public static StackPanel Field(string label, UIElement el, string? help = null)
     {
-        var p = V(T(label, 12, bold: true, fg: "Muted").M(0, 0, 0, 3), el);
-        if (help != null) p.Children.Add(Muted(help, 12).M(0, 3, 0, 0));
+        var p = V(M(T(label, 12, bold: true, color: "Muted"), 0, 0, 0, 3), el);
+        if (help != null) p.Children.Add(M(Muted(help, 12), 0, 3, 0, 0));
         p.Margin = new Thickness(0, 0, 0, 12);
         return p;
     }
 
     public static Border Chip(string text, string fg = "Muted", string bg = "AccentSoft")
     {
-        var b = new Border { Child = T(text, 12, bold: true, fg: fg, wrap: false), Padding = new Thickness(9, 3, 9, 3), CornerRadius = new CornerRadius(10), Margin = new Thickness(0, 0, 6, 0), VerticalAlignment = VerticalAlignment.Center };
+        var b = new Border { Child = T(text, 12, bold: true, color: fg, wrap: false), Padding = new Thickness(9, 3, 9, 3), CornerRadius = new CornerRadius(10), Margin = new Thickness(0, 0, 6, 0), VerticalAlignment = VerticalAlignment.Center };
         b.SetResourceReference(Border.BackgroundProperty, bg);
         return b;
     }
@@ -168,7 +200,7 @@ public static class Ui
     {
         // kind: Warn|Err|Ok -> Soft/border/fg mapping
         string bg = kind + "Soft"; string bd = kind; string fg = kind;
-        var b = new Border { Child = T(text, 13, fg: fg, wrap: true), Padding = new Thickness(12, 9, 12, 9), CornerRadius = new CornerRadius(8), BorderThickness = new Thickness(1) };
+        var b = new Border { Child = T(text, 13, color: fg, wrap: true), Padding = new Thickness(12, 9, 12, 9), CornerRadius = new CornerRadius(8), BorderThickness = new Thickness(1) };
         b.SetResourceReference(Border.BackgroundProperty, bg);
         b.SetResourceReference(Border.BorderBrushProperty, bd);
         return b;
@@ -235,7 +267,7 @@ public static class Ui
         w.Content = new Border
         {
             Padding = new Thickness(20),
-            Child = V(T(label, 14, fg: "Ink").M(0, 0, 0, 8), tb, Hs(ok, cancel).M(0, 14, 0, 0)),
+            Child = V(M(T(label, 14, color: "Ink"), 0, 0, 0, 8), tb, M(Hs(ok, cancel), 0, 14, 0, 0)),
         };
         w.Loaded += (_, _) => { tb.Focus(); tb.SelectAll(); };
         return w.ShowDialog() == true ? result : null;

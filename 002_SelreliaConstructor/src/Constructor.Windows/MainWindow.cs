@@ -8,7 +8,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using Microsoft.Win32;
 using Selrelia.Core;
-using Selrelia.Core.Export;
 using Selrelia.Core.IO;
 using Selrelia.Core.Model;
 using Selrelia.UI;
@@ -95,7 +94,7 @@ public sealed class MainWindow : Window
 
         InputBindings.Add(new KeyBinding(new Cmd(() => SaveProject()), Key.S, ModifierKeys.Control));
         InputBindings.Add(new KeyBinding(new Cmd(OpenProjectDialog), Key.O, ModifierKeys.Control));
-        InputBindings.Add(new KeyBinding(new Cmd(() => NewProject(ProjectKind.Quiz)), Key.N, ModifierKeys.Control));
+        InputBindings.Add(new KeyBinding(new Cmd(() => NewProject(ProjectKind.Test)), Key.N, ModifierKeys.Control));
         InputBindings.Add(new KeyBinding(new Cmd(() => Help.Show(this, Help.Constructor)), Key.F1, ModifierKeys.None));
 
         Closing += OnClosing;
@@ -238,7 +237,7 @@ public sealed class MainWindow : Window
     public void NewProject(ProjectKind kind)
     {
         if (!ConfirmDiscard()) return;
-        WS.New(kind == ProjectKind.LearningModule ? Loc.S("Новый учебный модуль") : Loc.S("Новый тест"), kind);
+        WS.New(kind == ProjectKind.Module ? Loc.S("Новый учебный модуль") : Loc.S("Новый тест"), kind);
         Editor.Load();
         Show("editor");
     }

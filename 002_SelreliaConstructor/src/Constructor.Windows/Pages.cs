@@ -4,11 +4,8 @@ using System.Windows.Controls;
 using Microsoft.Win32;
 using Selrelia.Core;
 using Selrelia.Core.Analytics;
-using Selrelia.Core.Archive;
-using Selrelia.Core.Export;
 using Selrelia.Core.IO;
 using Selrelia.Core.Model;
-using Selrelia.Core.Net;
 using Selrelia.UI;
 
 namespace Selrelia.Constructor;

@@ -139,7 +139,7 @@ public static class Activation
     public static string Friendly(ClientException ex)
     {
         // ошибки транспорта и HTTP — это отсутствие связи с сервером, а не отказ по ключу
-        return ex.Kind is ErrorKind.Offline or ErrorKind.Timeout or ErrorKind.Http or ErrorKind.Tampered
+        return ex.Kind is ErrorKind.NoNetwork or ErrorKind.Timeout or ErrorKind.Server or ErrorKind.Tampered
             ? Lg.T("Нет связи с сервером активации. Проверьте интернет и повторите.", "Немає зв'язку із сервером активації. Перевірте інтернет і повторіть.")
             : Reason(ex.Code, ex.Message);
     }

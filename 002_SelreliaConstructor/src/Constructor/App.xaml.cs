@@ -30,6 +30,7 @@ public partial class App : Application
                 Loc.S("Тестограф"), MessageBoxButton.OK, MessageBoxImage.Warning);
             ex.Handled = true;
         };
+        Selrelia.UI.Ui.ApplyTheme(new Selrelia.Core.Model.Theme());
         if (argList.Count >= 2 && argList[0] == "--demo")            // демонстрационный прогон с записью журнала (DemoRunner)
         {
             var log = new System.Collections.Generic.List<string>();
@@ -44,7 +45,6 @@ public partial class App : Application
         Activation.Init();                               // клиент активации; модули грузятся с сервера
         Licensing.Load();
         Profiles.Load();
-        Selrelia.UI.Ui.ApplyTheme(new Selrelia.Core.Model.Theme());
         var w = new MainWindow();
         w.Show();
         Activation.Start();                              // в фоне: сверка с сервером и докачка модулей

@@ -39,7 +39,7 @@ public sealed class AttemptDetailWindow : DialogBase
             row.Rec.Answers.TryGetValue(q.Id, out var a);
             var color = qr.Status switch { QStatus.Correct => "Ok", QStatus.Partial => "Warn", QStatus.Wrong => "Err", _ => "Muted" };
             var card = Ui.V(Ui.Cols(Ui.Star(Ui.T($"{n}. {q.Text}", 14, bold: true, wrap: true)),
-                        Ui.Auto(Ui.T(qr.Status == QStatus.PendingReview ? Loc.S("ждёт проверки") : $"{qr.Earned:0.##}/{qr.Max:0.##}", 13, bold: true, color: color, wrap: false))),
+                        Ui.Auto(Ui.T(qr.Status == QStatus.Pending ? Loc.S("ждёт проверки") : $"{qr.Earned:0.##}/{qr.Max:0.##}", 13, bold: true, color: color, wrap: false))),
                 Ui.M(Ui.T(Loc.S("Ответ: ") + QuestionPanel.DescribeAnswer(new PlaySession(pub, new Dictionary<string, byte[]>(),
                     new AttemptState { Variant = rec.Variant, Answers = rec.Answers }), q, a), 13, wrap: true), 0, 4, 0, 0));
             if (qr.Comment != null) card.Children.Add(Ui.T(Loc.S("Комментарий: ") + qr.Comment, 13, color: "Accent", wrap: true));

@@ -72,8 +72,8 @@ public sealed class Workspace
     public void New(string title, Selrelia.Core.Model.ProjectKind kind)
     {
         File = CIo.ProjectFile.NewTest(title); File.Project.Kind = kind; File.Project.Language = Loc.Lang;
-        if (kind == Selrelia.Core.Model.ProjectKind.Presentation)
-            File.Project.Sections.Add(new Selrelia.Core.Model.Section { Title = Loc.S("Введение"), Kind = Selrelia.Core.Model.SectionKind.Content,
+        if (kind == Selrelia.Core.Model.ProjectKind.Module)
+            File.Project.Sections.Add(new Selrelia.Core.Model.Section { Title = Loc.S("Введение"), Kind = Selrelia.Core.Model.SectionKind.Explanation,
                 Body = Loc.S("# Заголовок раздела\nОпишите тему. Можно использовать **жирный** текст и списки:\n- пункт\n- ещё пункт") });
         Dirty = true; Changed?.Invoke();
     }
@@ -116,7 +116,7 @@ public sealed class Workspace
     public void AutoSaveDraft()
     {
         if (File == null || !Dirty) return;
-        try { File.Save(DraftPath); File.Path = File.Path; } catch (IOException) { }
+        try { var own = File.Path; File.Save(DraftPath); File.Path = own; } catch (IOException) { }
     }
 }
 

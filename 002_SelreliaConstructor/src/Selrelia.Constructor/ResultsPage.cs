@@ -224,11 +224,11 @@ public sealed class ResultsPage : IPage
             grid.Columns.Add(new DataGridTextColumn { Header = h, Binding = new System.Windows.Data.Binding(b), Width = wd });
         grid.MouseDoubleClick += (_, _) =>
         {
-            if (grid.SelectedItem is AttemptVm vm) new AttemptDetailWindow(_w, vm.Row, anyPub) { Owner = _w }.ShowDialog();
+            if (grid.SelectedItem is AttemptVm vm) new AttemptDetailWindow(_w, vm.Row, Resolve(vm.Row!.Rec.PublicationHash)) { Owner = _w }.ShowDialog();
         };
         grid.KeyDown += (_, ev) =>
         {
-            if (ev.Key == System.Windows.Input.Key.Enter && grid.SelectedItem is AttemptVm vm) new AttemptDetailWindow(_w, vm.Row, anyPub) { Owner = _w }.ShowDialog();
+            if (ev.Key == System.Windows.Input.Key.Enter && grid.SelectedItem is AttemptVm vm) new AttemptDetailWindow(_w, vm.Row, Resolve(vm.Row!.Rec.PublicationHash)) { Owner = _w }.ShowDialog();
         };
         sp.Children.Add(M(Card(V(w, M(Muted(L.S("Двойной щелчок или Enter по строке — подробный разбор попытки. Невключённые в итог (повторы, аннулированные, незавершённые) помечены «Учтена: нет»."), 12), 0, 2, 0, 8), grid), 16, radius: 12), 0, 8, 0, 12));
 

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using Selrelia.Client;
@@ -35,11 +36,17 @@ public sealed class SessionsPage : IPage
     public TmClient? ClientFor(string url)
     {
         if (_c == null || _c.Token == null) return null;
-        try { var a = ServerAddress.Parse(url, out _); return a.Host == _c.Base.Host && a.Port == _c.Base.Port ? _c : null; }
+        try
+        {
+            var a = ServerAddress.Parse(url, out _);
+            bool Same(string u) { var b = ServerAddress.Parse(u, out _); return a.Host == b.Host && a.Port == b.Port; }
+            // LAN-сервер: участники и EXE обращаются к нему по адресу в сети, а не по 127.0.0.1
+            return Same(_c.Base.ToString()) || (_profile?.Kind == "lan" && LanHost.Addresses().Any(Same)) ? _c : null;
+        }
         catch { return null; }
     }
 
-    public void OnShow() { Profiles.Load(); _profile ??= LanProfile; Render(); }
+    public void OnShow() { Profiles.Load(); _profile = Profiles.Items.FirstOrDefault(p => p.Id == _profile?.Id) ?? _profile ?? LanProfile; Render(); }
 
     private static async void Run(Func<Task> f, Action? after = null)
     {

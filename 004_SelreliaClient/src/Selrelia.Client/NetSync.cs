@@ -48,13 +48,17 @@ public sealed class NetSync
                 _s.AttachmentData[up.Id] = data;
                 _s.S.PendingUploads.Remove(attId);
             }
-            var batch = _s.S.PendingQuestions.Select(q => _s.S.Answers.GetValueOrDefault(q))
-                                             .Where(a => a != null).Select(a => a!).ToList();
+            // A cleared answer is absent from Answers: it goes up as an empty one.
+            var batch = _s.S.PendingQuestions.Select(q => _s.S.Answers.GetValueOrDefault(q)
+                                                          ?? new AnswerData { QuestionId = q, Seq = ++_s.S.Seq }).ToList();
             if (batch.Count > 0)
             {
+                var sent = batch.ToDictionary(a => a.QuestionId, a => a.Seq);
                 var r = await _c.SaveAnswersAsync(batch, _s.S.ServerRev);
+                // An answer edited while the request was out stays pending.
                 foreach (var q in r.Accepted.Concat(r.Stale))
-                    _s.S.PendingQuestions.Remove(q);
+                    if ((_s.S.Answers.GetValueOrDefault(q)?.Seq ?? 0) <= sent.GetValueOrDefault(q))
+                        _s.S.PendingQuestions.Remove(q);
                 _s.S.ServerRev = r.Rev;
                 LeaseUntil = r.LeaseUntil;
                 // Only a concrete deadline contradicts what is on disk;

@@ -2,7 +2,6 @@ using System.Security.Cryptography;
 using System.Text;
 using Dapper;
 using Microsoft.Data.Sqlite;
-using Selrelia.Core.Grading;
 using Selrelia.Core.IO;
 using Selrelia.Core.Model;
 using Selrelia.Core.Licensing;
@@ -48,7 +47,7 @@ public partial class App
             throw new ApiException(404, "bad_key", "Ключ не найден. Проверьте, что он введён без ошибок.");
         if (bl.Revoked != 0) throw new ApiException(403, "key_revoked", "Ключ отозван владельцем.");
         string keyId = "bot-" + Sec.Hash(display)[..16];
-        DateTime expires = DateTimeOffset.FromUnixTimeSeconds(bl.Expires).UtcDateTime;
+        DateTime expires = DateTimeOffset.FromUnixTimeSeconds((long)bl.Expires).UtcDateTime;
         return Db.Tx((c, t) =>
         {
             DateTime now = Now();
@@ -186,8 +185,8 @@ public partial class App
                 Limits = Plans.ForPlan(ak.Plan), MachineId = machineId,
             };
             string token = LicenseCodec.Sign(payload, signer);
-            c.Execute("UPDATE activation_keys SET state='used', machine_id=@m, used_at=@n, token=@tk WHERE id=@i",
-                new { m = machineId, n = now, tk = token, i = ak.Id }, t);
+            c.Execute("UPDATE activation_keys SET state='used', machine_id=@m, used_at=@n, token=@tk, expires_at=@e WHERE id=@i",
+                new { m = machineId, n = now, tk = token, e = payload.ExpiresAt, i = ak.Id }, t);
             Audit(c, null, null, "activation", "activation_key.redeem", ak.Id + " → " + machineId[..Math.Min(8, machineId.Length)] + "…", t);
             return token;
         });

@@ -34,7 +34,7 @@ public partial class App
                 throw new ApiException(403, "invite_revoked", "Приглашение отозвано преподавателем.");
             var used = atts.Count(a => a.State != "voided");
             var max = set.MaxAttempts + part.ExtraAttempts;
-            var (ok, why) = CanStart(ss, part, used, max, practice: false);
+            var (ok, why) = CanStart(ss, part, used, (int)max, hasActive: false);
             if (!ok)
             {
                 var code = ss.State == "finished" ? "session_closed" : ss.State == "entry_closed" ? "entry_closed" :
@@ -204,7 +204,7 @@ public partial class App
         var allowedOpts = item.Options.ToHashSet();
         if (a.Choices != null)
             d.Choices = a.Choices.Where(allowedOpts.Contains).Distinct().Take(100).ToList();
-        if (q.Type == QuestionType.Choice && d.Choices is { Count: > 1 })
+        if (q.Type == QuestionType.Single && d.Choices is { Count: > 1 })
             d.Choices = new List<string> { d.Choices[0] };
         if (a.Text != null) d.Text = a.Text.Length > 20000 ? a.Text[..20000] : a.Text;
         if (a.Order != null)
@@ -215,7 +215,7 @@ public partial class App
         {
             d.X = x; d.Y = y;
         }
-        if (a.Pins != null && q.Type == QuestionType.HotSpot)
+        if (a.Pins != null && q.Type == QuestionType.Pins)
             d.Pins = a.Pins.Take(Math.Min(q.Regions.Count, 20)).Select(p =>
                 p != null && double.IsFinite(p.X) && double.IsFinite(p.Y) && p.X >= 0 && p.X <= 1 && p.Y >= 0 && p.Y <= 1
                     ? new PinPoint { X = p.X, Y = p.Y } : null).ToList();

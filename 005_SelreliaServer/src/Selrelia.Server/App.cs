@@ -70,13 +70,6 @@ public partial class App
     }
 
     // --- публикации ---
-    public sealed class CachedPub
-    {
-        public TmPublication Full { get; set; } = null!;
-        public TmPublication Student { get; set; } = null!;
-        public Dictionary<string, string> MediaHashes { get; set; } = new();
-    }
-
     public CachedPub GetPub(string id)
     {
         if (_pubs.TryGetValue(id, out var cached)) return cached;
@@ -152,7 +145,7 @@ public partial class App
         {
             var s = LicenseCodec.Evaluate(token, Opt.LicensePublicKeyPem, Now(), "hosting", null);
             // Хостинговая лицензия выдана именно этой организации; чужая или повреждённая не подменяет лицензию установки.
-            if (s.Status != LicenseStatus.Tampered && (s.Payload == null || s.Payload.OrgId == null || s.Payload.OrgId == orgId)) return s;
+            if (s.Status != LicenseStatus.Invalid && (s.Payload == null || s.Payload.OrgId == null || s.Payload.OrgId == orgId)) return s;
         }
         return InstallationLicense();
     }

@@ -25,7 +25,7 @@ public class EventHub
     public void Publish(string sessionId, string type, object? data = null)
     {
         if (!_subs.TryGetValue(sessionId, out var subs)) return;
-        var msg = $"event: {type}\ndata: {Json.Ser<object>(data ?? new { }, indent: false)}\n\n";
+        var msg = $"event: {type}\ndata: {Json.Ser<object>(data ?? new { }, pretty: false)}\n\n";
         foreach (var ch in subs.Values) ch.Writer.TryWrite(msg);
     }
 }

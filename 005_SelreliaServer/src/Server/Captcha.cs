@@ -54,6 +54,13 @@ public class Captcha
     {
         if (string.IsNullOrWhiteSpace(token) || token.Length > 4096)
             return new CaptchaResult(false, false, "Пустой или некорректный токен.");
+        // Локальный ответ — короткое число, привязанное к своей одноразовой проверке: общий учёт токенов не для него.
+        if (Provider == "local")
+        {
+            return challengeData != null && string.Equals(token.Trim(), challengeData,
+                StringComparison.OrdinalIgnoreCase)
+                ? new CaptchaResult(true, false, null) : new CaptchaResult(false, false, "Неверный ответ.");
+        }
         var h = Sec.Hash(token);
         using (var conn = _app.Db.Open())
         {
@@ -61,12 +68,6 @@ public class Captcha
             if (conn.Execute("INSERT OR IGNORE INTO captcha_used(hash,used_at) VALUES(@h,@t)",
                     new { h, t = _app.Now() }) == 0)
                 return new CaptchaResult(false, false, "Этот токен уже использован.");
-        }
-        if (Provider == "local")
-        {
-            return challengeData != null && string.Equals(token.Trim(), challengeData,
-                StringComparison.OrdinalIgnoreCase)
-                ? new CaptchaResult(true, false, null) : new CaptchaResult(false, false, "Неверный ответ.");
         }
         if (Provider != "turnstile") return new CaptchaResult(false, true, "Капча не настроена.");
         try

@@ -13,6 +13,9 @@ public class ApiException : Exception
     public bool CommitFirst { get; init; }
     public ApiException(int status, string code, string message, int? retryAfter = null) : base(message)
     { Status = status; Code = code; RetryAfter = retryAfter; }
+    public static ApiException BadReq(string code, string message) => new(400, code, message);
+    public static ApiException Conflict(string code, string message) => new(409, code, message);
+    public static ApiException NotFound(string message) => new(404, "not_found", message);
 }
 
 // ───────────── DB rows (snake ↔ Pascal via Dapper inference) ─────────────

@@ -31,7 +31,7 @@ public sealed class EditorPage : IPage
     private readonly Grid _root = new();
     private readonly StackPanel _list = new();
     private readonly ContentControl _center = new();
-    private readonly TextBox _search = Input("", placeholder: Loc.S("Поиск по тексту, теме, тегам"));
+    private readonly TextBox _search = Input("", hint: Loc.S("Поиск по тексту, теме, тегам"));
     private ComboBox _fTopic = null!, _fDiff = null!, _fType = null!;
     private readonly TextBlock _count = T("", 13, true, "Muted", false);
     private readonly Button _validBtn = Btn(Loc.S("Проверка"));
@@ -356,7 +356,7 @@ public sealed class EditorPage : IPage
     {
         switch (q.Type)
         {
-            case QuestionType.Single or QuestionType.Multi:
+            case QuestionType.Single or QuestionType.Multiple:
                 while (q.Choices.Count < 2)
                     q.Choices.Add(new Choice());
                 if (q.Type == QuestionType.Single && q.Choices.Count(c => c.Correct) > 1)
@@ -495,7 +495,7 @@ public sealed class EditorPage : IPage
                 Content = Hs(
                     M(T(it.Severity == Severity.Error ? "⛔" : "⚠", 15, true,
                         it.Severity == Severity.Error ? "Err" : "Warn", false), 0, 0, 10, 0),
-                    T(it.Message, 14, wrap: true, brushKey: "Ink"))
+                    T(it.Message, 14, wrap: true, color: "Ink"))
             };
             row.Click += (_, _) => GoToIssue(it);
             panel.Children.Add(M(Card(row, 0, it.Severity == Severity.Error ? "ErrSoft" : "WarnSoft", 8, null), 0, 0, 0, 4));
@@ -654,10 +654,10 @@ public sealed class EditorPage : IPage
         body.Children.Add(CaseCard(q));
 
         // Изображение вопроса
-        var isSelect = q.Type is QuestionType.AreaSelect or QuestionType.AreaPin;
+        var isSelect = q.Type is QuestionType.Area or QuestionType.Pins;
         body.Children.Add(M(Card(ImagePicker(
-            q.Type == QuestionType.AreaSelect ? Loc.S("Изображение для выбора области (обязательно)")
-            : q.Type == QuestionType.AreaPin ? Loc.S("Изображение для меток (обязательно)") : Loc.S("Изображение или скриншот к вопросу (необязательно)"),
+            q.Type == QuestionType.Area ? Loc.S("Изображение для выбора области (обязательно)")
+            : q.Type == QuestionType.Pins ? Loc.S("Изображение для меток (обязательно)") : Loc.S("Изображение или скриншот к вопросу (необязательно)"),
             q.ImageId, v => { q.ImageId = v; ShowTab("question"); }, 140, isSelect), 16), 0, 0, 0, 12));
 
         // Вкладки вариантов по типу вопроса
@@ -682,11 +682,11 @@ public sealed class EditorPage : IPage
 
         // Правило зачёта (для вопросов с частичным зачётом)
         var scoringBlock = V(meta);
-        if (q.Type is QuestionType.Multi or QuestionType.Matching or QuestionType.Ordering or QuestionType.AreaPin)
+        if (q.Type is QuestionType.Multiple or QuestionType.Matching or QuestionType.Ordering or QuestionType.Pins)
             scoringBlock.Children.Add(Field(Loc.S("Правило зачёта"),
                 Combo([Loc.S("Полный балл — только за полностью верный ответ"), Loc.S("Частичный балл — пропорционально верным частям")],
                     (int)q.Scoring, i => { q.Scoring = (ScoringMode)i; Mark(); }, 420)));
-        if (q.Type is QuestionType.Single or QuestionType.Multi)
+        if (q.Type is QuestionType.Single or QuestionType.Multiple)
             scoringBlock.Children.Add(Check(Loc.S("Не перемешивать варианты этого вопроса"),
                 q.ShuffleChoices == false, v => { q.ShuffleChoices = v ? false : null; Mark(); }));
 
@@ -753,10 +753,10 @@ public sealed class EditorPage : IPage
     {
         switch (q.Type)
         {
-            case QuestionType.Single or QuestionType.Multi:
+            case QuestionType.Single or QuestionType.Multiple:
                 return ChoicesEditor(q);
 
-            case QuestionType.ShortAnswer:
+            case QuestionType.ShortText:
             {
                 var box = Input(string.Join("\n", q.AcceptedAnswers),
                     t => { q.AcceptedAnswers = [.. t.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)]; Mark(); RenderListLight(); },
@@ -768,30 +768,30 @@ public sealed class EditorPage : IPage
                     M(Muted(Loc.S("Один вариант в строке. Сравнение без учёта регистра, лишних пробелов и «ё/е»."), 13), 0, 2, 0, 8),
                     box,
                     Hs(M(Check(Loc.S("Учитывать регистр"), q.CaseSensitive, v => { q.CaseSensitive = v; Mark(); }), 0, 10, 20, 0),
-                       M(T(Loc.S("Допуск для чисел ±"), 13, wrap: false, brushKey: "Muted"), 0, 10, 6, 0),
+                       M(T(Loc.S("Допуск для чисел ±"), 13, wrap: false, color: "Muted"), 0, 10, 6, 0),
                        M(tol, 0, 6, 0, 0)));
             }
-            case QuestionType.OpenText:
+            case QuestionType.Open:
                 return V(
                     T(Loc.S("Открытый ответ"), 15, true, "Ink", true),
                     M(Muted(Loc.S("Участник пишет текст; оценивает преподаватель в очереди проверки («Ожидает проверки»)."), 13), 0, 2, 0, 8),
                     Field(Loc.S("Критерии для проверяющего (участнику не показываются)"),
                           Input(q.Rubric ?? "", t => { q.Rubric = t; Mark(); }, true)));
-            case QuestionType.ScreenshotAnswer:
+            case QuestionType.Screenshot:
                 return V(
                     T(Loc.S("Ответ со скриншотом"), 15, true, "Ink", true),
                     M(Muted(Loc.S("Участник пишет ответ и по желанию прикладывает скриншот (файл или Ctrl+V). Оценивает преподаватель; изображение показывается рядом с условием."), 13), 0, 2, 0, 8),
                     Field(Loc.S("Критерии для проверяющего"),
                           Input(q.Rubric ?? "", t => { q.Rubric = t; Mark(); }, true)),
-                    Hs(M(T(Loc.S("Максимум вложений:"), 13, wrap: false, brushKey: "Muted"), 0, 6, 8, 0),
+                    Hs(M(T(Loc.S("Максимум вложений:"), 13, wrap: false, color: "Muted"), 0, 6, 8, 0),
                        Input(q.MaxAttachments.ToString(), t => { if (int.TryParse(t, out var n)) { q.MaxAttachments = n; Mark(); } }, false, 60)));
             case QuestionType.Matching:
                 return MatchingEditor(q);
             case QuestionType.Ordering:
                 return OrderingEditor(q);
-            case QuestionType.AreaSelect:
+            case QuestionType.Area:
                 return AreaEditor(q);
-            case QuestionType.AreaPin:
+            case QuestionType.Pins:
                 return AreaEditor(q, pins: true);
             default:
                 return new Border();
@@ -802,7 +802,7 @@ public sealed class EditorPage : IPage
 
     private UIElement ChoicesEditor(Question q)
     {
-        var multi = q.Type == QuestionType.Multi;
+        var multi = q.Type == QuestionType.Multiple;
         var rows = V();
         void Build()
         {
@@ -1007,7 +1007,7 @@ public sealed class EditorPage : IPage
                 var del = Btn(Loc.S("Удалить"), () => { q.Regions.RemoveAt(idx); Mark(); Redraw(); }, "ghost");
                 if (!pins)
                     list.Children.Add(Hs(M(T($"{(r.Shape == "ellipse" ? Loc.S("Овал") : Loc.S("Прямоугольник"))} {i + 1}: x {r.X * 100:0}%, y {r.Y * 100:0}%, {r.W * 100:0}×{r.H * 100:0}%",
-                        13, wrap: false, brushKey: "Ink"), 0, 6, 10, 0), del));
+                        13, wrap: false, color: "Ink"), 0, 6, 10, 0), del));
                 else
                 {
                     var label = Input(r.Label ?? "", t => { r.Label = string.IsNullOrWhiteSpace(t) ? null : t; Mark(); }, false, null,
@@ -1103,7 +1103,7 @@ public sealed class EditorPage : IPage
         var p = P;
         var panel = V(M(H(p.Kind == ProjectKind.Module ? Loc.S("Об учебном модуле") : Loc.S("О тесте"), 20), 0, 0, 0, 10));
         var card = V(
-            Field(Loc.S("Название"), Input(p.Title, t => { p.Title = t; Mark(); }, placeholder: Loc.S("Название проекта")), null),
+            Field(Loc.S("Название"), Input(p.Title, t => { p.Title = t; Mark(); }, hint: Loc.S("Название проекта")), null),
             Field(Loc.S("Описание (видят участники на стартовом экране)"), Input(p.Description, t => { p.Description = t; Mark(); }, true), null),
             Field(Loc.S("Инструкция для участника"), Input(p.Instructions, t => { p.Instructions = t; Mark(); }, true, null, null, 4), null),
             Wrap(M(Field(Loc.S("Автор"), Input(p.Author, t => { p.Author = t; Mark(); }, false, 240), null), 0, 0, 14, 0),
@@ -1234,8 +1234,8 @@ public sealed class EditorPage : IPage
                         Loc.S("Модуль"), _w))
                     {
                         p.Kind = ProjectKind.Module;
-                        p.Sections.Add(new Section { Title = Loc.S("Введение"), Kind = SectionKind.Explain, Body = Loc.S("# Введение\nКороткое пояснение к теме.") });
-                        p.Sections.Add(new Section { Title = Loc.S("Итоговая проверка"), Kind = SectionKind.FinalTest, QuestionIds = p.Questions.Take(10).Select(q => q.Id).ToList() });
+                        p.Sections.Add(new Section { Title = Loc.S("Введение"), Kind = SectionKind.Explanation, Body = Loc.S("# Введение\nКороткое пояснение к теме.") });
+                        p.Sections.Add(new Section { Title = Loc.S("Итоговая проверка"), Kind = SectionKind.Final, QuestionIds = p.Questions.Take(10).Select(q => q.Id).ToList() });
                         Mark();
                         ShowTab("sections");
                     }
@@ -1275,7 +1275,7 @@ public sealed class EditorPage : IPage
                 Field(Loc.S("Название раздела"), Input(s.Title, t => { s.Title = t; Mark(); }, false, 420)),
                 Field(Loc.S("Тип раздела"), Combo([Loc.S("Пояснение"), Loc.S("Пример"), Loc.S("Упражнения (с проверкой сразу)"), Loc.S("Мини-тест"), Loc.S("Итоговая проверка (определяет зачёт)")],
                     (int)s.Kind, i => { s.Kind = (SectionKind)i; Mark(); Redraw(); tb(); }, 360)));
-            if (s.Kind is SectionKind.Explain or SectionKind.Example)
+            if (s.Kind is SectionKind.Explanation or SectionKind.Example)
             {
                 panel.Children.Add(Field(Loc.S("Текст раздела"), Input(s.Body, t => { s.Body = t; Mark(); }, true, null,
                     Loc.S("# Заголовок, ## подзаголовок, - пункт, **жирный**"), 10), Loc.S("Разметка: «# Заголовок», «- пункт», «**жирный**».")));
@@ -1318,7 +1318,7 @@ public sealed class EditorPage : IPage
             else
             {
                 panel.Children.Add(M(T(Loc.F("Вопросы раздела (из общего банка, всего {0})", p.Questions.Count), 14, true, "Ink", true), 0, 4, 0, 6));
-                if (s.Kind == SectionKind.FinalTest)
+                if (s.Kind == SectionKind.Final)
                     panel.Children.Add(M(Muted(Loc.S("К вопросам итоговой проверки применяются правила выбора и перемешивания; балл модуля — только за итоговую проверку."), 12), 0, 0, 0, 6));
                 foreach (var q in p.Questions)
                 {

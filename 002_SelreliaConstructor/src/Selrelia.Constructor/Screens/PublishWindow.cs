@@ -4,6 +4,7 @@ using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Win32;
 using Selrelia.Client;
+using Selrelia.Core;
 using Selrelia.Core.Authoring;
 using Selrelia.Core.Engine;
 using Selrelia.Core.IO;
@@ -25,8 +26,8 @@ public sealed class PublishWindow : DialogBase
     readonly StackPanel _export = new();
     string _kind = "practice";
     Publication? _sel;
-    readonly ExeConfig _cfg;
-    readonly AppSettings _set;
+    readonly ExeConfig _cfg = new();
+    readonly AppSettings _set = AppSettings.Load();
 
     public PublishWindow(MainWindow w) : base(Loc.S("Публикации и экспорт EXE"), 980, 900)
     {
@@ -40,10 +41,10 @@ public sealed class PublishWindow : DialogBase
                 Padding = new Thickness(22),
                 Child = V(
                 H(Loc.S("Публикации")),
-                    M(Muted(Loc.S("Публикация — неизменяемая версия теста. Результаты всегда привязаны к публикации, поэтому правки автора не меняют старые баллы."), 13), b: 10),
-                M(Btn(Loc.S("Опубликовать текущий черновик…"), Publish, "primary"), b: 8),
+                    M(Muted(Loc.S("Публикация — неизменяемая версия теста. Результаты всегда привязаны к публикации, поэтому правки автора не меняют старые баллы."), 13), bottom: 10),
+                M(Btn(Loc.S("Опубликовать текущий черновик…"), Publish, "primary"), bottom: 8),
                 new ScrollViewer { Content = _pubs, MaxHeight = 220, VerticalScrollBarVisibility = ScrollBarVisibility.Auto },
-                M(H(Loc.S("Экспорт автономного EXE"), 20), t: 16, b: 4),
+                M(H(Loc.S("Экспорт автономного EXE"), 20), top: 16, bottom: 4),
                 _export)
             }
         };
@@ -98,7 +99,7 @@ public sealed class PublishWindow : DialogBase
             var grid = Cols(Px(T("v" + pub.VersionNo, 15, true, "Ink"), 50), Star(V(T(string.IsNullOrWhiteSpace(pub.Notes) ? Loc.S("(без заметки)") : pub.Notes, 13, true), Muted(Loc.F("{0:dd.MM.yyyy HH:mm} · вопросов {1} · хэш {2}…", pub.CreatedAt.ToLocalTime(), pub.Project.Questions.Count, pub.Hash[..10]), 12)), 1),
                 Auto(Hs(Btn(_sel?.Hash == pub.Hash ? Loc.S("✓ выбрана") : Loc.S("Выбрать"), () => { _sel = pub; RenderPubs(); RenderExport(); }, _sel?.Hash == pub.Hash ? "primary" : "secondary"),
                     Btn(Loc.S("Пакет .tmpub…"), () => SavePackage(pub), "secondary"))));
-            _pubs.Children.Add(M(Card(grid, 10, "Surface", 12), b: 6));
+            _pubs.Children.Add(M(Card(grid, 10, "Surface", 12), bottom: 6));
         }
         _sel ??= PF.Publications.OrderByDescending(x => x.VersionNo).First();
     }
@@ -117,27 +118,27 @@ public sealed class PublishWindow : DialogBase
         _sel ??= PF.Publications.OrderByDescending(x => x.VersionNo).FirstOrDefault();
         if (_sel == null) { _export.Children.Add(Muted(Loc.S("Сначала опубликуйте тест."))); return; }
 
-        if (DraftDiffers()) _export.Children.Add(M(Banner(Loc.S("В черновике есть изменения после последней публикации. EXE создаётся из выбранной публикации; чтобы включить правки, опубликуйте черновик."), "Warn"), b: 8));
+        if (DraftDiffers()) _export.Children.Add(M(Banner(Loc.S("В черновике есть изменения после последней публикации. EXE создаётся из выбранной публикации; чтобы включить правки, опубликуйте черновик."), "Warn"), bottom: 8));
 
-        _export.Children.Add(M(T(Loc.F("Публикация v{0} · {1}", _sel.VersionNo, _sel.Project.Title), 14, true), b: 8));
+        _export.Children.Add(M(T(Loc.F("Публикация v{0} · {1}", _sel.VersionNo, _sel.Project.Title), 14, true), bottom: 8));
 
         var kp = V();
         kp.Children.Add(Radio("practice", Loc.S("Тренировка"), Loc.S("Ответы и пояснения находятся внутри EXE. Участник сразу видит проверку, разбор, повторяет ошибки. Файл не защищён от просмотра ответов.")));
         kp.Children.Add(Radio("control", Loc.S("Автономная контрольная"), Loc.S("В EXE нет ключа ответов. Участник сохраняет файл результата; баллы считаются у вас после импорта. Число попыток контролируется только на компьютере участника.")));
-        _export.Children.Add(M(Card(kp, 14, "Surface", 12), b: 8));
+        _export.Children.Add(M(Card(kp, 14, "Surface", 12), bottom: 8));
 
         var who = V(
-            Hs(M(Check(Loc.S("Запрашивать фамилию и имя"), _cfg.RequireName, v => _cfg.RequireName = v), r: 18),
-               M(Check(Loc.S("Запрашивать код участника"), _cfg.RequireCode, v => _cfg.RequireCode = v), r: 18),
-               M(Check(Loc.S("Разрешить псевдоним"), _cfg.AllowNickname, v => _cfg.AllowNickname = v), r: 18),
+            Hs(M(Check(Loc.S("Запрашивать фамилию и имя"), _cfg.RequireName, v => _cfg.RequireName = v), right: 18),
+               M(Check(Loc.S("Запрашивать код участника"), _cfg.RequireCode, v => _cfg.RequireCode = v), right: 18),
+               M(Check(Loc.S("Разрешить псевдоним"), _cfg.AllowNickname, v => _cfg.AllowNickname = v), right: 18),
                Check(Loc.S("Анонимно"), _cfg.Anonymous, v => _cfg.Anonymous = v)),
-            Hs(M(T(Loc.S("Время, мин (пусто — без ограничения):"), 13, false, "Muted", false), t: 6, r: 8),
-   Input(_cfg.DurationMinutes?.ToString() ?? "", t => _cfg.DurationMinutes = int.TryParse(t, out var m) && m > 0 ? m : null, w: 70),
-   M(T(Loc.S("   Попыток на компьютере:"), 13, false, "Muted", false), t: 6, r: 8),
-   Input(_cfg.MaxAttempts.ToString(), t => { if (int.TryParse(t, out var m) && m > 0) _cfg.MaxAttempts = m; }, w: 60)));
-        who.Children.Add(M(Check(Loc.S("🛡 Защита от ИИ (тестируется)"), _cfg.AiGuard, v => _cfg.AiGuard = v), t: 10));
-        who.Children.Add(M(Muted(Loc.S("Окно теста невидимо для скриншотов, записи экрана и ИИ-агентов (ChatGPT, Copilot и др.) до сдачи; после сдачи — обычное. Ученику об этом не сообщается. Фото экрана телефоном не блокируется."), 12), l: 22));
-        _export.Children.Add(M(Card(who, 14, "Surface", 12), b: 8));
+            Hs(M(T(Loc.S("Время, мин (пусто — без ограничения):"), 13, false, "Muted", false), top: 6, right: 8),
+   Input(_cfg.DurationMinutes?.ToString() ?? "", t => _cfg.DurationMinutes = int.TryParse(t, out var m) && m > 0 ? m : null, width: 70),
+   M(T(Loc.S("   Попыток на компьютере:"), 13, false, "Muted", false), top: 6, right: 8),
+   Input(_cfg.MaxAttempts.ToString(), t => { if (int.TryParse(t, out var m) && m > 0) _cfg.MaxAttempts = m; }, width: 60)));
+        who.Children.Add(M(Check(Loc.S("🛡 Защита от ИИ (тестируется)"), _cfg.AiGuard, v => _cfg.AiGuard = v), top: 10));
+        who.Children.Add(M(Muted(Loc.S("Окно теста невидимо для скриншотов, записи экрана и ИИ-агентов (ChatGPT, Copilot и др.) до сдачи; после сдачи — обычное. Ученику об этом не сообщается. Фото экрана телефоном не блокируется."), 12), left: 22));
+        _export.Children.Add(M(Card(who, 14, "Surface", 12), bottom: 8));
 
         if (_kind == "practice")
         {
@@ -145,15 +146,15 @@ public sealed class PublishWindow : DialogBase
                 FbRadio("immediate", Loc.S("Лёгкий — сразу видно, верно ли ответил"), Loc.S("кнопка «Проверить», пояснение после каждого вопроса")),
                 FbRadio("after", Loc.S("Средний — правильные ответы только в итоге"), Loc.S("разбор всех вопросов после «Сдать»")),
                 FbRadio("none", Loc.S("Максимальный — без показа правильных ответов"), Loc.S("ученик видит только балл; повторить ошибки нельзя (иначе они станут видны)")),
-                M(Check(Loc.S("Работа над ошибками: после итога пройти только ошибочные вопросы ещё раз"), _cfg.AllowRetry, v => _cfg.AllowRetry = v), t: 8));
-            _export.Children.Add(M(Card(fbp, 14, "Surface", 12), b: 8));
+                M(Check(Loc.S("Работа над ошибками: после итога пройти только ошибочные вопросы ещё раз"), _cfg.AllowRetry, v => _cfg.AllowRetry = v), top: 8));
+            _export.Children.Add(M(Card(fbp, 14, "Surface", 12), bottom: 8));
         }
 
         var srv = V(T(Loc.S("Куда отправлять результаты"), 14, true),
-            M(Muted(Loc.S("Необязательно. Если указать сервер и код сессии, EXE сам отправит результат преподавателю по окончании (если интернет/сеть есть); иначе ученик сохранит файл. Сессия на сервере должна быть создана для ЭТОЙ публикации."), 12), t: 2, b: 6),
-            Wrap(M(Field(Loc.S("Адрес сервера"), Input(_cfg.UploadUrl ?? "", t => _cfg.UploadUrl = string.IsNullOrWhiteSpace(t) ? null : t.Trim(), w: 330, ph: Loc.S("https://… или http://192.168.x.x:5280"))), r: 12),
-                   Field(Loc.S("Код приёмной сессии"), Input(_cfg.UploadCode ?? "", t => _cfg.UploadCode = string.IsNullOrWhiteSpace(t) ? null : t.Trim(), w: 160))));
-        _export.Children.Add(M(Card(srv, 14, "Surface", 12), b: 8));
+            M(Muted(Loc.S("Необязательно. Если указать сервер и код сессии, EXE сам отправит результат преподавателю по окончании (если интернет/сеть есть); иначе ученик сохранит файл. Сессия на сервере должна быть создана для ЭТОЙ публикации."), 12), top: 2, bottom: 6),
+            Wrap(M(Field(Loc.S("Адрес сервера"), Input(_cfg.UploadUrl ?? "", t => _cfg.UploadUrl = string.IsNullOrWhiteSpace(t) ? null : t.Trim(), width: 330, hint: Loc.S("https://… или http://192.168.x.x:5280"))), right: 12),
+                   Field(Loc.S("Код приёмной сессии"), Input(_cfg.UploadCode ?? "", t => _cfg.UploadCode = string.IsNullOrWhiteSpace(t) ? null : t.Trim(), width: 160))));
+        _export.Children.Add(M(Card(srv, 14, "Surface", 12), bottom: 8));
 
         var path = T(_set.ExportFolder, 13, true, "Accent", false);
         path.TextTrimming = TextTrimming.CharacterEllipsis;
@@ -162,10 +163,10 @@ public sealed class PublishWindow : DialogBase
             {
                 var d = new OpenFolderDialog { Title = Loc.S("Папка для экспорта"), InitialDirectory = _set.ExportFolder };
                 if (d.ShowDialog(this) == true) { _set.ExportDir = d.FolderName; _set.Save(); RenderExport(); }
-            }, "secondary"), Btn(Loc.S("Открыть"), () => { Directory.CreateDirectory(_set.ExportFolder); Process.Start(new ProcessStartInfo("explorer.exe", "\"" + _set.ExportFolder + "\"") { UseShellExecute = true }); }, "secondary")))), t: 4)), 14, "Surface", 12), b: 8));
+            }, "secondary"), Btn(Loc.S("Открыть"), () => { Directory.CreateDirectory(_set.ExportFolder); Process.Start(new ProcessStartInfo("explorer.exe", "\"" + _set.ExportFolder + "\"") { UseShellExecute = true }); }, "secondary")))), top: 4)), 14, "Surface", 12), bottom: 8));
 
-        _export.Children.Add(M(Banner(Loc.S("Важно: уже выданный автономный EXE нельзя закрыть или отозвать с сервера — он работает без сети. Для закрытия, строгих сроков и контроля попыток используйте сетевую сессию (вкладка «Сессии и сервер»)."), "Warn"), b: 8));
-        _export.Children.Add(M(Banner(Loc.S("При первом запуске Windows SmartScreen может показать предупреждение «Windows защитила ваш компьютер», потому что файл не имеет подписи издателя. Нажмите «Подробнее» → «Выполнить в любом случае». В организациях такие файлы может блокировать политика (AppLocker/WDAC) — тогда используйте сетевую сессию или подпишите файл сертификатом организации."), "Warn"), b: 10));
+        _export.Children.Add(M(Banner(Loc.S("Важно: уже выданный автономный EXE нельзя закрыть или отозвать с сервера — он работает без сети. Для закрытия, строгих сроков и контроля попыток используйте сетевую сессию (вкладка «Сессии и сервер»)."), "Warn"), bottom: 8));
+        _export.Children.Add(M(Banner(Loc.S("При первом запуске Windows SmartScreen может показать предупреждение «Windows защитила ваш компьютер», потому что файл не имеет подписи издателя. Нажмите «Подробнее» → «Выполнить в любом случае». В организациях такие файлы может блокировать политика (AppLocker/WDAC) — тогда используйте сетевую сессию или подпишите файл сертификатом организации."), "Warn"), bottom: 10));
         var block = Activation.ExportBlock();
         if (block != null) _export.Children.Add(Banner(Lg.T("Экспорт EXE сейчас недоступен: ", "Експорт EXE зараз недоступний: ") + block + Lg.T(" Откройте вкладку «Лицензия».", " Відкрийте вкладку «Ліцензія»."), "Err"));
         _export.Children.Add(Btn(Loc.S("Экспортировать EXE…"), Export, "primary"));
@@ -185,7 +186,7 @@ public sealed class PublishWindow : DialogBase
         return rb;
     }
 
-    void Export()
+    async void Export()
     {
         if (_sel == null) return;
         if (!Preflight(out var err)) { Err(err!, Loc.S("Экспорт"), this); return; }
@@ -212,7 +213,7 @@ public sealed class PublishWindow : DialogBase
                 var sealClient = _w.Sessions.ClientFor(cfg.UploadUrl!);
                 if (sealClient == null) { Err(Loc.S("Чтобы EXE мог отправлять результаты на сервер, сначала подключитесь к этому серверу и войдите: вкладка «Сессии и сервер». Сервер выдаст ключ печати, защищающий результаты от подделки."), Loc.S("Экспорт"), this); return; }
                 cfg.ExportId = Ids.Long();
-                try { cfg.SealKey = sealClient.SealKeyAsync(cfg.UploadCode!, cfg.ExportId).GetAwaiter().GetResult(); hasSeal = true; }
+                try { cfg.SealKey = await sealClient.SealKeyAsync(cfg.UploadCode!, cfg.ExportId); hasSeal = true; }
                 catch (ClientException cex) { Err(Loc.S("Сервер не выдал ключ печати: ") + cex.Message, Loc.S("Экспорт"), this); return; }
             }
 

@@ -41,7 +41,7 @@ public static class Licensing
     public static (bool ok, string message) InstallToken(string token)
     {
         var check = LicenseCodec.Evaluate(token, PublicKeyPem, machineId: MachineId);
-        if (check.Status == LicenseStatus.Недействительна) return (false, check.Message);
+        if (check.Status == LicenseStatus.Invalid) return (false, check.Message);
         System.IO.File.WriteAllText(Paths.File("license.tmlic"), token);
         Load();
         return (true, State.Message);
@@ -57,17 +57,17 @@ public static class Licensing
         if (State.Payload != null && Activation.C != null)
         {
             var act = Activation.C.Status();
-            if (act.Mode != ActMode.Подключена)
+            if (act.Mode != ActMode.Active)
                 State = new LicenseState {
-                    Status = LicenseStatus.Истекла, Payload = State.Payload,
-                    Message = act.Mode == ActMode.Ошибка ? Activation.Reason(act.Code, act.Message) : Activation.Reason(act.Code),
+                    Status = LicenseStatus.Expired, Payload = State.Payload,
+                    Message = act.Mode == ActMode.Denied ? Activation.Reason(act.Code, act.Message) : Activation.Reason(act.Code),
                     Effective = Plans.Trial,
                 };
         }
         // Функции активируются по лицензии: на хостинг (ASP.NET) ставится лицензия kind=hosting, а не
         // конструкторская; на конструкторе лицензия хостинга недействительна — это не лицензия конструктора.
         if (State.Payload != null && State.Payload.Kind == "hosting")
-            State = new LicenseState { Status = LicenseStatus.Недействительна,
+            State = new LicenseState { Status = LicenseStatus.Invalid,
                 Message = Loc.S("Это лицензия хостинга для сервера, а не лицензия конструктора."),
                 Effective = Plans.Trial };
     }
@@ -76,7 +76,7 @@ public static class Licensing
     {
         var text = System.IO.File.ReadAllText(path);
         var check = LicenseCodec.Evaluate(text, PublicKeyPem);
-        if (check.Status == LicenseStatus.Недействительна) return (false, check.Message);
+        if (check.Status == LicenseStatus.Invalid) return (false, check.Message);
         if (check.Payload?.Kind == "hosting")
             return (false, Loc.S("Это лицензия хостинга: её устанавливает администратор на сервере (команда admin org-license)."));
         System.IO.File.WriteAllText(Paths.File("license.tmlic"), text);

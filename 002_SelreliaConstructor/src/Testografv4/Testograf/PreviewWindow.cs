@@ -11,7 +11,7 @@ public sealed class PreviewWindow:Window
     public PreviewWindow(MainWindow w)
     {
         _w=w;
-        Title=S("Предпросмотр: как участник (результаты не создаются)");Width=1180;Height=820;WindowStartupLocation=WindowStartupLocation.CenterOwner;
+        Title=Loc.S("Предпросмотр: как участник (результаты не создаются)");Width=1180;Height=820;WindowStartupLocation=WindowStartupLocation.CenterOwner;
         UseLayoutRounding=true;
         var p=Json.Clone(w.WS.P);
         _pub=new Publication{ProjectId=p.Id,VersionNo=0,Title=p.Title,Project=p};
@@ -22,19 +22,19 @@ public sealed class PreviewWindow:Window
     }
     void Pick()
     {
-        var sp=V(H(S("Пройти как участник"),26),M(Muted(S("Тот же проигрыватель, что получит участник. Ответы нигде не сохраняются и результатов не создают."),13),0,4,0,16));
-        sp.Children.Add(M(Btn(S("Режим «Тренировка» (с проверкой и пояснениями)"),()=>Begin("practice")),0,0,0,8));
-        sp.Children.Add(M(Btn(S("Режим «Контрольная» (ключ скрыт)"),()=>Begin("control"),"secondary"),0,0,0,8));
+        var sp=V(H(Loc.S("Пройти как участник"),26),M(Muted(Loc.S("Тот же проигрыватель, что получит участник. Ответы нигде не сохраняются и результатов не создают."),13),0,4,0,16));
+        sp.Children.Add(M(Btn(Loc.S("Режим «Тренировка» (с проверкой и пояснениями)"),()=>Begin("practice")),0,0,0,8));
+        sp.Children.Add(M(Btn(Loc.S("Режим «Контрольная» (ключ скрыт)"),()=>Begin("control"),"secondary"),0,0,0,8));
         Content=new Border{Padding=new Thickness(40),Child=sp,HorizontalAlignment=System.Windows.HorizontalAlignment.Left};
     }
     void Begin(string mode)
     {
         var pub=mode=="control"?StudentView.Make(_pub):_pub;
         PlaySession s;
-        try{s=PlaySession.StartNew(pub,_w.WS.File.MediaData,mode,new ParticipantInfo{Name=S("Предпросмотр")});}
-        catch(SelectionException sx){Err(S("Не удалось собрать набор вопросов: ")+sx.Message+"\n"+string.Join("\n",sx.Details),S("Предпросмотр"),this);return;}
+        try{s=PlaySession.StartNew(pub,_w.WS.File.MediaData,mode,new ParticipantInfo{Name=Loc.S("Предпросмотр")});}
+        catch(SelectionException sx){Err(Loc.S("Не удалось собрать набор вопросов: ")+sx.Message+"\n"+string.Join("\n",sx.Details),Loc.S("Предпросмотр"),this);return;}
         s.Preview=true;_s=s;
-        var opt=new PlayerOptions{Title=_pub.Title,Preview=true,ModeLabel=mode=="control"?S("Контрольная"):S("Тренировка")};
+        var opt=new PlayerOptions{Title=_pub.Title,Preview=true,ModeLabel=mode=="control"?Loc.S("Контрольная"):Loc.S("Тренировка")};
         opt.OnSubmitRequested=Finish;opt.OnTimeUp=Finish;
         if(_pub.Project.Kind==ProjectKind.Module)
         {
@@ -48,6 +48,6 @@ public sealed class PreviewWindow:Window
     {
         var s=_s!;s.MarkSubmitted("submitted");
         var res=s.GradeLocal();
-        Content=new ResultView(s,res,new ResultOptions{Title=S("Предпросмотр завершён"),Message=S("Результаты не сохранены."),RetryMistakes=null,Close=Pick});
+        Content=new ResultView(s,res,new ResultOptions{Title=Loc.S("Предпросмотр завершён"),Message=Loc.S("Результаты не сохранены."),RetryMistakes=null,Close=Pick});
     }
 }

@@ -129,7 +129,7 @@ public static class DemoRunner
 
         // ---------- аналитика + экспорт ----------
         var pub2 = pf.Publications.Last();
-        var res2 = AnalyticsEngine.Compute(pub2, store.All(), new AnalyticsFilter { Rule = RetakeRule.ManualReview });
+        var res2 = AnalyticsEngine.Compute(pub2, store.All(), new AnalyticsFilter { Rule = RetakeRule.All });
         log($"аналитика: участников {res2.Participants}, стартов {res2.Starts}, учтено {res2.Submitted}, зачёт {res2.PassRate}%, средний {res2.Mean}%, медиана {res2.Median}%, ждут проверки {res2.PendingReview}");
         AnalyticsEngine.WriteCsv(Path.Combine(outDir, "попытки.csv"), AnalyticsEngine.AttemptsTable(res2, true));
         AnalyticsEngine.WriteCsv(Path.Combine(outDir, "вопросы.csv"), AnalyticsEngine.QuestionsTable(res2));
@@ -213,10 +213,10 @@ public static class DemoRunner
         Shot("rules", "03-правила-выбора");
         win.Editor.ShowTab("check");
         Shot("check", "04-проверка");
-        var area = pf.Project.Questions.First(q => q.Type == QuestionType.AreaMark);
+        var area = pf.Project.Questions.First(q => q.Type == QuestionType.Area);
         win.Editor.SelectQuestion(area.Id);
         Shot("area", "05-область-на-изображении");
-        win.Editor.SelectQuestion(pf.Project.Questions.First(q => q.Type == QuestionType.Labeling).Id);
+        win.Editor.SelectQuestion(pf.Project.Questions.First(q => q.Type == QuestionType.Pins).Id);
         Shot("pins", "05b-метки-на-изображении");
         Shot("pins", "05c-метки-зоны", () => { Pump(); Descendants<ScrollViewer>((DependencyObject)win.Content).OrderByDescending(v => v.ActualWidth).FirstOrDefault()?.ScrollToVerticalOffset(700); Pump(); });
         win.Editor.SelectQuestion(pf.Project.Questions.First(q => q.Type == QuestionType.Matching).Id);
@@ -260,12 +260,12 @@ public static class DemoRunner
             Snap((FrameworkElement)host.Content, Path.Combine(dir, name + ".png"));
             log("скриншот: " + name);
         }
-        var iCh = Find(QuestionType.MultipleChoice);
+        var iCh = Find(QuestionType.Single);
         s.SetChoice(s.Items[iCh].Q.Id, s.Items[iCh].Q.Choices.First(c => c.Correct).Id, true, true);
         Play(iCh, "10-участник-вопрос", check: true);
-        Play(Find(QuestionType.AreaMark), "11-участник-область");
-        var iPin = Find(QuestionType.Labeling);
-        if (iPin < 0) { var q6 = pub.Project.Questions.FirstOrDefault(x => x.Type == QuestionType.Labeling); if (q6 != null) { s.Items.Add(new PlayItem { Q = q6, V = new VariantItem { QuestionId = q6.Id }, Index = s.Items.Count }); iPin = s.Items.Count - 1; } }
+        Play(Find(QuestionType.Area), "11-участник-область");
+        var iPin = Find(QuestionType.Pins);
+        if (iPin < 0) { var q6 = pub.Project.Questions.FirstOrDefault(x => x.Type == QuestionType.Pins); if (q6 != null) { s.Items.Add(new PlayItem { Q = q6, V = new VariantItem { QuestionId = q6.Id }, Index = s.Items.Count }); iPin = s.Items.Count - 1; } }
         if (iPin >= 0)
         {
             var q = s.Items[iPin].Q; var dq = pub.Project.Q(q.Id); var n = dq.Regions.Count;
@@ -281,7 +281,7 @@ public static class DemoRunner
         if (iCase >= 0) Play(iCase, "16-участник-задание-по-вариантам");
         Play(Find(QuestionType.Screenshot), "15-участник-скриншот-ответ");
         // незаполненные вопросы с выбором — заполнить и показать итог
-        foreach (var i in s.Items) if (!s.IsAnswered(i.Q.Id) && i.Q.Type == QuestionType.MultipleChoice) s.SetChoice(i.Q.Id, i.V.Options[0], true, true);
+        foreach (var i in s.Items) if (!s.IsAnswered(i.Q.Id) && i.Q.Type == QuestionType.Single) s.SetChoice(i.Q.Id, i.V.Options[0], true, true);
         s.MarkSubmitted("submitted");
         host.Content = new ResultView(s, s.GradeLocal(), new ResultOptions { Title = "Результат тренировки", Message = pub.Title, RetryMistakes = () => { } , SaveResult = () => { } });
         Pump();

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using Selrelia.Core;
@@ -24,7 +25,7 @@ public sealed class StartPage : IPage
         // статус лицензии
         var lic = Licensing.State;
         left.Children.Add(Ui.M(Ui.Banner(lic.Message + (lic.IsTrial ? Loc.S(" Ограничения: до 15 вопросов в тесте, до 5 участников в сессии, турниры и PDF недоступны.") : ""),
-            lic.Status == Selrelia.Core.Licensing.LicenseStatus.Ok ? "Ok" : (lic.Status == Selrelia.Core.Licensing.LicenseStatus.Expired || lic.Status == Selrelia.Core.Licensing.LicenseStatus.Tampered) ? "Warn" : "Err"), 0, 0, 0, 16));
+            lic.Status == Selrelia.Core.Licensing.LicenseStatus.Valid ? "Ok" : (lic.Status == Selrelia.Core.Licensing.LicenseStatus.Expired || lic.Status == Selrelia.Core.Licensing.LicenseStatus.Invalid) ? "Warn" : "Err"), 0, 0, 0, 16));
 
         var steps = Ui.Wrap(
             Step("1", Loc.S("Составьте тест"), Loc.S("вопросы, картинки, правила")),

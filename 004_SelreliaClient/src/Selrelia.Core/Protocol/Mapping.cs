@@ -32,4 +32,6 @@ public enum ErrorKind
     Rejected,
     /// <summary>The request timed out.</summary>
     Timeout,
+    /// <summary>The server's answer failed signature verification.</summary>
+    Tampered,
 }

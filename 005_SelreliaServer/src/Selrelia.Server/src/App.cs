@@ -2,7 +2,6 @@ using System.Text.Json;
 using Microsoft.Data.Sqlite;
 using Dapper;
 using Selrelia.Core.Engine; using Selrelia.Core.IO; using Selrelia.Core.Model; using Selrelia.Core.Protocol;
-using static Selrelia.Server.Http;
 namespace Selrelia.Server;
 public partial class App {
     GradeResult GradeAttempt(SqliteConnection c,SqliteTransaction t,SessionRow s,AttRow a){
@@ -24,7 +23,7 @@ public partial class App {
         if((settings.Mode=="practice"||settings.ShowExplanations)&&!hide){
             v.Explanations=pub.Full.Project.Questions.Where(q=>!string.IsNullOrWhiteSpace(q.Explanation)).ToDictionary(q=>q.Id,q=>q.Explanation);
             v.CorrectKeys=new();
-            foreach(var q in pub.Full.Project.Questions) v.CorrectKeys[q.Id]=q.Type switch{QuestionType.SingleChoice or QuestionType.MultipleChoice=>q.Choices.Where(x=>x.Correct).Select(x=>x.Id).ToList(),QuestionType.ShortText=>q.AcceptedAnswers.ToList(),QuestionType.TrueFalseSet=>q.Choices.Select(x=>x.Id).ToList(),QuestionType.Matching=>q.Pairs.Select(pr=>VariantBuilder.Obf(pr.Id,pub.Full.Hash)).ToList(),_=>new()};
+            foreach(var q in pub.Full.Project.Questions) v.CorrectKeys[q.Id]=q.Type switch{QuestionType.Single or QuestionType.Multiple=>q.Choices.Where(x=>x.Correct).Select(x=>x.Id).ToList(),QuestionType.ShortText=>q.AcceptedAnswers.ToList(),QuestionType.Ordering=>q.Choices.Select(x=>x.Id).ToList(),QuestionType.Matching=>q.Pairs.Select(pr=>VariantBuilder.Obf(pr.Id,pub.Full.Hash)).ToList(),_=>new()};
         }
         var manual=c.Query<(string qid,string comment)>("SELECT question_id, comment FROM manual_grades WHERE attempt_id=@a AND comment<>''",new{a=a.Id},t).ToDictionary(x=>x.qid,x=>x.comment);
         if(manual.Count>0)v.Comments=manual;
@@ -42,7 +41,7 @@ public partial class App {
         if(data.Length>Opt.MaxAttachmentBytes)throw new ApiException(413,"too_large",$"Вложение больше {Opt.MaxAttachmentBytes/1024/1024} МБ.");
         var sniff=ImageSniffer.Detect(data)??throw new ApiException(415,"bad_type","Допустимы только изображения PNG, JPEG, GIF, BMP, WebP.");
         CheckDisk();
-        var safeName=new string(Path.GetFileName(name??"screenshot."+sniff.ext).Where(ch=>!char.IsControl(ch)).Take(80).ToArray());
+        var safeName=new string(Path.GetFileName(name??"screenshot."+sniff.Ext).Where(ch=>!char.IsControl(ch)).Take(80).ToArray());
         return Db.Tx((c,t)=>{
             var s=c.QueryFirst<SessionRow>("SELECT * FROM sessions WHERE id=@i",new{i=ctx.S.Id},t);
             var a=c.QueryFirstOrDefault<AttRow>("SELECT * FROM attempts WHERE participant_id=@p AND state='active'",new{p=ctx.P.Id},t)??throw new ApiException(409,"attempt_closed","Попытка не активна: вложения не принимаются.");
@@ -54,8 +53,8 @@ public partial class App {
             var id=Ids.New(); var d=Path.Combine(AttDir,s.Id,a.Id);Directory.CreateDirectory(d);
             var path=Path.Combine(d,id);File.WriteAllBytes(path,data);
             var hash=Ids.Sha256Hex(data);
-            c.Execute("INSERT INTO attachments(id,attempt_id,question_id,name,mime,size,sha256,path,created_at) VALUES(@i,@a,@q,@n,@m,@z,@h,@p,@t)",new{i=id,a=a.Id,q=questionId,n=safeName,m=sniff.mime,z=data.Length,h=hash,p=path,t=Now()},t);
-            return new AttachmentRef{Id=id,QuestionId=questionId,Name=safeName,Mime=sniff.mime,Size=data.Length,Sha256=hash};
+            c.Execute("INSERT INTO attachments(id,attempt_id,question_id,name,mime,size,sha256,path,created_at) VALUES(@i,@a,@q,@n,@m,@z,@h,@p,@t)",new{i=id,a=a.Id,q=questionId,n=safeName,m=sniff.Mime,z=data.Length,h=hash,p=path,t=Now()},t);
+            return new AttachmentRef{Id=id,QuestionId=questionId,Name=safeName,Mime=sniff.Mime,Size=data.Length,Sha256=hash};
         });
     }
     public byte[] GetMediaForParticipant(PartCtx ctx,string mediaId){

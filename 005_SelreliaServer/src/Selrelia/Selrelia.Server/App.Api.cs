@@ -3,7 +3,6 @@ namespace Selrelia.Server;
 using System.Net;
 using System.Text.Json;
 using Dapper;
-using Selrelia.Core.Content;
 using Selrelia.Core.Model;
 using Selrelia.Core.Protocol;
 
@@ -124,23 +123,23 @@ public partial class App
             throw new ApiException(403, "invite_required", "Для входа нужно индивидуальное приглашение от преподавателя.");
         }
         var name = Sec.CleanName(req.Name, st.RequireName && !st.Anonymous && inviteLabel == null, "Фамилия и имя");
-        if (!name.Ok)
+        if (!name.ok)
         {
-            throw new ApiException(400, "bad_name", name.Err);
+            throw new ApiException(400, "bad_name", name.error);
         }
         var nick = Sec.CleanName(req.Nickname, false, "Псевдоним");
-        if (!nick.Ok)
+        if (!nick.ok)
         {
-            throw new ApiException(400, "bad_name", nick.Err);
+            throw new ApiException(400, "bad_name", nick.error);
         }
         var codePart = Sec.CleanName(req.ParticipantCode, st.RequireCode, "Код участника");
-        if (!codePart.Ok)
+        if (!codePart.ok)
         {
-            throw new ApiException(400, "bad_code", codePart.Err);
+            throw new ApiException(400, "bad_code", codePart.error);
         }
-        var displayName = st.Anonymous ? "" : name.Value!;
-        var nickname = st.AllowNickname || st.Mode == "tournament" ? nick.Value : null;
-        var number = codePart.Value!.Length > 0 ? codePart.Value : null;
+        var displayName = st.Anonymous ? "" : name.value!;
+        var nickname = st.AllowNickname || st.Mode == "tournament" ? nick.value : null;
+        var number = codePart.value!.Length > 0 ? codePart.value : null;
         if (st.Anonymous)
         {
             nickname = null;

@@ -369,7 +369,7 @@ public static class ServerHost
                 var instHash = Sec.Hash(Convert.ToBase64String(File.ReadAllBytes(Path.Combine(opt.DataDir, "keys", "server.key"))));
                 using var http = new HttpClient();
                 var resp = http.PostAsync(ownerBase + "/api/v1/license/activate",
-                    new StringContent(Json.Ser(new { key = Opt(args, "key"), installHash = instHash }, false), System.Text.Encoding.UTF8, "application/json")).GetAwaiter().GetResult();
+                    new StringContent(Json.Ser(new { key = Opt(args, "key"), machineId = instHash }, false), System.Text.Encoding.UTF8, "application/json")).GetAwaiter().GetResult();
                 var body = resp.Content.ReadAsStringAsync().GetAwaiter().GetResult();
                 if (!resp.IsSuccessStatusCode)
                 {

@@ -20,7 +20,7 @@ public sealed class BulkImportWindow : DialogBase{
     public string? FirstAddedId{get;private set;}
     public BulkImportWindow(MainWindow w) : base(Loc.S("Массовая вставка вопросов из текста"), 1180, 760){
         _w = w;
-        _text = Input("", null, multi:true);
+        _text = Input("", null, multiline:true);
         _text.FontFamily = new System.Windows.Media.FontFamily("Consolas"); _text.AcceptsTab=true; _text.VerticalScrollBarVisibility = ScrollBarVisibility.Auto;
         _text.TextChanged += (_,_) => { _debounce.Stop(); _debounce.Start(); };
         _debounce.Tick += (_,_) => { _debounce.Stop(); Parse(); };
@@ -115,6 +115,6 @@ public sealed class VersionsWindow : DialogBase{
     }
     private void Rollback(VersionSnapshot v){
         if (!Selrelia.UI.Ui.Ask(Loc.F("Откатить черновик к версии #{0}? Текущее состояние будет сохранено как новая версия.", v.No), Loc.S("Откат"), owner: this)) return;
-        _w.WS.File.RestoreVersion(v); _w.WS.Mark(); _w.Editor.Load(); Render(); Toast.Info(Loc.S("Черновик восстановлен из версии #")+v.No);
+        _w.WS.File.RestoreVersion(v); _w.WS.Mark(); _w.Editor.Load(); _w.Editor.ShowTab("question"); Render(); Toast.Info(Loc.S("Черновик восстановлен из версии #")+v.No);
     }
 }

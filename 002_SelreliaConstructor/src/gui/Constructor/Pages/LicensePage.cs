@@ -88,11 +88,11 @@ public sealed class LicensePage : IPage
 
         var (status, detail, kind2) = st.Mode switch
         {
-            ActMode.Full => ("✓ " + Lg.T("Подписка активна", "Підписка активна"),
+            ActMode.Active => ("✓ " + Lg.T("Подписка активна", "Підписка активна"),
                              Loc.F("до {0} · {1}", Date(st.SubscriptionEnd), Days(st.SubscriptionDaysLeft)), "Ok"),
             ActMode.Trial => (Lg.T("Ознакомительный режим", "Ознайомчий режим"),
                               Lg.T("До 15 вопросов в тесте, до 5 участников в сессии, без турниров и PDF. Введите ключ, чтобы открыть всё.", "До 15 питань у тесті, до 5 учасників у сесії, без турнірів і PDF. Введіть ключ, щоб відкрити все."), "Warn"),
-            ActMode.Unverified => ("⚠ " + Lg.T("Нужно подтверждение сервера", "Потрібне підтвердження сервера"),
+            ActMode.NeedsServer => ("⚠ " + Lg.T("Нужно подтверждение сервера", "Потрібне підтвердження сервера"),
                                    Activation.Reason(st.Code), "Err"),
             ActMode.Denied => ("✕ " + Lg.T("Сервер отказал", "Сервер відмовив"),
                                Activation.Reason(st.Code, st.Message), "Err"),
@@ -100,11 +100,11 @@ public sealed class LicensePage : IPage
                   Activation.Busy ?? Lg.T("Введите ключ активации. Для ознакомительного режима нужен интернет при первом запуске.", "Введіть ключ активації. Для ознайомчого режиму потрібен інтернет під час першого запуску."), "Warn"),
         };
         var statusCol = V(
-            T(status, 18, bold: true, brush: kind2 == "Ok" ? "Ok" : kind2 == "Err" ? "Err" : "Ink", wrap: true),
-            M(T(detail, 13, brush: "Muted", wrap: true), top: 4));
-        if (st.Mode == ActMode.Full && st.SubscriptionDaysLeft is <= 7)
+            T(status, 18, bold: true, color: kind2 == "Ok" ? "Ok" : kind2 == "Err" ? "Err" : "Ink", wrap: true),
+            M(T(detail, 13, color: "Muted", wrap: true), top: 4));
+        if (st.Mode == ActMode.Active && st.SubscriptionDaysLeft is <= 7)
             statusCol.Children.Add(M(Banner(Lg.T("Подписка скоро закончится. Продлите её у владельца — новый ключ вводить не нужно.", "Підписка скоро закінчиться. Продовжте її у власника — новий ключ вводити не потрібно."), "Warn"), top: 8));
-        if (st.Mode == ActMode.Full && st.SubscriptionDaysLeft is < 0)
+        if (st.Mode == ActMode.Active && st.SubscriptionDaysLeft is < 0)
             statusCol.Children.Add(M(Banner(Lg.T("Подписка закончилась, идёт льготный период. Продлите её.", "Підписка закінчилась, триває пільговий період. Продовжте її."), "Warn"), top: 8));
 
         root.Children.Add(M(Card(statusCol, pad: 18), top: 10, bottom: 12));
@@ -130,7 +130,7 @@ public sealed class LicensePage : IPage
         if (_msg is not null)
             keyCard.Children.Add(M(Banner(_msg, _msgKind), top: 8));
         // «Забыть ключ» — пока подписка на сохранённом ключе не активна.
-        if (st.HasKey && st.Mode != ActMode.Full)
+        if (st.HasKey && st.Mode != ActMode.Active)
             keyCard.Children.Add(M(Btn(Lg.T("Забыть ключ на этом компьютере", "Забути ключ на цьому комп'ютері"), () =>
             {
                 if (Ui.Ask(Lg.T("Удалить ключ и подтверждение сервера с этого компьютера?", "Видалити ключ і підтвердження сервера з цього комп'ютера?"), Loc.S("Лицензия"), _w) != true) return;
@@ -141,7 +141,7 @@ public sealed class LicensePage : IPage
         static string Lim(int? v) => v?.ToString() ?? Lg.T("без ограничений", "без обмежень");
         static string YN(bool v) => v ? Lg.T("да", "так") : Lg.T("нет", "ні");
 
-        if (st.HasKey && st.Mode == ActMode.Full)
+        if (st.HasKey && st.Mode == ActMode.Active)
         {
             var move = Btn(Lg.T("Перенести ключ на другой компьютер", "Перенести ключ на інший комп'ютер"), RunTransfer, "secondary");
             move.IsEnabled = Activation.Busy is null;

@@ -3,7 +3,6 @@ using Selrelia.Core;
 using Selrelia.Core.IO;
 using Selrelia.Core.Model;
 using Selrelia.Core.Protocol;
-using Selrelia.Core.Util;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Data.Sqlite;
 namespace Selrelia.Server;
@@ -99,16 +98,16 @@ public static partial class Endpoints
         web.MapPost("/api/v1/captcha/begin", async (HttpContext c) =>
         {
             var b = await Body<Dictionary<string,string>>(c);
-            var code = App.NormalizeCode(b.GetValueOrDefault("sessionCode"));
+            var code = App.NormalizeCode(b.GetValueOrDefault("code"));
             var sess = app.SessionByCode(code);
             var baseUrl = app.Opt.PublicUrl ?? $"{c.Request.Scheme}://{c.Request.Host}";
             var (id, page, dl) = app.Captcha.Begin("join", sess.Code, app.IpGroup(sess.Id, Ip(c)), baseUrl);
-            return J(new { id, page, deadline = dl });
+            return J(new { challengeId = id, url = page, deadline = dl });
         });
         web.MapGet("/api/v1/captcha/{id}/status", (string id) =>
         {
             var (st, token) = app.Captcha.Status(id);
-            return J(new { status = st, token });
+            return J(new { state = st, pass = token });
         });
         web.MapPost("/captcha/{id}/complete", async (string id, HttpContext c) =>
         {
@@ -124,7 +123,7 @@ public static partial class Endpoints
             var b = await Body<Dictionary<string,string>>(c);
             return J(new
             {
-                lease = app.Activate(b.GetValueOrDefault("key") ?? "", b.GetValueOrDefault("machineId") ?? "",
+                token = app.Activate(b.GetValueOrDefault("key") ?? "", b.GetValueOrDefault("machineId") ?? "",
                     Ip(c))
             });
         });
@@ -133,22 +132,22 @@ public static partial class Endpoints
             J(new { key = app.SealKeyByCode(Authed(c), code, exportId) }));
         foreach (var lp in new[] { "/api/license" })
         {
-          web.MapPost(lp + "/activate", async c =>
+          web.MapPost(lp + "/activate", async (HttpContext c) =>
           { var b = await Body<Dictionary<string,string>>(c);
             return J(app.ActivateLease(b.GetValueOrDefault("key") ?? "", b.GetValueOrDefault("device") ?? "",
                 Ip(c), false));
           });
-          web.MapPost(lp + "/check", async c =>
+          web.MapPost(lp + "/check", async (HttpContext c) =>
           { var b = await Body<Dictionary<string,string>>(c);
             return J(app.CheckLease(b.GetValueOrDefault("key") ?? "", b.GetValueOrDefault("device") ?? "",
                 Ip(c)));
           });
-          web.MapPost(lp + "/transfer", async c =>
+          web.MapPost(lp + "/transfer", async (HttpContext c) =>
           { var b = await Body<Dictionary<string,string>>(c);
             return J(app.TransferLease(b.GetValueOrDefault("key") ?? "", b.GetValueOrDefault("device") ?? "",
                 b.GetValueOrDefault("lease") ?? "", Ip(c)));
           });
-          web.MapPost(lp + "/trial", async c =>
+          web.MapPost(lp + "/trial", async (HttpContext c) =>
           { var b = await Body<Dictionary<string,string>>(c);
             return J(app.TrialLease(b.GetValueOrDefault("device") ?? "", Ip(c)));
           });
@@ -161,15 +160,15 @@ public static partial class Endpoints
 
         // ---------- участник (код) ----------
         web.MapPost("/api/v1/sessions/{code}/offline-result", async (string code, HttpContext c) =>
-            { var b = await RawBody(c, app.Opt.MaxPublicationBytes); var (hash, ok) = app.UploadOfflineResult(code, b, Ip(c)); return J(new { accepted = true, hash, imported = ok }); });
+            { var b = await RawBody(c, app.Opt.MaxPublicationBytes); var (attemptId, duplicate) = app.UploadOfflineResult(code, b, Ip(c)); return J(new { accepted = true, attemptId, duplicate }); });
 
         web.MapPost("/api/v1/sessions/{code}/join", async (string code, HttpContext c) =>
             J(await app.JoinAsync(code, await Body<JoinRequest>(c), Ip(c))));
         web.MapGet("/api/v1/play/state", (HttpContext c) => J(app.GetPlayState(PartAuthed(c))));
         web.MapPost("/api/v1/play/start", (HttpContext c) => J(app.StartAttempt(PartAuthed(c), Ip(c))));
         web.MapGet("/api/v1/play/attempt", (HttpContext c) => J(app.GetCurrentAttempt(PartAuthed(c))));
-        web.MapPut("/api/v1/play/attempt/answers", async (HttpContext c) => J(app.SaveAnswers(PartAuthed(c), await Body<SaveAnswersRequest>(c))));
-        web.MapPost("/api/v1/play/attempt/submit", async (HttpContext c) => J(app.Submit(PartAuthed(c), await Body<SubmitRequest>(c), Ip(c))));
+        web.MapPut("/api/v1/play/attempt/answers", async Task<IResult> (HttpContext c) => J(app.SaveAnswers(PartAuthed(c), await Body<SaveAnswersRequest>(c))));
+        web.MapPost("/api/v1/play/attempt/submit", async Task<IResult> (HttpContext c) => J(app.Submit(PartAuthed(c), await Body<SubmitRequest>(c), Ip(c))));
         web.MapGet("/api/v1/play/result", (HttpContext c) => J(app.GetResult(PartAuthed(c), c.Request.Query["attempt"]!)));
         web.MapPost("/api/v1/play/attempt/signals", async (HttpContext c) =>
         {
@@ -205,7 +204,7 @@ public static partial class Endpoints
         web.MapGet("/api/v1/publications", (HttpContext c) =>
             J(app.ListPublications(Authed(c)).Select(p => new { id = p.Id, versionNo = p.VersionNo, hash = p.Hash, title = p.Title, createdAt = p.CreatedAt, size = p.Size })));
 
-        web.MapPost("/api/v1/sessions", async (HttpContext c) => J(app.CreateSession(Authed(c), await Body<SessionCreate>(c))));
+        web.MapPost("/api/v1/sessions", async Task<IResult> (HttpContext c) => J(app.CreateSession(Authed(c), await Body<SessionCreate>(c))));
         web.MapGet("/api/v1/sessions", (HttpContext c) => J(app.ListSessions(Authed(c))));
         web.MapGet("/api/v1/sessions/{id}", (string id, HttpContext c) => J(app.GetSessionView(Authed(c), id)));
         web.MapPut("/api/v1/sessions/{id}/settings", async (string id, HttpContext c) => J(app.UpdateSettings(Authed(c), id, await Body<SessionSettings>(c))));
@@ -239,7 +238,7 @@ public static partial class Endpoints
         web.MapGet("/api/v1/sessions/{id}/publication", (string id, HttpContext c) => { var u = Authed(c); return J(app.FullPublicationFor(u, id)); });
         web.MapGet("/api/v1/sessions/{id}/attempts/{aid}/attachments/{att}", (string id, string aid, string att, HttpContext c) =>
             app.GetAttachmentForTeacher(Authed(c), id, aid, att) is { } f
-                ? Results.File(f.data, f.mime) : Results.NotFound());
+                ? Results.File(f.Bytes, f.Mime) : Results.NotFound());
         web.MapGet("/api/v1/sessions/{id}/audit", (string id, HttpContext c) => J(app.GetAudit(Authed(c), id)));
         web.MapGet("/api/v1/sessions/{id}/review", (string id, HttpContext c) => J(app.GetReview(Authed(c), id)));
         web.MapPost("/api/v1/sessions/{id}/review/signals/{sid}/resolve", async (string id, string sid, HttpContext c) =>
@@ -266,11 +265,11 @@ public static partial class Endpoints
         // ---------- обслуживание платформы (ключ владельца) ----------
         web.MapPost("/api/v1/admin/orgs", async (HttpContext c) =>
         { var u = Authed(c); app.RequireOwner(u); var b = await Body<Dictionary<string,string>>(c);
-          return J(new { orgId = app.CreateOrg(b.GetValueOrDefault("name") ?? "Организация", b.GetValueOrDefault("license")) }); });
+          return J(new { id = app.CreateOrg(b.GetValueOrDefault("name") ?? "Организация", b.GetValueOrDefault("license")) }); });
         web.MapPost("/api/v1/admin/teachers", async (HttpContext c) =>
         { var u = Authed(c); app.RequireOwner(u); var b = await Body<Dictionary<string,string>>(c);
-          var (login, pass) = app.CreateTeacher(b.GetValueOrDefault("orgId") ?? "", b.GetValueOrDefault("login") ?? "", b.GetValueOrDefault("name") ?? "", b.GetValueOrDefault("password"));
-          return J(new { login, password = b.ContainsKey("password") ? null : pass }); });
+          var (_, pass) = app.CreateTeacher(b.GetValueOrDefault("org") ?? "", b.GetValueOrDefault("login") ?? "", b.GetValueOrDefault("name") ?? "", b.GetValueOrDefault("password"));
+          return J(new { login = b.GetValueOrDefault("login"), password = b.ContainsKey("password") ? null : pass }); });
         web.MapPut("/api/v1/admin/orgs/{id}/license", async (string id, HttpContext c) =>
         { var u = Authed(c); using var sr = new StreamReader(c.Request.Body); app.SetOrgLicense(u, id, await sr.ReadToEndAsync()); return Results.NoContent(); });
         web.MapPost("/api/v1/admin/sessions/{id}/ip-full", async (string id, HttpContext c) =>
