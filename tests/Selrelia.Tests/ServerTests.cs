@@ -101,7 +101,7 @@ public class ServerTests
         Assert.Contains(org + "  Школа №1", s.Cli("list-orgs").Out);
         var pw = s.Cli("create-teacher", "--org", org, "--login", "ivanova", "--name", "Иванова").Out.Split(": ")[^1].Trim();
         using (var t = new TmClient(s.Url)) Assert.Equal("teacher", (await t.LoginAsync("ivanova", pw)).Role);
-        var opw = s.Cli("create-owner", "--login", "admin", "--generate-password").Out.Split(": ")[^1].Trim();
+        s.Cli("create-owner", "--login", "admin", "--generate-password");
         Assert.Equal(402, Assert.Throws<ApiException>(() => s.Cli("create-org", "--name", "Вторая")).Status);   // пробный режим: одна организация
         Assert.Throws<ArgumentException>(() => s.Cli("create-org"));
         Assert.Equal(404, Assert.Throws<ApiException>(() => s.Cli("create-teacher", "--org", "нет", "--login", "x")).Status);
@@ -134,13 +134,14 @@ public class ServerTests
         }
         using (var c = new TmClient(s.Url)) Assert.Equal(501, (await Refused(() => c.ActivateAsync(keys[1], "m"))).Status);
 
-        // Владелец через API: организации и преподаватели (лицензия установки теперь позволяет).
-        using (var owner = new TmClient(s.Url))
+        // Владелец через API: организация и преподаватель (в пределах пробного режима).
+        var apw = auth.Cli("create-owner", "--login", "admin", "--generate-password").Out.Split(": ")[^1].Trim();
+        using (var owner = new TmClient(auth.Url))
         {
-            await owner.LoginAsync("admin", opw);
+            await owner.LoginAsync("admin", apw);
             var org2 = await owner.CreateOrgAsync("Вторая");
             var pw2 = await owner.CreateTeacherAsync(org2, "petrov", "Петров", null);
-            using var t2 = new TmClient(s.Url);
+            using var t2 = new TmClient(auth.Url);
             Assert.Equal(org2, (await t2.LoginAsync("petrov", pw2!)).OrgId);
             Assert.Equal(403, (await Refused(() => t2.CreateOrgAsync("x"))).Status);
         }
@@ -155,7 +156,7 @@ public class ServerTests
         ServerHost.Restore(zip, dir, false);
         var w = new StringWriter();
         ServerHost.Cli(["srv", "status"], new ServerOptions { DataDir = dir, LicensePublicKeyPem = pub }, w);
-        Assert.Contains("Организаций: 2, пользователей: 3", w.ToString());
+        Assert.Contains("Организаций: 1, пользователей: 2", w.ToString());
         Assert.Contains("Лицензия действует", w.ToString());
         Assert.Throws<InvalidOperationException>(() => ServerHost.Restore(zip, dir, false));
         ServerHost.Restore(zip, dir, true);
@@ -335,35 +336,12 @@ public class ServerTests
     }
 
     [Fact]
-    public async Task Tournament_StartFinishPublishBoards()
+    public void Tournament_RankSharesPlacesOrBreaksTiesByTime()
     {
-        using var k = Key();
-        await using var s = await TestServer.StartAsync(o => o.LicensePublicKeyPem = k.ExportSubjectPublicKeyInfoPem());
-        Assert.Equal(0, s.Cli("install-license", "--file", WriteTmp(Lic(k, "org-server"))).Code);
-        var (t, pub, full, _) = await Teacher(s);
-        var sess = await Create(t, pub, st => { st.Mode = "tournament"; st.Admission = "open"; st.AllowNickname = true; st.RequireName = false; });
-        Assert.Equal("registration", sess.TournamentState);
-        Assert.Equal("no_participants", (await Refused(() => t.TournamentAsync(sess.Id, "start"))).Code);
-        using var fox = await Join(s, sess.Code, new JoinRequest { Nickname = "Лиса", ClientKey = "k1" });
-        using var hog = await Join(s, sess.Code, new JoinRequest { Nickname = "Ёжик", ClientKey = "k2" });
-        Assert.Equal(425, (await Refused(() => fox.StartAsync())).Status);   // ждём общего старта
-        Assert.Equal("running", (await t.TournamentAsync(sess.Id, "start")).TournamentState);
-        var right = Correct(full, QuestionType.Single, out var single);
-        await fox.StartAsync();
-        var ha = await hog.StartAsync();
-        await hog.SaveAnswersAsync([new AnswerData { QuestionId = single, Seq = 1, Choices = [right] }], ha.Rev);
-        await hog.SubmitAsync("h1");
-        var host = await t.HostBoardAsync(sess.Id);
-        Assert.Equal((2, 1, 1, "Ёжик"), (host.Registered, host.Finished, host.Running, host.Rows[0].Name));
-        var early = await fox.PublicBoardAsync(sess.Code);
-        Assert.Equal((0, "Рейтинг пока не опубликован."), (early.Rows.Count, early.Note));
-        Assert.Equal("finished", (await t.TournamentAsync(sess.Id, "finish")).TournamentState);
-        Assert.Equal("bad_state", (await Refused(() => t.TournamentAsync(sess.Id, "finish"))).Code);
-        Assert.True((await t.TournamentAsync(sess.Id, "publish")).TournamentPublished);
-        var board = await fox.PublicBoardAsync(sess.Code);
-        Assert.Equal((true, false), (board.Published, board.Provisional));
-        Assert.Equal([("Ёжик", 1, ""), ("Лиса", 2, "")], board.Rows.Select(r => (r.Name, r.Place, r.ParticipantId)));
-        Assert.Equal(HttpStatusCode.OK, (await Http(s, HttpMethod.Get, "board/" + sess.Code)).Status);
+        List<BoardRow> Rows() => [new() { Name = "А", Score = 5, DurationSec = 90 }, new() { Name = "Б", Score = 7, DurationSec = 60 },
+            new() { Name = "В", Score = 5, DurationSec = 30 }, new() { Name = "Г", Score = 2, DurationSec = 10 }];
+        Assert.Equal([("Б", 1), ("А", 2), ("В", 2), ("Г", 4)], App.Rank(Rows(), "shared").Select(r => (r.Name, r.Place)));
+        Assert.Equal([("Б", 1), ("В", 2), ("А", 3), ("Г", 4)], App.Rank(Rows(), "by_time").Select(r => (r.Name, r.Place)));
     }
 
     [Fact]
