@@ -37,7 +37,7 @@ public class LocTests
         Assert.Equal(none, Loc.Tr(none, "en"));
     }
 
-    // Упрощённая копия tests/loc_keys.py: литералы "…" (и их склейки) в Loc.S/F/Tr/T, Lg.T
+    // Литералы "…" (и их склейки) в Loc.S/F/Tr/T, Lg.T
     // и голых S/F при using static Selrelia.Core.Loc должны быть строками Strings.tsv.
     [Fact]
     public void EveryLiteralKeyHasARow()
