@@ -152,6 +152,31 @@ public class PlayerTests
     }
 
     [Fact]
+    public async Task SessionExe_ReopenedWithItsClientKey_ContinuesTheSameAttempt()
+    {
+        await using var srv = await TestServer.StartAsync();
+        using var t = await srv.TeacherAsync();
+        var (pf, pub) = Pub();
+        var up = await t.UploadPublicationAsync(PackageIO.Write(pub, pf.MediaFor(pub)));
+        var sess = await t.CreateSessionAsync(new SessionCreate { PublicationId = up.id });
+
+        // .exe сессии: приглашения нет, участника узнают по ключу этого компьютера
+        var join = new JoinRequest { Name = "Орлова Анна", ClientKey = Ids.Long() };
+        using var c = new TmClient(srv.Url);
+        c.Token = (await c.JoinAsync(sess.Code, join)).Token;
+        var s = await NetAttempt.FromPayloadAsync(c, await c.StartAsync(), null);
+        Pick(s, 0, true);
+        Assert.True(await new NetSync(c, s).PushAsync());
+        var saved = Json.SerBytes(s.S);
+
+        using var again = new TmClient(srv.Url);       // программу закрыли и открыли снова
+        again.Token = (await again.JoinAsync(sess.Code, join)).Token;
+        Assert.Equal("active", (await again.PlayStateAsync()).AttemptState);
+        var s2 = await NetAttempt.FromPayloadAsync(again, await again.AttemptAsync(), Json.De<AttemptState>(saved));
+        Assert.Equal((s.S.AttemptId, 1), (s2.S.AttemptId, s2.AnsweredCount));
+    }
+
+    [Fact]
     public async Task OfflineResult_UploadsUnderTheServersSeal()
     {
         await using var srv = await TestServer.StartAsync();

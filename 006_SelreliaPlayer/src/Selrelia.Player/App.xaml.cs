@@ -34,6 +34,8 @@ public partial class App : Application
         }
         catch (FormatException2 fx) { Fail(Loc.S("Тест внутри программы повреждён: ") + fx.Reason); return; }
         catch (IOException ix) { Fail(Loc.S("Не удалось прочитать файл: ") + ix.Message); return; }
+        // язык проекта (auto — системный), если --lang не задан; у «invite» в пакете только данные входа
+        if (li < 0 && pkg.Config.Kind != "invite") { Loc.Lang = Loc.Resolve(pkg.Publication.Project.Language); Loc.ApplyUiCulture(); }
         Selrelia.UI.Ui.ApplyTheme(pkg.Publication.Project.Theme);
         new PlayerWindow(pkg).Show();
     }

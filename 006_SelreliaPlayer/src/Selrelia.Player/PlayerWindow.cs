@@ -51,7 +51,8 @@ public sealed class PlayerWindow:Window
         _s=s;
         var opt=new PlayerOptions{Title=s.Pub.Title,ModeLabel=mode,OnSubmitRequested=submit,OnTimeUp=timeUp,Blocked=blocked};
         if(s.Pub.Project.Kind==ProjectKind.Module){Content=new Border{Padding=new Thickness(16),Child=new ModuleHost(s,opt,s.Pub.Project,submit).Root};return;}
-        Content=new Border{Padding=new Thickness(20,14,20,16),Child=new PlayerView(s,opt)};
+        var v=new PlayerView(s,opt); // время попытки уже вышло: таймер сразу сдал её, и на экране уже результат
+        if(!s.Finished)Content=new Border{Padding=new Thickness(20,14,20,16),Child=v};
     }
 
     // ── попытка на диске: состояние при каждом изменении + вложения; при новом запуске попытка продолжается ──
@@ -157,27 +158,35 @@ public sealed class PlayerWindow:Window
 
     // ── по приглашению: вход на сервер, тест приходит оттуда ──
     string NetFile=>Path.Combine(_dir,"attempt.json");
+    readonly JoinRequest _join=new();
 
-    void NetStart()
+    async void NetStart() // поля входа — те, что просит сессия (как на странице /join)
     {
-        string name="";
+        SessionSettings st;
+        try{_c??=new TmClient(_cfg.ServerUrl!);st=(await _c.SessionAsync(_cfg.SessionCode!)).Settings;}
+        catch(ClientException cx){Note(cx.Message,Loc.S("Проверить снова"),NetStart);return;}
         var sp=Head();
-        sp.Children.Add(Field(Loc.S("Фамилия и имя"),Input("",t=>name=t.Trim(),width:360)));
-        sp.Children.Add(Btn(Loc.S("Войти"),()=>Join(name,null),"primary"));
+        if(!st.Anonymous)sp.Children.Add(Field(Loc.S("Фамилия и имя"),Input(_join.Name,t=>_join.Name=t.Trim(),width:360)));
+        if(st.AllowNickname||st.Mode=="tournament")sp.Children.Add(Field(Loc.S("Псевдоним"),Input(_join.Nickname,t=>_join.Nickname=t.Trim(),width:360)));
+        if(st.RequireCode)sp.Children.Add(Field(Loc.S("Код участника"),Input(_join.ParticipantCode,t=>_join.ParticipantCode=t.Trim(),width:200)));
+        sp.Children.Add(Btn(Loc.S("Войти"),()=>Join(null),"primary"));
         Page(sp);
     }
-    async void Join(string name,string? captchaPass)
+    async void Join(string? captchaPass)
     {
         try
         {
-            _c??=new TmClient(_cfg.ServerUrl!);
-            _c.Token=(await _c.JoinAsync(_cfg.SessionCode!,new JoinRequest{Name=name,InviteToken=_cfg.InviteToken!,CaptchaPass=captchaPass!})).Token;
+            // ключ этого компьютера для файла: при новом запуске сервер узнаёт участника и его попытку
+            var key=Path.Combine(_dir,"client.key");
+            if(!File.Exists(key)){Directory.CreateDirectory(_dir);File.WriteAllText(key,Ids.Long());}
+            _join.InviteToken=_cfg.InviteToken!;_join.ClientKey=File.ReadAllText(key);_join.CaptchaPass=captchaPass!;
+            _c!.Token=(await _c.JoinAsync(_cfg.SessionCode!,_join)).Token;
         }
-        catch(ClientException cx) when(cx.Code=="captcha_required"){Captcha(name);return;}
+        catch(ClientException cx) when(cx.Code=="captcha_required"){Captcha();return;}
         catch(ClientException cx){Err(cx.Message,owner:this);NetStart();return;}
         Enter();
     }
-    async void Captcha(string name) // проверка «я не робот» — в браузере; вход продолжается по пропуску
+    async void Captcha() // проверка «я не робот» — в браузере; вход продолжается по пропуску
     {
         try
         {
@@ -188,7 +197,7 @@ public sealed class PlayerWindow:Window
             {
                 await Task.Delay(2000);
                 var (st,pass)=await _c.CaptchaStatusAsync(id);
-                if(st=="passed"&&pass!=null){Join(name,pass);return;}
+                if(st=="passed"&&pass!=null){Join(pass);return;}
                 if(st!="pending"){Err(Loc.S("Проверка не пройдена или истекла. Войдите ещё раз."),owner:this);NetStart();return;}
             }
         }
