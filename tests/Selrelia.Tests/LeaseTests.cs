@@ -104,7 +104,7 @@ public class LeaseTests : IAsyncLifetime
 
         var e = await Refused(() => c.ActivateAsync(_s.Url, "AAAAA-BBBBB-CCCCC-DDDDD"));
         Assert.Equal("bad_key", e.Code);
-        Assert.Equal((ActMode.Denied, "bad_key", key), (c.Status().Mode, c.Status().Code, c.Snapshot().Key));
+        Assert.Equal((ActMode.Active, "ok", key), (c.Status().Mode, c.Status().Code, c.Snapshot().Key));   // сохранённая активация цела
         Assert.Equal(ActMode.Active, (await c.RefreshAsync()).Mode);   // сохранённый ключ снова подтверждён
     }
 
@@ -115,7 +115,7 @@ public class LeaseTests : IAsyncLifetime
         var a = Client(); var b = Client();
         await a.ActivateAsync(_s.Url, key);
         Assert.Equal("device_limit", (await Refused(() => b.ActivateAsync(_s.Url, key))).Code);
-        Assert.Equal(ActMode.Denied, b.Status().Mode);
+        Assert.Equal(ActMode.None, b.Status().Mode);
         // чужая аренда не доказывает владение
         using (var tm = new TmClient(_s.Url))
             Assert.Equal("not_owner_device", (await Refused(() => tm.LeaseTransferAsync(key, b.Device, a.Snapshot().Lease!))).Code);
@@ -237,7 +237,8 @@ public class LeaseTests : IAsyncLifetime
         var good = File.ReadAllBytes(f);
         var bad = (byte[])good.Clone(); bad[^1] ^= 1; File.WriteAllBytes(f, bad);
         Assert.Equal("bad_module", Module(c));
-        File.WriteAllBytes(f, good);
+        await c.SyncModulesAsync(new Progress<double>());                    // «Проверить» скачивает модуль заново
+        Assert.Equal("ok", Module(c));
 
         now = DateTime.UtcNow.AddDays(15);
         Assert.Equal(("lease_expired", ActMode.NeedsServer), (Module(c), c.Status().Mode));   // Status запомнил время

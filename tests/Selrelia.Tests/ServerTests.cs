@@ -165,6 +165,18 @@ public class ServerTests
     }
 
     [Fact]
+    public void Command_OnMissingFile_PrintsItsReasonAndExitsWith1()
+    {
+        var missing = Tmp(".tmlic");
+        var psi = new System.Diagnostics.ProcessStartInfo("dotnet", [typeof(Program).Assembly.Location, "install-license", "--file", missing]) { RedirectStandardError = true };
+        psi.Environment["TM_DATA_DIR"] = Tmp("");
+        using var p = System.Diagnostics.Process.Start(psi)!;
+        var err = p.StandardError.ReadToEnd(); p.WaitForExit();
+        Assert.Equal(1, p.ExitCode);
+        Assert.Contains(missing, err);
+    }
+
+    [Fact]
     public async Task Teacher_SessionsInvitesAttemptsReviewExport()
     {
         await using var s = await TestServer.StartAsync();

@@ -125,9 +125,7 @@ public sealed class LeaseClient
     {
         var d = Load();
         key = key.Trim();
-        LeaseResponse r;
-        try { r = await Client(url).LeaseActivateAsync(key, Device); }
-        catch (ClientException e) when (IsRefusal(e)) { Refused(d, e); throw; }
+        var r = await Client(url).LeaseActivateAsync(key, Device);   // отказ новому ключу не трогает сохранённую активацию
         d.Key = key; d.ServerUrl = url;
         Accept(d, r);
         return Status();
@@ -171,7 +169,9 @@ public sealed class LeaseClient
         byte[]? plain;
         try { plain = ModuleCrypto.Decrypt(File.ReadAllBytes(file), Convert.FromBase64String(key)); }
         catch (FormatException) { plain = null; }
-        return plain != null && ModuleCrypto.Sha256Hex(plain) == m.PlainSha256.ToLowerInvariant() ? (plain, "ok") : (null, "bad_module");
+        if (plain != null && ModuleCrypto.Sha256Hex(plain) == m.PlainSha256.ToLowerInvariant()) return (plain, "ok");
+        File.Delete(file);   // повреждённая копия: «Проверить» скачает модуль заново
+        return (null, "bad_module");
     }
 
     /// <summary>Скачать модули аренды, которых нет в каталоге модулей.</summary>

@@ -81,7 +81,7 @@ public sealed class StartPage : IPage
     {
         var dir = Path.Combine(Paths.Root, "demo");
         Directory.CreateDirectory(dir);
-        var p = Path.Combine(dir, Loc.S("Демо — Основы Windows 11.tmproj"));
+        var p = Path.Combine(dir, "Демо — Основы Windows 11.tmproj");   // одно имя на всех языках: его же берёт DemoRunner для демо-результатов
         if (!File.Exists(p))
         {
             var f = DemoContent.Test(DemoImages.Make);

@@ -19,7 +19,7 @@ public static class Program
             }
             return ServerHost.Cli(Environment.GetCommandLineArgs(), opt, Console.Out);
         }
-        catch (Exception e) when (e is ApiException or ArgumentException or FormatException || e is InvalidOperationException && args[0] == "restore")
+        catch (Exception e) when (e is ApiException or ArgumentException or FormatException or IOException or UnauthorizedAccessException or HttpRequestException or TaskCanceledException || e is InvalidOperationException && args[0] == "restore")
         {
             Console.Error.WriteLine(e.Message);
             return 1;
