@@ -127,6 +127,12 @@ public static class Pages
             if(s>0)tm=setTimeout(tick,1000);else{await save();setTimeout(()=>play().catch(fail),3500)}};tick()}}
         async function submit(){if(!confirm('Сдать работу? После сдачи ответы изменить нельзя.'))return;clearTimeout(tm);if(!await save())return;
           try{await api('POST','play/attempt/submit',{clientSubmitId:P.attemptId+'-web'});await play()}catch(e){if(e.status===409)play().catch(fail);else note(e.message,1)}}
+        function sha(s){const b=[...new TextEncoder().encode(s)],n=b.length,K=[],H=[],w=[],r=(x,k)=>x>>>k|x<<32-k;   // SHA-256 (hex): crypto.subtle есть только на https и localhost
+          for(let c=2,i=0;i<64;c++){let p=1;for(let d=2;d*d<=c;d++)if(c%d<1)p=0;if(p){if(i<8)H[i]=Math.pow(c,1/2)*2**32|0;K[i++]=Math.pow(c,1/3)*2**32|0}}
+          b.push(128);while(b.length%64-56)b.push(0);b.push(0,0,0,0,n>>>21&255,n>>>13&255,n>>>5&255,n<<3&255);
+          for(let o=0;o<b.length;o+=64){const v=H.slice();for(let i=0;i<64;i++){w[i]=i<16?b[o+4*i]<<24|b[o+4*i+1]<<16|b[o+4*i+2]<<8|b[o+4*i+3]:(r(w[i-2],17)^r(w[i-2],19)^w[i-2]>>>10)+w[i-7]+(r(w[i-15],7)^r(w[i-15],18)^w[i-15]>>>3)+w[i-16]|0;
+            const [a,B,c,d,e,f,g,k]=v,t=k+(r(e,6)^r(e,11)^r(e,25))+(e&f^~e&g)+K[i]+w[i]|0;v.unshift(t+(r(a,2)^r(a,13)^r(a,22))+(a&B^a&c^B&c)|0);v[4]=v[4]+t|0;v.pop()}for(let i=0;i<8;i++)H[i]=H[i]+v[i]|0}
+          return H.map(x=>(x>>>0).toString(16).padStart(8,'0')).join('')}
         function quest(q,it,i){const a=ans[q.id]||{},b=h('section',{class:'q'},h('div',{class:'mut'},i+1,'. ',TT[q.type]||q.type,' · ',fmt(q.points),' б.'),h('p',{class:'qt'},q.text));
           if(q.imageId&&q.type!=='area'&&q.type!=='pins')b.append(img(q.imageId));
           const txt=(id,l)=>(l.find(c=>c.id===id)||{}).text||'';
@@ -141,9 +147,10 @@ public static class Pages
               b.append(h('p',{},'Скриншот: ',h('input',{type:'file',accept:'image/*',onchange:async e=>{const f=e.target.files[0];if(!f)return;l.textContent='Загрузка…';
                 try{const r=await api('POST','play/attempt/attachments?questionId='+encodeURIComponent(q.id)+'&name='+encodeURIComponent(f.name),undefined,f);
                   set(q.id,{attachments:[...((ans[q.id]||{}).attachments||[]),r.id]});l.textContent='Прикреплён: '+r.name}catch(er){l.textContent=er.message;l.className='err'}}}),' ',l))}break;
-          case 'matching':b.append(h('p',{class:'mut'},'Для каждого элемента слева выберите подходящий справа.'),h('table',{},q.pairs.map(pr=>h('tr',{},h('td',{},pr.left),h('td',{},
+          case 'matching':{const rc=q.choices.length?q.choices:q.pairs.map(x=>({id:sha('r:'+x.id+':'+P.publication.hash).slice(0,12),text:x.right}));   // полная публикация: правые тексты в pairs, id как у ученической
+            b.append(h('p',{class:'mut'},'Для каждого элемента слева выберите подходящий справа.'),h('table',{},q.pairs.map(pr=>h('tr',{},h('td',{},pr.left),h('td',{},
               h('select',{onchange:e=>{const m={...((ans[q.id]||{}).matches||{})};if(e.target.value)m[pr.id]=e.target.value;else delete m[pr.id];set(q.id,{matches:m})}},
-                h('option',{value:''},'— выберите —'),it.options.map(id=>h('option',{value:id,selected:(a.matches||{})[pr.id]===id},txt(id,q.choices)))))))));break;
+                h('option',{value:''},'— выберите —'),it.options.map(id=>h('option',{value:id,selected:(a.matches||{})[pr.id]===id},txt(id,rc)))))))));break}
           case 'ordering':{let o=(a.order&&a.order.length?a.order:it.options).slice();const ol=h('ol',{}),mv=(k,d)=>{[o[k],o[k+d]]=[o[k+d],o[k]];draw();set(q.id,{order:o.slice()})},
               draw=()=>ol.replaceChildren(...o.map((id,k)=>h('li',{},txt(id,q.choices),' ',h('button',{type:'button',class:'sm sec',disabled:k===0,onclick:()=>mv(k,-1)},'▲'),h('button',{type:'button',class:'sm sec',disabled:k===o.length-1,onclick:()=>mv(k,1)},'▼'))));
             draw();b.append(h('p',{class:'mut'},'Расставьте элементы в правильном порядке кнопками ▲ ▼.'),ol,h('button',{type:'button',class:'sec',onclick:()=>set(q.id,{order:o.slice()})},'Порядок верный'));break}
