@@ -37,7 +37,7 @@ public class LocTests
         Assert.Equal(none, Loc.Tr(none, "en"));
     }
 
-    // Литералы "…" (и их склейки) в Loc.S/F/Tr/T, Lg.T
+    // Литералы "…" (и их склейки) в Loc.S/F/Tr/T, Lg.T, L.S/F (using L = Selrelia.Core.Loc)
     // и голых S/F при using static Selrelia.Core.Loc должны быть строками Strings.tsv.
     [Fact]
     public void EveryLiteralKeyHasARow()
@@ -52,7 +52,7 @@ public class LocTests
             if (f.FullName.Split(Path.DirectorySeparatorChar).Any(d => d is "bin" or "obj")) continue;
             string src = comments.Replace(File.ReadAllText(f.FullName), m => m.Value.StartsWith('/') ? " " : m.Value);
             string bare = src.Contains("using static Selrelia.Core.Loc;") ? @"|(?<![\w.])[SF]" : "";
-            foreach (Match m in Regex.Matches(src, @"(?:\b(?:Loc\.(?:S|F|Tr|T)|Lg\.T)" + bare + ")" + tail))
+            foreach (Match m in Regex.Matches(src, @"(?:\b(?:Loc\.(?:S|F|Tr|T)|Lg\.T|L\.[SF])" + bare + ")" + tail))
             {
                 string key = string.Concat(Regex.Matches(m.Groups[1].Value, lit).Select(l => Regex.Unescape(l.Value[1..^1])));
                 if (Regex.IsMatch(key, "[А-яЁё]") && !Loc.Has(key)) missing.Add(f.Name + ": " + key);
