@@ -86,6 +86,7 @@ public class CoreTests
         var area = new Question { Type = QuestionType.Area, Text = "Где кнопка?", Points = 1 };
         area.Regions.Add(new AreaRegion { X = 0.1, Y = 0.1, W = 0.2, H = 0.2 });
         pf.Project.Questions.Add(area);
+        for (int i = 0; i < 4; i++) pf.Project.Questions[4].Choices[i].Id = "o" + (9 - i); // верный порядок — не по алфавиту id
         var pub = pf.Publish("");
         var view = StudentView.Make(pub);
         Assert.True(view.StudentView);
@@ -93,6 +94,8 @@ public class CoreTests
         var v = VariantBuilder.Build(pub, "set", "order");
         Assert.Equal(pub.Project.Questions.Count, v.Items.Count);
         var qs = pub.Project.Questions;
+        // без перемешивания порядок — как у ученика (по id), а не верный
+        Assert.Equal(view.Project.Questions[4].Choices.Select(c => c.Id), v.Items.Single(i => i.QuestionId == qs[4].Id).Options);
         var ans = new Dictionary<string, AnswerData>
         {
             [qs[0].Id] = new() { Choices = [qs[0].Choices.First(c => c.Correct).Id] },
@@ -164,6 +167,8 @@ public class CoreTests
         var broken = Path.Combine(dir, "x.tmres"); File.WriteAllText(broken, "не zip");
         Assert.Equal(ImportOutcome.Failed, store.Import(broken).Outcome);
         Assert.Equal(1, store.All().Count(r => r.Counts));
+        var blank = Play("C3"); blank.ExportId = "";  // печать не проверить — это видно
+        Assert.NotNull(store.Get(store.Import(Write(blank), true, keys).ResultId!)!.Note);
     }
 
     [Fact]
@@ -183,6 +188,9 @@ public class CoreTests
         Assert.Equal(DemoContent.Group.Length, all.Participants);
         Assert.Equal(all.Submitted, all.Distribution.Sum());
         Assert.InRange(all.Mean, all.Min, all.Max);
+        var lost = Json.Clone(recs[0]); lost.Id = "old"; lost.ParticipantKey = "c:old"; lost.PublicationHash = "неизвестна";
+        var withLost = AnalyticsEngine.Compute(pub, recs.Append(lost), new AnalyticsFilter()); // не оценена — не в баллах
+        Assert.Equal((all.Mean, all.Median, all.PassRate), (withLost.Mean, withLost.Median, withLost.PassRate));
         var best = AnalyticsEngine.Compute(pub, recs, new AnalyticsFilter { Rule = RetakeRule.Best });
         Assert.Equal(DemoContent.Group.Length, best.Rows.Count(r => r.Counted));
         Assert.True(best.Mean >= all.Mean);

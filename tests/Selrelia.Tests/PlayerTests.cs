@@ -24,6 +24,13 @@ public class PlayerTests
         return (pf, pf.Publish("v1"));
     }
 
+    /// <summary>Сервер не принимает ответы (503), остальное доходит.</summary>
+    sealed class AnswersDown() : DelegatingHandler(new SocketsHttpHandler())
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage r, CancellationToken ct) =>
+            r.Method == HttpMethod.Put ? Task.FromResult(new HttpResponseMessage(System.Net.HttpStatusCode.ServiceUnavailable)) : base.SendAsync(r, ct);
+    }
+
     static string Tmp() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "tm-player-" + Guid.NewGuid().ToString("N"))).FullName;
 
     // выбрать в i-м вопросе верный или неверный вариант (по тексту — в ученическом виде ключа нет)
@@ -145,10 +152,16 @@ public class PlayerTests
         Assert.True(await sync.PushAsync());
         Assert.Equal(s.Answer(q0.Id)!.Choices, (await c.AttemptAsync()).Answers[q0.Id].Choices);
 
+        // ответы не уходят — работа не сдаётся без них
+        Pick(s, 1, true);
+        using var down = new TmClient(srv.Url, new AnswersDown()) { Token = c.Token };
+        await Assert.ThrowsAsync<ClientException>(new NetSync(down, s).SubmitAsync);
+        Assert.False(s.Finished);
+
         await sync.SubmitAsync();
         Assert.True(s.Finished);
         var r = await c.ResultAsync(s.S.AttemptId);
-        Assert.Equal(("submitted", 1.0), (r.State, r.Grade.Earned));
+        Assert.Equal(("submitted", 2.0), (r.State, r.Grade.Earned));
     }
 
     [Fact]

@@ -16,6 +16,7 @@ public static class NetAttempt
     public static async Task<PlaySession> FromPayloadAsync(TmClient c, AttemptPayload p,
         AttemptState? local)
     {
+        var now = DateTime.UtcNow; // the payload's arrival, before the downloads
         var media = new Dictionary<string, byte[]>();
         foreach (var m in p.Publication.Project.Media)
         {
@@ -46,7 +47,7 @@ public static class NetAttempt
         return new PlaySession(p.Publication, media, s)
         {
             Navigation = p.Navigation,
-            ClockSkew = p.ServerTime - DateTime.UtcNow,
+            ClockSkew = p.ServerTime - now,
         };
     }
 }

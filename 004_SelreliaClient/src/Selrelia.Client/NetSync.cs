@@ -83,16 +83,20 @@ public sealed class NetSync
 
     /// <summary>
     /// Finishes the attempt.  Pushes pending changes first, up to three
-    /// tries, unless the server has closed the attempt.
+    /// tries, unless the server has closed the attempt; throws when they
+    /// stay unsent.
     /// </summary>
     public async Task<AttemptResultView> SubmitAsync()
     {
+        bool pushed = false;
         for (int i = 0; i < 3; i++)
         {
-            if (await PushAsync()) break;
+            if (pushed = await PushAsync()) break;
             if (ClosedReason != null) break;
             await Task.Delay(1000);
         }
+        // Unsent answers would be lost to the grade: no submit until they are up.
+        if (!pushed && ClosedReason == null) throw new ClientException(ErrorKind.NoNetwork, _s.StatusDetail);
         var r = await _c.SubmitAsync(_s.S.AttemptId);
         _s.MarkSubmitted("submitted");
         return r;

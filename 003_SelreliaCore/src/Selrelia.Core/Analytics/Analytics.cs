@@ -60,7 +60,8 @@ public static class AnalyticsEngine
         res.Voided = res.Rows.Count(r => r.Rec.State == "voided");
         res.PendingReview = counted.Count(r => r.Grade.PendingReview);
 
-        var scores = counted.Select(r => r.Grade.Percent).OrderBy(x => x).ToList();
+        var scored = counted.Where(r => PubOf(r.Rec.PublicationHash) != null).ToList(); // без публикации — не оценены
+        var scores = scored.Select(r => r.Grade.Percent).OrderBy(x => x).ToList();
         if (scores.Count > 0)
         {
             res.Mean = Math.Round(scores.Average(), 1);
@@ -69,7 +70,7 @@ public static class AnalyticsEngine
             res.Max = scores.Last();
             foreach (var p in scores) res.Distribution[Math.Min(9, (int)(p / 10))]++;
         }
-        var graded = counted.Where(r => !r.Grade.PendingReview).ToList();
+        var graded = scored.Where(r => !r.Grade.PendingReview).ToList();
         res.Passed = graded.Count(r => r.Grade.Passed);
         res.PassRate = graded.Count == 0 ? 0 : Math.Round(100.0 * res.Passed / graded.Count, 1);
         var durations = counted.Where(r => r.Rec.DurationSec > 0).Select(r => (double)r.Rec.DurationSec).OrderBy(x => x).ToList();

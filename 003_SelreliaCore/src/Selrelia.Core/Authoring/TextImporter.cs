@@ -164,7 +164,9 @@ public static class TextImporter
                 string? rlabel = null;
                 var bar = val.IndexOf('|');
                 if (bar >= 0) { rlabel = val[(bar + 1)..].Trim(); val = val[..bar]; if (rlabel.Length == 0) rlabel = null; }
-                var nums = val.Split(new[] { ',', ';', ' ' }, StringSplitOptions.RemoveEmptyEntries)
+                var parts = val.Split(new[] { ';', ' ' }, StringSplitOptions.RemoveEmptyEntries).Select(x => x.Trim(',')).Where(x => x != "").ToList();
+                if (parts.Count != 4) parts = val.Split(new[] { ',', ';', ' ' }, StringSplitOptions.RemoveEmptyEntries).ToList(); // запятая — разделитель, а не десятичная
+                var nums = parts
                     .Select(x => double.TryParse(x.Replace(',', '.').TrimEnd('%'), NumberStyles.Float, CultureInfo.InvariantCulture, out var v) ? (double?)v : null).ToList();
                 if (nums.Count != 4 || nums.Any(n => n is null)) { Error(ln, Loc.S("область: нужны четыре числа x, y, ширина, высота."), ref a); break; }
                 var r = nums.Select(n => n!.Value).ToArray();

@@ -132,6 +132,7 @@ public class ProjectFile
         SaveVersion(Loc.S("Перед откатом к версии ") + v.No);
         var restored = Json.De<Project>(v.Json)!;
         restored.Id = Project.Id;                 // keep the project identity
+        restored.Revision = Project.Revision;     // and its publication revision counter
         Project = restored;
     }
 

@@ -196,6 +196,7 @@ public sealed class PlaySession
     }
     public void ClearAnswer(string qid)
     {
+        if (Finished) throw new InvalidOperationException(Loc.S("Попытка уже сдана."));
         S.Answers.Remove(qid); S.PendingQuestions.Add(qid);
         var empty = new AnswerData { QuestionId = qid, Seq = ++S.Seq };
         S.Answers[qid] = empty;
@@ -228,6 +229,7 @@ public sealed class PlaySession
     }
     public void RemoveAttachment(string qid, string attId)
     {
+        if (Finished) throw new InvalidOperationException(Loc.S("Попытка уже сдана."));
         S.Attachments.RemoveAll(a => a.Id == attId);
         AttachmentData.Remove(attId);
         S.PendingUploads.Remove(attId);

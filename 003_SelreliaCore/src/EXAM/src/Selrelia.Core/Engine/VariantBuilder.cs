@@ -198,7 +198,7 @@ public static class VariantBuilder
         }
 
         bool doShuffle = shuffleChoices && q.ShuffleChoices != false;
-        if (!doShuffle) return baseOpts;
+        if (!doShuffle) return q.Type is QuestionType.Ordering ? baseOpts.OrderBy(x => x, StringComparer.Ordinal).ToList() : baseOpts; // не порядок верный
 
         // Закреплённые варианты не переставляются, перемешиваются только остальные.
         var pinnedIdx = new HashSet<int>();

@@ -281,7 +281,7 @@ public class ResultStore
                 rec.Note = Loc.S("Печать результата не совпала с ключом экспорта: файл мог быть изменён после сдачи. Не учитывается в статистике.");
                 report.Outcome = ImportOutcome.Suspicious; report.Message = rec.Note;
             }
-            else if (sealKey == null && !string.IsNullOrEmpty(pkg.ExportId))
+            else if (sealKey == null)
                 rec.Note = Loc.S("Ключ экспорта этого файла неизвестен на этом компьютере — подлинность не проверена.");
 
             if (report.Outcome != ImportOutcome.Suspicious && oneAttemptPerCode && !string.IsNullOrWhiteSpace(rec.ParticipantCode) &&
