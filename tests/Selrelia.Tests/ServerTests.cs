@@ -160,6 +160,9 @@ public class ServerTests
         Assert.Contains("Лицензия действует", w.ToString());
         Assert.Throws<InvalidOperationException>(() => ServerHost.Restore(zip, dir, false));
         ServerHost.Restore(zip, dir, true);
+        var outside = Tmp(".zip");   // корневой путь в соседний каталог, имя которого начинается с имени каталога данных
+        using (var z = System.IO.Compression.ZipFile.Open(outside, System.IO.Compression.ZipArchiveMode.Create)) z.CreateEntry(dir + "-x/f.txt");
+        Assert.Throws<InvalidOperationException>(() => ServerHost.Restore(outside, dir, true));
         Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
         Directory.Delete(dir, true);
     }
@@ -184,7 +187,7 @@ public class ServerTests
         Assert.Contains(pub, (await Http(s, HttpMethod.Get, "api/v1/publications", t.Token)).Body);
         var me = await t.MeAsync();
         Assert.Equal(("teacher", "teacher"), (me.Login, me.Role));
-        var sess = await Create(t, pub, st => st.Input.Enabled = true);
+        var sess = await Create(t, pub, st => { st.Input.Enabled = true; st.ResultsRetentionDays = 30; });
         Assert.Equal(("open", sess.Id), ((await t.SessionsAsync()).Single().State, (await t.SessionViewAsync(sess.Id)).Id));
         var st2 = sess.Settings; st2.MaxAttempts = 2; st2.DurationMinutes = 30;
         Assert.Equal(30, (await t.UpdateSettingsAsync(sess.Id, st2)).Settings.DurationMinutes);
@@ -251,6 +254,12 @@ public class ServerTests
         var audit = (await t.AuditAsync(sess.Id)).Select(x => x.Action).ToList();
         Assert.Subset(audit.ToHashSet(), new HashSet<string> { "session.create", "session.add_host", "grade.set", "signal.resolve", "attempt.void", "invite.revoke", "session.reopen" });
         Assert.Equal(HttpStatusCode.Unauthorized, (await Http(s, HttpMethod.Get, "api/v1/sessions")).Status);
+
+        // Очистка: результаты хранятся 30 дн., вложения 180 — через 31 день уходят и вложения с файлами.
+        await t.SessionActionAsync(sess.Id, "finish", "конец");
+        s.App.Now = () => DateTime.UtcNow.AddDays(31);
+        Assert.Equal(1, s.App.Purge()["attachments"]);
+        Assert.Empty(Directory.EnumerateFiles(Path.Combine(s.Opt.DataDir, "attachments"), "*", SearchOption.AllDirectories));
     }
 
     [Fact]
@@ -320,6 +329,12 @@ public class ServerTests
         Assert.Equal((res.ResultId, true), await p.UploadOfflineResultAsync(sess.Code, tmres));
         res.Participant.Name = "Другой";
         Assert.Equal("seal_mismatch", (await Refused(() => p.UploadOfflineResultAsync(sess.Code, ResultIO.Write(res, files)))).Code);
+        var withShot = PlaySession.StartNew(full, media, "practice", new ParticipantInfo { Name = "Олег" }, null, "exp-1");
+        withShot.AddAttachment(full.Project.Questions.First(q => q.Type == QuestionType.Screenshot).Id, Png.Pattern(8, 8, 3), "shot.png");
+        withShot.MarkSubmitted("submitted");
+        withShot.S.ResultId = "../r1";   // вложения легли бы вне папки сессии
+        var (res2, files2) = withShot.BuildResult(key);
+        Assert.Equal("bad_result", (await Refused(() => p.UploadOfflineResultAsync(sess.Code, ResultIO.Write(res2, files2)))).Code);
         var off = (await t.AttemptsAsync(sess.Id)).Single(x => x.Id == res.ResultId);
         Assert.Equal(("Вера Шевченко", "offline_upload", 1.0), (off.Participant, off.Reason, off.Earned));
     }

@@ -270,6 +270,8 @@ public partial class App
             foreach (var a in r.Attachments)
                 if (atts.TryGetValue(a.Id, out var bytes))
                 {
+                    if (!Path.GetFullPath(dir).StartsWith(Path.GetFullPath(Path.Combine(AttDir, s.Id)) + Path.DirectorySeparatorChar))
+                        throw new ApiException(400, "bad_result", "Файл результата не принят: недопустимый идентификатор результата.");
                     Directory.CreateDirectory(dir);
                     // имя файла — id вложения из файла результата
                     string path = Path.Combine(dir, a.Id);

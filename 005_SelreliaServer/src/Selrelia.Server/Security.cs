@@ -46,6 +46,7 @@ public class RateLimiter
         var q = _hits.GetOrAdd(key, _ => new Queue<DateTime>());
         lock (q)
         {
+            if (!_hits.TryGetValue(key, out var cur) || cur != q) return Allow(key, limit, window, out retryAfterSec);   // очередь снята Sweep — берём новую
             while (q.Count > 0 && now - q.Peek() > window) q.Dequeue();
             if (q.Count >= limit)
             {

@@ -81,7 +81,7 @@ public class Captcha
             using var resp = await Http.PostAsync(_app.Opt.TurnstileVerifyUrl, new FormUrlEncodedContent(form));
             if ((int)resp.StatusCode >= 500)
                 return new CaptchaResult(false, true, "Сервис капчи временно недоступен.");
-            var doc = JsonDocument.Parse(await resp.Content.ReadAsStringAsync());
+            using var doc = JsonDocument.Parse(await resp.Content.ReadAsStringAsync());
             if (doc.RootElement.TryGetProperty("success", out var ok) && ok.GetBoolean())
                 return new CaptchaResult(true, false, null);
             var errors = doc.RootElement.TryGetProperty("error-codes", out var er)
@@ -167,8 +167,8 @@ public class Captcha
         if (!r.Ok) return (false, r.Error ?? "Проверка не пройдена.");
         var pass2 = Sec.RandomToken(16);               // пропуск уходит в приложение через poll
         using (var conn = _app.Db.Open())
-            conn.Execute("UPDATE captcha_challenges SET state='passed', pass_hash=@h WHERE id=@i AND state='pending'",
-                new { h = Sec.Hash(pass2), i = id });
+            if (conn.Execute("UPDATE captcha_challenges SET state='passed', pass_hash=@h WHERE id=@i AND state='pending'",
+                new { h = Sec.Hash(pass2), i = id }) == 0) return (false, "Эта проверка уже завершена.");
         _lastPass[id] = pass2;
         return (true, "Проверка пройдена. Можно вернуться в приложение.");
     }

@@ -31,11 +31,11 @@ public partial class App
             inE += c.Execute("DELETE FROM input_events WHERE session_id=@s AND at<@t", new { s = s.Id, t = now.AddDays(-st.Input.RetentionDays) });
             sig += c.Execute("DELETE FROM signals WHERE session_id=@s AND created_at<@t", new { s = s.Id, t = now.AddDays(-Math.Max(st.IpRetentionDays, st.Input.RetentionDays)) });
             var fin = s.FinishedAt ?? s.CreatedAt;
-            if (now > fin.AddDays(st.AttachmentsRetentionDays) && s.State == "finished")
+            if (now > fin.AddDays(Math.Min(st.AttachmentsRetentionDays, st.ResultsRetentionDays)) && s.State == "finished")   // вложения уходят не позже попыток, через которые их находим
             {
                 foreach (var a in c.Query<(string id, string path)>("SELECT id, path FROM attachments WHERE attempt_id IN (SELECT id FROM attempts WHERE session_id=@s)", new { s = s.Id }))
                 {
-                    try { File.Delete(a.path); } catch { }
+                    try { File.Delete(a.path); } catch { if (File.Exists(a.path)) continue; }   // файл не удалён (занят, нет прав) — запись остаётся до следующей очистки
                     c.Execute("DELETE FROM attachments WHERE id=@i", new { i = a.id }); att++;
                 }
             }

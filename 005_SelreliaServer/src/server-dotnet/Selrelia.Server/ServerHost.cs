@@ -133,7 +133,7 @@ public static class ServerHost
                 }
 
                 var target = Path.GetFullPath(Path.Combine(dataDir, entry.FullName));
-                if (!target.StartsWith(Path.GetFullPath(dataDir)))
+                if (!target.StartsWith(Path.GetFullPath(dataDir + Path.DirectorySeparatorChar)))
                 {
                     throw new InvalidOperationException("Недопустимый путь в архиве.");
                 }
