@@ -154,7 +154,7 @@ public sealed class ModuleHost
         }
         else stack.Children.Add(Ui.M(Ui.T(Loc.S("Ответы записаны."), 15, false, "Muted", true), 0, 6, 0, 12));
         stack.Children.Add(Ui.Hs(
-            Ui.Btn(_cur < _p.Sections.Count - 1 ? Loc.S("К следующему разделу →") : Loc.S("Закрыть"), () => { if (_cur < _p.Sections.Count - 1) Show(_cur + 1); }, "primary"),
+            Ui.Btn(_cur < _p.Sections.Count - 1 ? Loc.S("К следующему разделу →") : Loc.S("Закрыть"), () => { if (_cur < _p.Sections.Count - 1) Show(_cur + 1); else Show(Math.Max(0, _p.Sections.FindIndex(x => !_s.S.ModuleDone.Contains(x.Id)))); }, "primary"),   // «Закрыть» — к первому непройденному разделу
             Ui.Btn(Loc.S("Повторить раздел"), () => Show(_cur), "secondary")));
         _content.Content = new Border { Padding = new Thickness(24, 8, 12, 24), Child = stack };
     }

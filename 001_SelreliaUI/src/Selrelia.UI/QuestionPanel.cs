@@ -315,7 +315,7 @@ public sealed partial class QuestionPanel
         int j = i + d; if (j < 0 || j >= _order.Count) return;
         (_order[i], _order[j]) = (_order[j], _order[i]);
         _s.SetOrder(Q.Id, _order);
-        RenderOrder(); Changed();
+        RenderOrder(); _orderList?.Children[j].Focus(); Changed();   // фокус — на передвинутую строку: Alt+стрелки работают дальше
     }
 
     // ------------------------------------------------------------ область на изображении

@@ -191,6 +191,7 @@ public sealed class PlayerWindow:Window
         try
         {
             var (id,url)=await _c!.CaptchaBeginAsync(_cfg.SessionCode!);
+            if(!Uri.TryCreate(url,UriKind.Absolute,out var u)||u.Scheme!=Uri.UriSchemeHttp&&u.Scheme!=Uri.UriSchemeHttps)throw new ClientException(ErrorKind.BadAddress,Loc.S("По этому адресу отвечает не сервер Тестографа. Проверьте адрес.")); // открываем только веб-адрес, не файл и не программу
             Process.Start(new ProcessStartInfo(url){UseShellExecute=true});
             Note(Loc.S("Сервер просит пройти проверку «я не робот». Она открыта в браузере; после проверки вход продолжится сам."));
             while(true)
