@@ -191,7 +191,7 @@ public sealed class MainWindow : Window
             else WS.Save(null);
             return true;
         }
-        catch (IOException ex)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             Ui.Err(Loc.S("Не удалось сохранить: ") + ex.Message + Loc.S("\nЕсли на диске нет места, освободите его — черновик сохранён автоматически."), owner: this);
             return false;
@@ -214,7 +214,7 @@ public sealed class MainWindow : Window
             copy.Save(dlg.FileName);
             Toast.Info(Loc.S("Копия теста сохранена"));
         }
-        catch (Exception ex) when (ex is IOException || ex is FormatException2)
+        catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is FormatException2)
         {
             Ui.Err(Loc.S("Не удалось создать копию: ") + ex.Message, owner: this);
         }

@@ -24,9 +24,10 @@ public partial class App : Application
         // необработанное исключение — сохранить черновик, показать и не закрывать программу молча
         DispatcherUnhandledException += (_, ex) =>
         {
-            try { Selrelia.Constructor.MainWindow.Instance?.WS.AutoSaveDraft(); } catch { }
+            var saved = false;
+            try { saved = Selrelia.Constructor.MainWindow.Instance?.WS.AutoSaveDraft() == true; } catch { }
             MessageBox.Show(Loc.S("Произошла непредвиденная ошибка: ") + ex.Exception.Message +
-                Loc.S("\nЧерновик проекта сохранён автоматически — при следующем открытии программа предложит его восстановить."),
+                (saved ? Loc.S("\nЧерновик проекта сохранён автоматически — при следующем открытии программа предложит его восстановить.") : ""),
                 Loc.S("Тестограф"), MessageBoxButton.OK, MessageBoxImage.Warning);
             ex.Handled = true;
         };

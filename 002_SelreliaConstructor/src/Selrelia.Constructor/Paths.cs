@@ -51,8 +51,8 @@ public class AppSettings
 /// <summary>Соответствие «номер экспорта → ключ печати», хранится в exports.json.</summary>
 public static class ExportRegistry
 {
-    private static Dictionary<string, string> Load() { try { var f = Paths.File("exports.json"); return File.Exists(f) ? Json.De<Dictionary<string, string>>(File.ReadAllBytes(f)) ?? new() : new(); } catch { return new(); } }
-    public static void Register(string exportId, string sealKey) { var d = Load(); d[exportId] = sealKey; try { File.WriteAllBytes(Paths.File("exports.json"), Json.SerBytes(d)); } catch { } }
+    private static Dictionary<string, string> Load() { try { var f = Paths.File("exports.json"); return File.Exists(f) ? Json.De<Dictionary<string, string>>(File.ReadAllBytes(f)) ?? new() : new(); } catch (System.Text.Json.JsonException) { return new(); } }
+    public static void Register(string exportId, string sealKey) { var d = Load(); d[exportId] = sealKey; File.WriteAllBytes(Paths.File("exports.json"), Json.SerBytes(d)); }
     public static string? Lookup(string? exportId) => string.IsNullOrEmpty(exportId) ? null : Load().GetValueOrDefault(exportId!);
 }
 
@@ -113,10 +113,10 @@ public sealed class Workspace
         Recent.Save(recent.Take(12).ToList());
         Saved?.Invoke(); Changed?.Invoke();
     }
-    public void AutoSaveDraft()
+    public bool AutoSaveDraft()
     {
-        if (File == null || !Dirty) return;
-        try { var own = File.Path; File.Save(DraftPath); File.Path = own; } catch (IOException) { }
+        if (File == null || !Dirty) return false;
+        try { var own = File.Path; File.Save(DraftPath); File.Path = own; return true; } catch (IOException) { return false; }
     }
 }
 

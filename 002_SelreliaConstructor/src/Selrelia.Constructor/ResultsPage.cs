@@ -120,7 +120,7 @@ public sealed class ResultsPage : IPage
             Lab(L.S("Пересдачи"), Combo(new[] { L.S("Все попытки"), L.S("Первая"), L.S("Последняя"), L.S("Лучшая") }, (int)_rule,
                 i => { _rule = (RetakeRule)i; Render(); }, 130)),
             Lab(L.S("С даты"), new DatePicker { SelectedDate = _from?.ToLocalTime(), Width = 130 }.Also(d => d.SelectedDateChanged += (_, _) => { _from = d.SelectedDate?.ToUniversalTime(); Render(); })),
-            Lab(L.S("По дату"), new DatePicker { SelectedDate = _to?.ToLocalTime(), Width = 130 }.Also(d => d.SelectedDateChanged += (_, _) => { _to = d.SelectedDate?.AddDays(1).ToUniversalTime(); Render(); })));
+            Lab(L.S("По дату"), new DatePicker { SelectedDate = _to?.ToLocalTime().AddDays(-1), Width = 130 }.Also(d => d.SelectedDateChanged += (_, _) => { _to = d.SelectedDate?.AddDays(1).ToUniversalTime(); Render(); })));
         var chk = Wrap(
             M(Check(L.S("Показывать незавершённые"), _inProgress, v => { _inProgress = v; Render(); }), 0, 4, 18, 0),
             M(Check(L.S("Скрыть имена (публичный показ)"), _hideNames, v => { _hideNames = v; Render(); }), 0, 4, 18, 0),

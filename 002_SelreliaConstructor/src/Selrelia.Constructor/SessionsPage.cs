@@ -52,7 +52,7 @@ public sealed class SessionsPage : IPage
     {
         try { await f(); after?.Invoke(); }
         catch (ClientException e) { Toast.Error(e.Message); }
-        catch (Exception e) when (e is IOException or InvalidOperationException) { Toast.Error(e.Message); }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException or InvalidOperationException) { Toast.Error(e.Message); }
     }
 
     private void Render()
@@ -63,6 +63,7 @@ public sealed class SessionsPage : IPage
         var idx = Math.Max(0, profs.FindIndex(p => p.Id == _profile?.Id));
         var combo = Ui.Combo(profs.Select(p => p.Name + (p.Kind == "lan" ? "" : " · " + p.Url)), idx, i =>
         {
+            if (_c != LanHost.Client) _c?.Dispose();
             _profile = profs[i]; _c = null; _info = null; _sessions.Clear(); _sel = null; Render();
         }, 380);
         root.Children.Add(Ui.M(Ui.Card(Ui.V(Ui.Wrap(Ui.M(combo, 0, 0, 8, 0), Ui.Btn(Loc.S("Добавить сервер…"), AddProfile, "secondary"),
@@ -158,7 +159,7 @@ public sealed class SessionsPage : IPage
         if (string.IsNullOrWhiteSpace(url)) return;
         try { ServerAddress.Parse(url, out _); } catch (ClientException e) { Ui.Err(e.Message, Loc.S("Адрес"), _w); return; }
         Profiles.Items.Add(new ServerProfile { Name = name.Trim(), Url = url.Trim(), Kind = "custom" });
-        Profiles.Save();
+        try { Profiles.Save(); } catch (Exception e) when (e is IOException or UnauthorizedAccessException) { Ui.Err(e.Message, Loc.S("Сервер"), _w); }
         Render();
     }
 
@@ -181,7 +182,7 @@ public sealed class SessionsPage : IPage
             _info = await _c.InfoAsync();
             _status = Loc.F("✓ {0} · API v{1} · сервер {2} · {3}", _info.Name, _info.ApiVersion, _info.ServerVersion, _info.Https ? "HTTPS" : Loc.S("без шифрования")) + (_info.LicenseNote != null ? " · " + _info.LicenseNote : "");
         }
-        catch (ClientException e) { _status = "✗ " + e.Message; _c = null; }
+        catch (ClientException e) { _status = "✗ " + e.Message; if (_c != LanHost.Client) _c?.Dispose(); _c = null; }
         if (_c != null && _c.Token != null) await LoadSessions();
         Render();
     });
@@ -203,15 +204,17 @@ public sealed class SessionsPage : IPage
 
         Run(async () =>
         {
+            var p = _profile;   // профиль и клиент этого входа: пока ждём сервер, выбор в списке может смениться
             _c?.Dispose();
-            _c = new TmClient(_profile.Url);
-            _info = await _c.InfoAsync();
-            var r = await _c.LoginAsync(login, pw.Password);
-            _profile.Login = login;
-            _profile.OrgName = r.OrgName;
-            _profile.TokenProtected = Profiles.Protect(r.Token);
-            _profile.TokenUntil = DateTime.UtcNow.AddHours(11);
+            var c = _c = new TmClient(p.Url);
+            _info = await c.InfoAsync();
+            var r = await c.LoginAsync(login, pw.Password);
+            p.Login = login;
+            p.OrgName = r.OrgName;
+            p.TokenProtected = Profiles.Protect(r.Token);
+            p.TokenUntil = DateTime.UtcNow.AddHours(11);
             Profiles.Save();
+            if (_c != c) return;
             _status = Loc.F("✓ Вход выполнен: {0} · {1}", r.DisplayName, r.OrgName);
             await LoadSessions();
             Render();
@@ -346,9 +349,9 @@ public sealed class SessionsPage : IPage
     private void ExtendDeadline(SessionView s)
     {
         var cur = s.Settings.DeadlineAt?.ToLocalTime() ?? DateTime.Now.AddHours(2);
-        var inNew = Ui.Prompt(Loc.S("Дедлайн"), Loc.S("Новый общий дедлайн (дд.мм.гггг чч:мм, по местному времени):"), cur.ToString("dd.MM.yyyy HH:mm"), _w);
+        var inNew = Ui.Prompt(Loc.S("Дедлайн"), Loc.S("Новый общий дедлайн (дд.мм.гггг чч:мм, по местному времени):"), cur.ToString("dd.MM.yyyy HH:mm", System.Globalization.CultureInfo.InvariantCulture), _w);
         if (inNew == null) return;
-        if (!DateTime.TryParse(inNew, out var d)) { Ui.Err(Loc.S("Не удалось разобрать дату."), null, _w); return; }
+        if (!DateTime.TryParseExact(inNew, "dd.MM.yyyy HH:mm", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var d)) { Ui.Err(Loc.S("Не удалось разобрать дату."), null, _w); return; }
         var st = s.Settings;
         st.DeadlineAt = d.ToUniversalTime();
         Run(async () => { await _c!.UpdateSettingsAsync(s.Id, st); await LoadSessions(); Render(); Toast.Info(Loc.S("Дедлайн изменён (записано в журнал)")); });

@@ -24,6 +24,7 @@ public class ServerProfile
 public static class Profiles
 {
     public static List<ServerProfile> Items { get; private set; } = new();
+    private static bool _unread;   // файл профилей есть, но не прочитан — Save не затирает его
 
     public static void Load()
     {
@@ -31,13 +32,15 @@ public static class Profiles
         {
             Items = System.IO.File.Exists(Paths.File("profiles.json"))
                 ? Json.De<List<ServerProfile>>(System.IO.File.ReadAllBytes(Paths.File("profiles.json"))) ?? new() : new();
+            _unread = false;
         }
-        catch { Items = new(); }
+        catch { _unread = true; }
     }
 
     public static void Save()
     {
-        try { System.IO.File.WriteAllBytes(Paths.File("profiles.json"), Json.SerBytes(Items)); } catch { }
+        if (_unread) throw new IOException(Selrelia.Core.Loc.S("Не удалось прочитать файл: ") + Paths.File("profiles.json"));
+        System.IO.File.WriteAllBytes(Paths.File("profiles.json"), Json.SerBytes(Items));
     }
 
     public static string? Protect(string s)

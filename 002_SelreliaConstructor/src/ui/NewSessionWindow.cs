@@ -21,6 +21,7 @@ public sealed class NewSessionWindow : DialogBase
         ProjectFile pf = w.WS.File;
         var s = new SessionSettings { RequireName = true };
         bool fbTouched = false;
+        CheckBox? nick = null;
         Pub = pf.Publications.OrderByDescending(p => p.VersionNo).First();
         Title2 = Pub.Title;
         var stack = V(H(Loc.S("Новая сессия"), 22));
@@ -33,7 +34,7 @@ public sealed class NewSessionWindow : DialogBase
             M(Field(Loc.S("Режим"), Combo(new[] { Loc.S("Контрольная (зачёт)"), Loc.S("Тренировка"), Loc.S("Турнир") }, 0, i =>
             {
                 s.Mode = new[] { "exam", "practice", "tournament" }[i];
-                if (i == 2) s.AllowNickname = true;
+                if (i == 2) { s.AllowNickname = true; nick!.IsChecked = true; }
                 if (!fbTouched) s.Feedback = i == 1 ? "immediate" : "after";
             }, width: 200)), right: 12),
             M(Field(Loc.S("Допуск"), Combo(new[] { Loc.S("По коду группы"), Loc.S("Открытый вход (ссылка)"), Loc.S("Только индивидуальные приглашения"), Loc.S("Предварительная регистрация") }, 0,
@@ -51,7 +52,7 @@ public sealed class NewSessionWindow : DialogBase
         stack.Children.Add(Field(Loc.S("Показ правильности (тренировка)"), Combo(new[] { Loc.S("Сразу после ответа (лёгкий)"), Loc.S("В итоге, с разбором (средний)"), Loc.S("Без показа правильных ответов (максимальный)") }, 1,
             i => { fbTouched = true; s.Feedback = new[] { "immediate", "after", "none" }[i]; }, width: 360), Loc.S("Для контрольной и турнира правильные ответы скрыты в любом случае; открытие результатов — настройка ниже.")));
         stack.Children.Add(M(Card(V(T(Loc.S("Данные участника (включайте только нужное)"), 14, true), Check(Loc.S("Фамилия и имя обязательны"), s.RequireName, v => s.RequireName = v),
-            Check(Loc.S("Разрешить псевдоним"), s.AllowNickname, v => s.AllowNickname = v),
+            nick = Check(Loc.S("Разрешить псевдоним"), s.AllowNickname, v => s.AllowNickname = v),
             Check(Loc.S("Код участника обязателен"), s.RequireCode, v => s.RequireCode = v),
             Check(Loc.S("Анонимный режим (имя не запрашивается)"), s.Anonymous, v => { s.Anonymous = v; if (v) s.RequireName = false; })), 14), bottom: 8));
         stack.Children.Add(M(Card(V(

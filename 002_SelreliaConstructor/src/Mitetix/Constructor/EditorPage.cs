@@ -884,7 +884,7 @@ public sealed class EditorPage : IPage
                 Err(ex.Message, Loc.S("Изображение"), _w);
             }
         }
-        else if (id is not null && Clipboard.ContainsImage())
+        else if (Clipboard.ContainsImage())
         {
             try { set(PF.AddMedia(ToPng(Clipboard.GetImage()), Loc.S("вариант.png")).Id); Mark(); return true; }
             catch (FormatException2 ex) { Err(ex.Reason, Loc.S("Изображение"), _w); }
