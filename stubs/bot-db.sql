@@ -1,7 +1,7 @@
 -- STAND-IN, not the real thing. The licence bot's database (TM_BOT_DB) belongs to
 -- another program, the Telegram bot that sells keys; the server only reads it.
 -- This creates an empty copy of the one table the server reads
--- (005_SelreliaServer/src/Selrelia.Server/App.2.cs, ActivateBotKey), so every bot key
+-- (src/Selrelia.Server/App.Keys.cs, ActivateBotKey), so every bot key
 -- is answered "bad_key" (no such key). Only a test's own rows may hold a key.
 --   sqlite3 bot.db < stubs/bot-db.sql
 CREATE TABLE IF NOT EXISTS licenses(
