@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Selrelia.Tests;
 
-/// <summary>Программа участника (006_SelreliaPlayer) без WPF: свой пакет, попытка на диске, файл результата, сеть.</summary>
+/// <summary>Программа участника (src/Selrelia.Player) без WPF: свой пакет, попытка на диске, файл результата, сеть.</summary>
 public class PlayerTests
 {
     static (ProjectFile pf, Publication pub) Pub()
