@@ -33,7 +33,7 @@ public sealed class ModuleHost
             Ui.Card(_nav, 10, "Surface", 12, "Line"));
         var sideHost = new ScrollViewer { Content = side, VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Width = 270 * Math.Min(Ui.Scale, 1.3), Padding = new Thickness(0, 0, 8, 0) };
 
-        // BL-65: сайдбар в ScrollViewer — погружается в скролл, не занимает место под контент
+        // Сайдбар в ScrollViewer — погружается в скролл, не занимает место под контент
         var grid = new Grid();
         grid.ColumnDefinitions.Add(new() { Width = GridLength.Auto });
         grid.ColumnDefinitions.Add(new() { Width = new GridLength(1, GridUnitType.Star) });
@@ -76,7 +76,7 @@ public sealed class ModuleHost
             b.Click += (_, _) => Show(idx);
             _nav.Children.Add(b);
         }
-        // Итог по модулю (#129): сколько разделов пройдено
+        // Итог по модулю: сколько разделов пройдено
         int done2 = _p.Sections.Count(x => _s.S.ModuleDone.Contains(x.Id));
         _nav.Children.Add(Ui.M(Ui.Muted(Loc.F("Пройдено разделов: {0} из {1}", done2, _p.Sections.Count), 12), 4, 8, 0, 0));
     }

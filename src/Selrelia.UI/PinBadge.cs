@@ -7,7 +7,7 @@ using Selrelia.Core.Play;
 
 namespace Selrelia.UI;
 
-/// <summary>#5 — маркер-закрепка с номером вопроса.</summary>
+/// <summary>Маркер-закрепка с номером вопроса.</summary>
 public static class PinBadge
 {
     public const double Size = 26; // диаметр кружка
