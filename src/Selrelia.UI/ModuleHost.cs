@@ -77,8 +77,8 @@ public sealed class ModuleHost
             _nav.Children.Add(b);
         }
         // Итог по модулю: сколько разделов пройдено
-        int done2 = _p.Sections.Count(x => _s.S.ModuleDone.Contains(x.Id));
-        _nav.Children.Add(Ui.M(Ui.Muted(Loc.F("Пройдено разделов: {0} из {1}", done2, _p.Sections.Count), 12), 4, 8, 0, 0));
+        int doneCount = _p.Sections.Count(x => _s.S.ModuleDone.Contains(x.Id));
+        _nav.Children.Add(Ui.M(Ui.Muted(Loc.F("Пройдено разделов: {0} из {1}", doneCount, _p.Sections.Count), 12), 4, 8, 0, 0));
     }
 
     void Show(int i)

@@ -85,11 +85,11 @@ public class PlayerView : UserControl
         bar.Margin = new Thickness(0, 12, 0, 0);
 
         // КАРТА ВОПРОСОВ — в левом столбце под шапкой
-        var nav2 = Ui.Card(Ui.V(Ui.M(Ui.T(Loc.S("Вопросы"), 12, true, "Muted", true), 0, 0, 0, 6), _map,
+        var mapCard = Ui.Card(Ui.V(Ui.M(Ui.T(Loc.S("Вопросы"), 12, true, "Muted", true), 0, 0, 0, 6), _map,
             Ui.M(Ui.Muted(Loc.S("● отвечен   ◌ нет ответа   ⚑ вернуться"), 11), 0, 8, 0, 0)), 12, "Surface", 12, "Line");
-        nav2.Width = 220 * Math.Min(Ui.Scale, 1.3);
-        nav2.VerticalAlignment = VerticalAlignment.Top;
-        nav2.Margin = new Thickness(0, 0, 14, 0);
+        mapCard.Width = 220 * Math.Min(Ui.Scale, 1.3);
+        mapCard.VerticalAlignment = VerticalAlignment.Top;
+        mapCard.Margin = new Thickness(0, 0, 14, 0);
         // вопрос — самостоятельная прокручиваемая область
         var scroll = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Content = _body, Padding = new Thickness(0, 0, 8, 0) };
         var card = Ui.Card(scroll, 20, "Surface", 12, "Line");
@@ -97,8 +97,8 @@ public class PlayerView : UserControl
         var inner = new Grid();
         inner.ColumnDefinitions.Add(new ColumnDefinition { Width = _o.Compact ? new GridLength(0) : GridLength.Auto });
         inner.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-        Grid.SetColumn(nav2, 0); Grid.SetColumn(card, 1);
-        if (!_o.Compact) inner.Children.Add(nav2);
+        Grid.SetColumn(mapCard, 0); Grid.SetColumn(card, 1);
+        if (!_o.Compact) inner.Children.Add(mapCard);
         inner.Children.Add(card);
 
         // оверлей «нет связи / приём сдан»

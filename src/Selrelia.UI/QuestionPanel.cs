@@ -446,10 +446,10 @@ public sealed partial class QuestionPanel
                 string role = showKey
                     ? (p is not null && region.Contains(p.X, p.Y) ? "Ok" : "Err")
                     : p is not null ? "Accent" : "Muted";
-                StackPanel cellB = Ui.Hs(Ui.M(PinBadge.Make(i + 1, role, p is null && !showKey), 0, 0, 8, 0),
+                StackPanel cellContent = Ui.Hs(Ui.M(PinBadge.Make(i + 1, role, p is null && !showKey), 0, 0, 8, 0),
                     Ui.M(Ui.T(name, 14, active, "Ink"), 0, 3, 0, 0));
-                cellB.Children.Add(Ui.M(Ui.Muted(p is null ? Loc.S("не поставлена") : Loc.S("поставлена"), 12), 8, 5, 0, 0));
-                Border cell = new() { Child = cellB, Padding = new Thickness(8, 5, 10, 5), CornerRadius = new CornerRadius(10), BorderThickness = new Thickness(active ? 2 : 1), Margin = new Thickness(0, 0, 8, 8), Cursor = Locked ? null : Cursors.Hand };
+                cellContent.Children.Add(Ui.M(Ui.Muted(p is null ? Loc.S("не поставлена") : Loc.S("поставлена"), 12), 8, 5, 0, 0));
+                Border cell = new() { Child = cellContent, Padding = new Thickness(8, 5, 10, 5), CornerRadius = new CornerRadius(10), BorderThickness = new Thickness(active ? 2 : 1), Margin = new Thickness(0, 0, 8, 8), Cursor = Locked ? null : Cursors.Hand };
                 cell.SetResourceReference(Border.BorderBrushProperty, active ? "Accent" : "Line");
                 cell.SetResourceReference(Border.BackgroundProperty, active ? "AccentSoft" : "Surface");
                 AutomationProperties.SetName(cell, Loc.F("Метка {0}: {1}", i + 1, name));
@@ -465,7 +465,7 @@ public sealed partial class QuestionPanel
                     {
                         Button clear = Ui.Btn("✕", () => { _s.SetPin(Q.Id, idx, n, null, null); cur = idx; DrawDots(); DrawLegend(); Changed(); }, "ghost", Loc.S("Убрать метку"));
                         clear.Padding = new Thickness(6, 0, 6, 0); clear.Margin = new Thickness(6, 0, 0, 0);
-                        cellB.Children.Add(clear);
+                        cellContent.Children.Add(clear);
                     }
                 }
                 row.Children.Add(cell);
