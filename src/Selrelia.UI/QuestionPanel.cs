@@ -566,7 +566,7 @@ public sealed partial class QuestionPanel
             // Цифры 1..9, главная и цифровая, выбирают метку.
             if (e.Key is >= Key.D1 and <= Key.D9 or >= Key.NumPad1 and <= Key.NumPad9)
             {
-                int want = (int)e.Key >= (int)Key.NumPad1 ? (int)e.Key - (int)Key.NumPad1 : (int)e.Key - (int)Key.D1;
+                int want = e.Key >= Key.NumPad1 ? e.Key - Key.NumPad1 : e.Key - Key.D1;
                 if (want < n) { cur = want; DrawDots(); DrawLegend(); e.Handled = true; }
                 return;
             }
