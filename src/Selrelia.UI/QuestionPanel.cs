@@ -215,7 +215,7 @@ public sealed partial class QuestionPanel
         try
         {
             FileInfo fi = new(dlg.FileName);
-            if (fi.Length > 10L * 1024 * 1024) { Ui.Err(Loc.F("Файл больше {0} МБ.", 10L)); return; }
+            if (fi.Length > Limits.MaxMediaBytes) { Ui.Err(Loc.F("Файл больше {0} МБ.", 10L)); return; }
             _s.AddAttachment(Q.Id, File.ReadAllBytes(dlg.FileName), fi.Name);
             RefreshAttach(); Changed();
         }
