@@ -178,8 +178,7 @@ public class PlayerView : UserControl
             bool ans = _s.IsAnswered(id), flag = _s.S.Flagged.Contains(id), cur = i == _vi;
             bool skip = _s.Answer(id)?.Skipped == true;
             // заметные состояния без подсказок: номер(⚑)
-            int num = i + 1;
-            b.Content = num + (flag ? "⚑" : "");
+            b.Content = (i + 1) + (flag ? "⚑" : "");
             b.SetResourceReference(Button.BackgroundProperty, ans ? "Accent" : "Surface");
             b.SetResourceReference(Button.ForegroundProperty, ans ? "AccentInk" : "Ink");
             b.SetResourceReference(Button.BorderBrushProperty, cur ? "Ink" : flag ? "Warn" : skip ? "Err" : "Line");

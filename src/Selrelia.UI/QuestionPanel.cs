@@ -116,18 +116,17 @@ public sealed partial class QuestionPanel
                 if (isCorrect) { border.SetResourceReference(Border.BackgroundProperty, "OkSoft"); border.SetResourceReference(Border.BorderBrushProperty, "Ok"); }
                 else if (pickedWrong) { border.SetResourceReference(Border.BackgroundProperty, "ErrSoft"); border.SetResourceReference(Border.BorderBrushProperty, "Err"); }
             }
-            string idc = id; ToggleButton captured = item;
-            item.Checked += (_, _) => { if (!Locked) { _s.SetChoice(Q.Id, idc, true, !multi); Changed(); } };
-            item.Unchecked += (_, _) => { if (!Locked && multi) { _s.SetChoice(Q.Id, idc, false, false); Changed(); } };
+            item.Checked += (_, _) => { if (!Locked) { _s.SetChoice(Q.Id, id, true, !multi); Changed(); } };
+            item.Unchecked += (_, _) => { if (!Locked && multi) { _s.SetChoice(Q.Id, id, false, false); Changed(); } };
             item.IsEnabled = !Locked;
 
             // Вся строка — одна цель: человек целится в прямоугольник, а не в кружок.
             border.MouseLeftButtonUp += (_, e) =>
             {
                 if (e.OriginalSource is ToggleButton || Locked) return;
-                if (multi) captured.IsChecked = !captured.IsChecked;
-                else captured.IsChecked = true;
-                captured.Focus();
+                if (multi) item.IsChecked = !item.IsChecked;
+                else item.IsChecked = true;
+                item.Focus();
             };
 
             Root.Children.Add(border);
@@ -248,12 +247,11 @@ public sealed partial class QuestionPanel
                 int ix = rights.FindIndex(x => x.id == pick);
                 if (ix >= 0) current = ix + 1;
             }
-            var leftCopy = left;
             ComboBox cb = Ui.Combo(options, current);
             cb.Margin = new Thickness(0, 4, 0, 4);
             cb.IsEnabled = !Locked;
             AutomationProperties.SetName(cb, Loc.S("Соответствие для: ") + left.Left);
-            cb.SelectionChanged += (_, _) => { if (!Locked) { _s.SetMatch(Q.Id, leftCopy.Id, cb.SelectedIndex <= 0 ? null : rights[cb.SelectedIndex - 1].id); Changed(); } };
+            cb.SelectionChanged += (_, _) => { if (!Locked) { _s.SetMatch(Q.Id, left.Id, cb.SelectedIndex <= 0 ? null : rights[cb.SelectedIndex - 1].id); Changed(); } };
             Grid.SetRow(cb, row); Grid.SetColumn(cb, 1); g.Children.Add(cb);
             FocusTarget ??= cb;
             row++;
