@@ -155,9 +155,9 @@ public sealed class TmClient : IDisposable
     {
         var i = await Get<ServerInfo>("api/v1/info", ct);
         Skew = i.Time - DateTime.UtcNow;
-        if (i.MinClientApi > 1)
-            throw new ClientException(ErrorKind.Incompatible, Loc.F("Сервер требует более новую версию программы (API {0}, у вас {1}). Обновите Тестограф.", i.MinClientApi, 1), "incompatible");
-        if (i.ApiVersion < 1)
+        if (i.MinClientApi > Api.Version)
+            throw new ClientException(ErrorKind.Incompatible, Loc.F("Сервер требует более новую версию программы (API {0}, у вас {1}). Обновите Тестограф.", i.MinClientApi, Api.Version), "incompatible");
+        if (i.ApiVersion < Api.Version)
             throw new ClientException(ErrorKind.Incompatible, Loc.F("Сервер слишком старый (API {0}). Попросите администратора обновить сервер.", i.ApiVersion), "incompatible");
         Info = i;
         return i;
