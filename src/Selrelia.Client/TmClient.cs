@@ -52,7 +52,7 @@ public sealed class TmClient : IDisposable
             return await _http.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, ct);
         }
         catch (HttpRequestException ex) { throw Classify(ex); }
-        catch (TaskCanceledException ex) when (!ct.IsCancellationRequested)
+        catch (TaskCanceledException) when (!ct.IsCancellationRequested)
         { throw new ClientException(ErrorKind.Timeout, Loc.S("Сервер не отвечает (истекло время ожидания). Проверьте соединение — ответы сохранены на этом компьютере.")); }
     }
 
@@ -146,7 +146,7 @@ public sealed class TmClient : IDisposable
     {
         HttpContent? c = body == null ? null : new StringContent(Json.Ser(body), Encoding.UTF8, "application/json");
         using var r = await Send(m, path, c);
-        if (!r.IsSuccessStatusCode) { var errBody = await r.Content.ReadAsByteArrayAsync(); throw FromError(r, errBody); }
+        if (!r.IsSuccessStatusCode) throw FromError(r, await r.Content.ReadAsByteArrayAsync());
     }
 
     // ------------------ ученик ------------------
@@ -221,7 +221,7 @@ public sealed class TmClient : IDisposable
         using var req = new HttpRequestMessage(HttpMethod.Get, path);
         if (Token != null) req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", Token);
         using var r = await _http.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, ct);
-        if (!r.IsSuccessStatusCode) { var body = await r.Content.ReadAsByteArrayAsync(ct); throw FromError(r, body); }
+        if (!r.IsSuccessStatusCode) throw FromError(r, await r.Content.ReadAsByteArrayAsync(ct));
         using var s = await r.Content.ReadAsStreamAsync(ct);
         using var sr = new StreamReader(s);
         string? ev = null;
@@ -230,7 +230,7 @@ public sealed class TmClient : IDisposable
             var line = await sr.ReadLineAsync(ct);
             if (line == null) break;
             if (line.StartsWith("event:")) ev = line[6..].Trim();
-            else if (line.StartsWith("data:") && ev != null) { onEvent(ev!, line[5..].Trim()); ev = null; }
+            else if (line.StartsWith("data:") && ev != null) { onEvent(ev, line[5..].Trim()); ev = null; }
         }
     }
 
@@ -403,8 +403,7 @@ public sealed class TmClient : IDisposable
     /// приходит в ответе.</summary>
     public async Task<string?> CreateTeacherAsync(string orgId, string login, string name, string? password)
     {
-        var body = new { org = orgId, login, name, password };
-        var j = await Run<JsonElement>(HttpMethod.Post, "api/v1/admin/teachers", body, default);
+        var j = await Run<JsonElement>(HttpMethod.Post, "api/v1/admin/teachers", new { org = orgId, login, name, password }, default);
         return j.TryGetProperty("password", out var p) && p.ValueKind == JsonValueKind.String ? p.GetString() : null;
     }
 
