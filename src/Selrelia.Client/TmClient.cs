@@ -207,7 +207,7 @@ public sealed class TmClient : IDisposable
         return await ReadAs<AttachmentRef>(r);
     }
 
-    public async Task<byte[]?> MediaAsync(string id)
+    public async Task<byte[]> MediaAsync(string id)
     {
         using var r = await Send(HttpMethod.Get, "api/v1/play/media/" + id);
         var body = await r.Content.ReadAsByteArrayAsync();
