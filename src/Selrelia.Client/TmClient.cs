@@ -14,7 +14,7 @@ namespace Selrelia.Client;
 
 /// <summary>
 /// Клиент API сетевого режима. Соединения выборочно закрытого узла обёрнуты в понятные
-/// ошибки: пользователь никогда не видит «ConnectionResetException»/stack trace, а видит
+/// ошибки: пользователь никогда не видит «HttpRequestException»/stack trace, а видит
 /// одну фразу «нет связи — ответы сохранены, мы их отправим позже».
 /// </summary>
 public sealed class TmClient : IDisposable
