@@ -9,7 +9,7 @@ public enum RetakeRule { All, First, Last, Best }
 
 public static class AnalyticsEngine
 {
-    /// <summary>R2.2 · R6 · Аналитика по публикации и попыткам. Правило пересдач по участнику.
+    /// <summary>Аналитика по публикации и попыткам. Правило пересдач по участнику.
     /// Средний/медианный балл — по всем учтённым попыткам, включая ожидающие проверки; доля зачётов — по проверенным.
     /// pubResolver — публикация по хешу для попыток других версий; passOverride — порог сессии (null — из публикации).</summary>
     public static AnalyticsResult Compute(Publication fullPub, IEnumerable<AttemptRecord> recs, AnalyticsFilter f,
@@ -150,7 +150,7 @@ public static class AnalyticsEngine
     public static void WriteCsv(string path, IEnumerable<string[]> rows, char delim = ';')
         => File.WriteAllText(path, Csv(rows, delim), new UTF8Encoding(true));
 
-    /// <summary>Таблица «по попыткам» (ТЗ 6.3.6). includeNames=false — обезличенный экспорт: участники видны только по коду.</summary>
+    /// <summary>Таблица «по попыткам». includeNames=false — обезличенный экспорт: участники видны только по коду.</summary>
     public static List<string[]> AttemptsTable(AnalyticsResult a, bool includeNames = true)
     {
         var rows = new List<string[]>
@@ -170,7 +170,7 @@ public static class AnalyticsEngine
         return rows;
     }
 
-    /// <summary>Таблица «по вопросам» (ТЗ 6.3.7).</summary>
+    /// <summary>Таблица «по вопросам».</summary>
     public static List<string[]> QuestionsTable(AnalyticsResult a)
     {
         var rows = new List<string[]>
