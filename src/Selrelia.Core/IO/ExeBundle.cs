@@ -51,7 +51,7 @@ public static class ExeBundle
         fs.ReadExactly(tail);
         if (!tail.AsSpan(8).SequenceEqual(Magic)) return null;
         var len = BitConverter.ToInt64(tail, 0);
-        if (len <= 0 || len > fs.Length - 24 || len > 256L * 1024 * 1024) return null;
+        if (len <= 0 || len > fs.Length - 24 || len > Limits.MaxPackageBytes) return null;
         fs.Seek(-24 - len, SeekOrigin.End);
         var data = new byte[len];
         fs.ReadExactly(data);

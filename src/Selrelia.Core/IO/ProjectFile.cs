@@ -31,7 +31,7 @@ public static class Zip
     /// is a zip-bomb.
     public static void CheckArchive(ZipArchive zip, long maxTotal)
     {
-        if (zip.Entries.Count > 3000)
+        if (zip.Entries.Count > Limits.MaxEntries)
             throw new FormatException2(Loc.S("Слишком много файлов в архиве."));
         long total = 0;
         foreach (var e in zip.Entries)
@@ -94,7 +94,7 @@ public class ProjectFile
     public MediaRef AddMedia(byte[] data, string name)
     {
         if (data.Length == 0) throw new FormatException2(Loc.S("Файл пустой."), name);
-        if (data.Length > 10 * 1024 * 1024)
+        if (data.Length > Limits.MaxMediaBytes)
             throw new FormatException2(Loc.F("Изображение больше {0} МБ.", new object[] { 10L }), name);
         var (mime, _) = ImageSniffer.Detect(data)
             ?? throw new FormatException2(Loc.S("Допустимы только изображения PNG, JPEG, GIF, BMP, WebP."), name);
@@ -198,11 +198,11 @@ public class ProjectFile
     {
         var info = new FileInfo(path);
         if (!info.Exists) throw new FormatException2(Loc.S("Файл не найден."), path);
-        if (info.Length > 400L * 1024 * 1024) throw new FormatException2(Loc.S("Файл проекта слишком большой."), path);
+        if (info.Length > Limits.MaxProjectBytes) throw new FormatException2(Loc.S("Файл проекта слишком большой."), path);
         try
         {
             using var zip = ZipFile.OpenRead(path);
-            Zip.CheckArchive(zip, 400L * 1024 * 1024);
+            Zip.CheckArchive(zip, Limits.MaxProjectBytes);
             var pf = new ProjectFile { Path = path };
             zip.GetEntry("meta.json"); // may be missing in old files - not fatal
             var proj = zip.GetEntry("project.json")
@@ -321,12 +321,12 @@ public static class PackageIO
 
     public static ExePayload Read(byte[] data)
     {
-        if (data.Length > 256L * 1024 * 1024)
+        if (data.Length > Limits.MaxPackageBytes)
             throw new FormatException2(Loc.S("Пакет слишком большой."));
         try
         {
             using var zip = new ZipArchive(new MemoryStream(data), ZipArchiveMode.Read);
-            Zip.CheckArchive(zip, 256L * 1024 * 1024);
+            Zip.CheckArchive(zip, Limits.MaxPackageBytes);
             if (zip.GetEntry("manifest.json") == null)
                 throw new FormatException2(Loc.S("Нет manifest.json — это не пакет публикации."));
             var pub = Json.De<Publication>(Zip.Read(
@@ -342,7 +342,7 @@ public static class PackageIO
             {
                 if (!System.Text.RegularExpressions.Regex.IsMatch(e.Name, "^[A-Za-z0-9_]{1,40}$"))
                     throw new FormatException2(Loc.S("Недопустимое имя ресурса."), e.FullName);
-                if (e.Length > 10L * 1024 * 1024)
+                if (e.Length > Limits.MaxMediaBytes)
                     throw new FormatException2(Loc.S("Ресурс слишком большой."), e.FullName);
                 var bytes = Zip.Read(e);
                 if (ImageSniffer.Detect(bytes) == null)

@@ -139,12 +139,12 @@ public static class ResultIO
 
     public static (ResultPackage Package, Dictionary<string, byte[]> Attachments) Read(byte[] data, string? fileName = null)
     {
-        if (data.Length > 150L * 1024 * 1024)
+        if (data.Length > Limits.MaxResultBytes)
             throw new FormatException2(Loc.S("Файл результата слишком большой."), fileName);
         try
         {
             using var zip = new ZipArchive(new MemoryStream(data), ZipArchiveMode.Read);
-            Zip.CheckArchive(zip, 150L * 1024 * 1024);
+            Zip.CheckArchive(zip, Limits.MaxResultBytes);
             var entry = zip.GetEntry("result.json") ?? throw new FormatException2(Loc.S("Нет result.json — это не файл результата."), fileName);
             var r = Json.De<ResultPackage>(Zip.Read(entry)) ?? throw new FormatException2(Loc.S("result.json повреждён."), fileName);
             if (r.Format != "tmres") throw new FormatException2(Loc.S("Неизвестный формат файла."), fileName);
@@ -156,10 +156,10 @@ public static class ResultIO
             var count = 0;
             foreach (var e in zip.Entries.Where(e => e.FullName.StartsWith("attachments/") && e.Name.Length > 0))
             {
-                if (++count > 100) throw new FormatException2(Loc.S("Слишком много вложений."), fileName);
+                if (++count > Limits.MaxAttachmentsPerResult) throw new FormatException2(Loc.S("Слишком много вложений."), fileName);
                 var m = AttName.Match(e.FullName);
                 if (!m.Success) throw new FormatException2(Loc.S("Недопустимое имя вложения."), e.FullName);
-                if (e.Length > 10L * 1024 * 1024) throw new FormatException2(Loc.S("Вложение больше допустимого размера."), e.FullName);
+                if (e.Length > Limits.MaxMediaBytes) throw new FormatException2(Loc.S("Вложение больше допустимого размера."), e.FullName);
                 var bytes = Zip.Read(e);
                 if (ImageSniffer.Detect(bytes) is null)
                     throw new FormatException2(Loc.S("Вложение не является допустимым изображением."), e.FullName);

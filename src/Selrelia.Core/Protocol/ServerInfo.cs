@@ -7,8 +7,8 @@ namespace Selrelia.Core.Protocol
     public class ServerInfo
     {
         public string Name { get; set; } = "";
-        public int ApiVersion { get; set; } = 1;
-        public int MinClientApi { get; set; } = 1;
+        public int ApiVersion { get; set; } = Api.Version;
+        public int MinClientApi { get; set; } = Api.MinClientVersion;
         public string ServerVersion { get; set; } = "1.0.0";
         public DateTime Time { get; set; } = DateTime.UtcNow;
         public CaptchaInfo Captcha { get; set; } = new CaptchaInfo();
