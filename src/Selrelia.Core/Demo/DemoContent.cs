@@ -140,7 +140,6 @@ public static class DemoContent
 
     public static ProjectFile Module(ProjectFile test, Func<string, byte[]> img)
     {
-        var src = test;
         var pf = ProjectFile.NewTest("Модуль: первые шаги в Windows 11");
         var p = pf.Project; p.Kind = ProjectKind.Module;
         p.Description = "Короткий учебный модуль: объяснения, пример со скриншотом, упражнения, мини-тест и итоговая проверка.";
@@ -150,7 +149,7 @@ public static class DemoContent
         var m1 = pf.AddMedia(img("settings"), "settings.png");
 
         Question get(string text, string? topic = null) =>
-            CloneModuleQuestion(src.Project.Questions.First(q => q.Text.StartsWith(text)), src, pf, topic);
+            CloneModuleQuestion(test.Project.Questions.First(q => q.Text.StartsWith(text)), test, pf, topic);
 
         var q_desktop = get("Как называется полоса значков");
         var q_taskmgr = get("Какая комбинация клавиш открывает диспетчер");

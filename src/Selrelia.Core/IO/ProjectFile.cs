@@ -95,7 +95,7 @@ public class ProjectFile
     {
         if (data.Length == 0) throw new FormatException2(Loc.S("Файл пустой."), name);
         if (data.Length > Limits.MaxMediaBytes)
-            throw new FormatException2(Loc.F("Изображение больше {0} МБ.", new object[] { 10L }), name);
+            throw new FormatException2(Loc.F("Изображение больше {0} МБ.", 10L), name);
         var (mime, _) = ImageSniffer.Detect(data)
             ?? throw new FormatException2(Loc.S("Допустимы только изображения PNG, JPEG, GIF, BMP, WebP."), name);
         var sha = Ids.Sha256Hex(data);
@@ -155,7 +155,7 @@ public class ProjectFile
         };
         pub.Hash = StudentView.ComputeHash(snapshot);
         Publications.Add(pub);
-        SaveVersion(Loc.F("Публикация v{0}", new object[] { verNo }) + (string.IsNullOrWhiteSpace(notes) ? "" : ": " + notes));
+        SaveVersion(Loc.F("Публикация v{0}", verNo) + (string.IsNullOrWhiteSpace(notes) ? "" : ": " + notes));
         return pub;
     }
 
@@ -212,7 +212,7 @@ public class ProjectFile
             if (pf.Project.SchemaVersion > 1)
                 throw new FormatException2(
                     Loc.F("Проект создан более новой версией программы (схема {0}). " +
-                    "Обновите программу.", new object[] { pf.Project.SchemaVersion }), path);
+                    "Обновите программу.", pf.Project.SchemaVersion), path);
             foreach (var e in zip.Entries)
             {
                 if (e.FullName.StartsWith("media/") && e.Name.Length > 0)
@@ -334,7 +334,7 @@ public static class PackageIO
                       ) ?? throw new FormatException2(Loc.S("publication.json повреждён."));
             if (pub.Project.SchemaVersion > 1)
                 throw new FormatException2(Loc.F("Публикация создана более новой версией (схема {0}).",
-                    new object[] { pub.Project.SchemaVersion }));
+                    pub.Project.SchemaVersion));
             var payload = new ExePayload { Publication = pub };
             var cfge = zip.GetEntry("exe.json");
             if (cfge != null) payload.Config = Json.De<ExeConfig>(Zip.Read(cfge)) ?? new ExeConfig();

@@ -198,8 +198,7 @@ public sealed class PlaySession
     {
         if (Finished) throw new InvalidOperationException(Loc.S("Попытка уже сдана."));
         S.Answers.Remove(qid); S.PendingQuestions.Add(qid);
-        var empty = new AnswerData { QuestionId = qid, Seq = ++S.Seq };
-        S.Answers[qid] = empty;
+        S.Answers[qid] = new AnswerData { QuestionId = qid, Seq = ++S.Seq };
         Touch();
     }
     public void ToggleFlag(string qid) { if (!S.Flagged.Remove(qid)) S.Flagged.Add(qid); Touch(); }
