@@ -622,7 +622,7 @@ public sealed class EditorPage : IPage
                 Mark();
                 Refresh();
             }
-            catch (FormatException2 ex) { Err(ex.Reason + (ex.Where is null ? "" : "\n" + ex.Where), Loc.S("Изображение"), _w); }
+            catch (InvalidFileException ex) { Err(ex.Reason + (ex.Where is null ? "" : "\n" + ex.Where), Loc.S("Изображение"), _w); }
         }
         Refresh();
         return Field(label, host);
@@ -879,7 +879,7 @@ public sealed class EditorPage : IPage
                 Mark();
                 return true;
             }
-            catch (Exception ex) when (ex is FormatException2 or IOException)
+            catch (Exception ex) when (ex is InvalidFileException or IOException)
             {
                 Err(ex.Message, Loc.S("Изображение"), _w);
             }
@@ -887,7 +887,7 @@ public sealed class EditorPage : IPage
         else if (Clipboard.ContainsImage())
         {
             try { set(PF.AddMedia(ToPng(Clipboard.GetImage()), Loc.S("вариант.png")).Id); Mark(); return true; }
-            catch (FormatException2 ex) { Err(ex.Reason, Loc.S("Изображение"), _w); }
+            catch (InvalidFileException ex) { Err(ex.Reason, Loc.S("Изображение"), _w); }
         }
         else if (id is not null && Ask(Loc.S("Убрать картинку варианта?"), Loc.S("Картинка"), _w))
         {
@@ -1308,7 +1308,7 @@ public sealed class EditorPage : IPage
                             Mark();
                             tb();
                         }
-                        catch (Exception ex) when (ex is FormatException2 or IOException)
+                        catch (Exception ex) when (ex is InvalidFileException or IOException)
                         {
                             Err(ex.Message, Loc.S("Изображение"), _w);
                         }

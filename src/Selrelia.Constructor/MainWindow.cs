@@ -214,7 +214,7 @@ public sealed class MainWindow : Window
             copy.Save(dlg.FileName);
             Toast.Info(Loc.S("Копия теста сохранена"));
         }
-        catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is FormatException2)
+        catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is InvalidFileException)
         {
             Ui.Err(Loc.S("Не удалось создать копию: ") + ex.Message, owner: this);
         }
@@ -269,7 +269,7 @@ public sealed class MainWindow : Window
             Editor.Load();
             Show("editor");
         }
-        catch (FormatException2 ex) { Ui.Err(Loc.F("Не удалось открыть проект.\n{0}\n{1}", ex.Reason, ex.Where), Loc.S("Открытие проекта"), this); }
+        catch (InvalidFileException ex) { Ui.Err(Loc.F("Не удалось открыть проект.\n{0}\n{1}", ex.Reason, ex.Where), Loc.S("Открытие проекта"), this); }
         catch (IOException ex) { Ui.Err(Loc.S("Не удалось прочитать файл: ") + ex.Message, Loc.S("Открытие проекта"), this); }
     }
 

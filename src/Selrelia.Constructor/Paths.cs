@@ -93,7 +93,7 @@ public sealed class Workspace
     public bool TryRestoreDraft(string path)
     {
         try { var f = CIo.ProjectFile.Load(path); var draft = System.IO.Path.Combine(Paths.Drafts, f.Project.Id + ".tmproj"); return System.IO.File.Exists(draft) && System.IO.File.GetLastWriteTimeUtc(draft) > System.IO.File.GetLastWriteTimeUtc(path); }
-        catch (CIo.FormatException2) { return false; }
+        catch (CIo.InvalidFileException) { return false; }
     }
     public void OpenDraftOf(string path)
     {

@@ -73,7 +73,7 @@ public sealed class BulkImportWindow : DialogBase{
             if (q.ImageId?.StartsWith("@") == true) {
                 string name = q.ImageId.Substring(1); q.ImageId = null;
                 string? path = _imageDir == null ? null : Directory.EnumerateFiles(_imageDir).FirstOrDefault(p => string.Equals(Path.GetFileName(p.ToString()), name, StringComparison.OrdinalIgnoreCase));
-                if (path != null) { try { q.ImageId = f.AddMedia(File.ReadAllBytes(path), path).Id; } catch (Exception ex) when (ex is Selrelia.Core.IO.FormatException2 || ex is System.IO.IOException) { missing.Add(name + ": " + ex.Message); } }
+                if (path != null) { try { q.ImageId = f.AddMedia(File.ReadAllBytes(path), path).Id; } catch (Exception ex) when (ex is Selrelia.Core.IO.InvalidFileException || ex is System.IO.IOException) { missing.Add(name + ": " + ex.Message); } }
                 else missing.Add(name + Loc.S(" (файл не найден)"));
             }
             if (!string.IsNullOrEmpty(q.CaseId) && _w.WS.P.Cases.All(c => c.Id != q.CaseId)) { var blk = new Selrelia.Core.Model.CaseBlock { Id = q.CaseId, Title = q.CaseId }; _w.WS.P.Cases.Add(blk); }

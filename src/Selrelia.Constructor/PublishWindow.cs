@@ -222,7 +222,7 @@ public sealed class PublishWindow : DialogBase
             Process.Start(new ProcessStartInfo("explorer.exe", "/select,\"" + result + "\"") { UseShellExecute = true });
             Msg(Loc.F("Готово: {0}\nРазмер {1:0.#} МБ. Это один самодостаточный файл: работает без конструктора, без сети и без установленного .NET.\n\n", result, size) + (_kind == "control" ? Loc.S("Контрольная: ключа ответов в файле нет. Результаты участников (.tmres) импортируйте на вкладке «Результаты».") : Loc.S("Тренировка: ответы находятся внутри файла.")), Loc.S("Экспорт EXE"), this);
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or FormatException2)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidFileException)
         { Err(Loc.S("Не удалось создать файл: ") + ex.Message + (ex is IOException ? Loc.S("\nПроверьте свободное место на диске и права доступа к папке.") : ""), Loc.S("Экспорт"), this); }
     }
 }

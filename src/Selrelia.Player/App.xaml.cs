@@ -32,7 +32,7 @@ public partial class App : Application
             if (data == null) { Fail(Loc.S("В этой программе нет теста. Запускайте файл .exe, который выдал преподаватель (экспорт из конструктора Тестографа).")); return; }
             pkg = PackageIO.Read(data);
         }
-        catch (FormatException2 fx) { Fail(Loc.S("Тест внутри программы повреждён: ") + fx.Reason); return; }
+        catch (InvalidFileException fx) { Fail(Loc.S("Тест внутри программы повреждён: ") + fx.Reason); return; }
         catch (IOException ix) { Fail(Loc.S("Не удалось прочитать файл: ") + ix.Message); return; }
         // язык проекта (auto — системный), если --lang не задан; у «invite» в пакете только данные входа
         if (li < 0 && pkg.Config.Kind != "invite") { Loc.Lang = Loc.Resolve(pkg.Publication.Project.Language); Loc.ApplyUiCulture(); }

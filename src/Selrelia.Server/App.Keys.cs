@@ -225,7 +225,7 @@ public partial class App
         ResultPackage r;
         Dictionary<string, byte[]> atts;
         try { (r, atts) = ResultIO.Read(data); }
-        catch (Selrelia.Core.IO.FormatException2 e) { throw new ApiException(400, "bad_result", "Файл результата не принят: " + e.Reason); }
+        catch (Selrelia.Core.IO.InvalidFileException e) { throw new ApiException(400, "bad_result", "Файл результата не принят: " + e.Reason); }
         if (string.IsNullOrEmpty(r.ExportId) || !CryptographicOperations.FixedTimeEquals(
                 Encoding.ASCII.GetBytes(r.ComputeSeal(SealKeyFor(s.Id, r.ExportId))),
                 Encoding.ASCII.GetBytes((r.Seal ?? "").ToLowerInvariant())))

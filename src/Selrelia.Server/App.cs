@@ -99,7 +99,7 @@ public partial class App
         CheckDisk();
         ExePayload pkg;
         try { pkg = PackageIO.Read(data); }
-        catch (FormatException2 ex) { throw new ApiException(400, "bad_package", "Пакет не принят: " + ex.Reason); }
+        catch (InvalidFileException ex) { throw new ApiException(400, "bad_package", "Пакет не принят: " + ex.Reason); }
         if (pkg.Publication.StudentView) throw new ApiException(400, "student_view", "Нужна полная публикация (с ключом ответов), а не ученическая версия.");
         var lic = LicenseFor(u.OrgId);
         if (pkg.Publication.Project.Questions.Count > lic.Effective.MaxQuestions)

@@ -202,7 +202,7 @@ public sealed partial class QuestionPanel
             _s.AddAttachment(Q.Id, png, $"clipboard-{DateTime.Now:HHmmss}.png");
             RefreshAttach(); Changed(); return true;
         }
-        catch (FormatException2 ex) { Ui.Err(ex.Reason); return false; }
+        catch (InvalidFileException ex) { Ui.Err(ex.Reason); return false; }
         catch (Exception ex) when (ex is System.Runtime.InteropServices.ExternalException or InvalidOperationException)
         { Ui.Err(Loc.S("Не удалось прочитать буфер обмена: ") + ex.Message); return false; }
     }
@@ -218,7 +218,7 @@ public sealed partial class QuestionPanel
             _s.AddAttachment(Q.Id, File.ReadAllBytes(dlg.FileName), fi.Name);
             RefreshAttach(); Changed();
         }
-        catch (FormatException2 ex) { Ui.Err(ex.Reason); }
+        catch (InvalidFileException ex) { Ui.Err(ex.Reason); }
         catch (IOException ex) { Ui.Err(Loc.S("Не удалось прочитать файл: ") + ex.Message); }
     }
 

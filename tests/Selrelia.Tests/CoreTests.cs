@@ -43,7 +43,7 @@ public class CoreTests
         Assert.Equal(Img("pic"), back.GetMedia(m.Id));
         Assert.Equal(pub.Hash, back.Publications.Single().Hash);
         Assert.Equal(pf.Versions.Count, back.Versions.Count);
-        Assert.Throws<FormatException2>(() => pf.AddMedia(new byte[] { 1, 2, 3 }, "x.txt"));
+        Assert.Throws<InvalidFileException>(() => pf.AddMedia(new byte[] { 1, 2, 3 }, "x.txt"));
     }
 
     [Fact]
@@ -137,7 +137,7 @@ public class CoreTests
         Assert.Equal("control", read.Config.Kind);
         Assert.Equal(pf.MediaFor(pub).Count, read.Media.Count);
         Assert.Equal(100 + pkg.Length + 24, new FileInfo(exe).Length);
-        Assert.Throws<FormatException2>(() => PackageIO.Read(new byte[] { 1, 2, 3 }));
+        Assert.Throws<InvalidFileException>(() => PackageIO.Read(new byte[] { 1, 2, 3 }));
     }
 
     [Fact]

@@ -67,7 +67,7 @@ public class PlayerTests
         // публикация, изменённая после выпуска, не открывается
         pub.Project.Questions[0].Choices[1].Correct = true;
         ExeBundle.Build(stub, again, PackageIO.Write(pub, pf.MediaFor(pub), cfg));
-        Assert.Throws<FormatException2>(() => PackageIO.Read(ExeBundle.ReadPayload(again)!));
+        Assert.Throws<InvalidFileException>(() => PackageIO.Read(ExeBundle.ReadPayload(again)!));
     }
 
     [Fact]

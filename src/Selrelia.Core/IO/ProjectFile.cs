@@ -9,7 +9,7 @@ namespace Selrelia.Core.IO;
 
 /// Thrown for any defect of an input/project/package file
 /// (a user error, not a crash)
-public class FormatException2(string reason, string? where = null)
+public class InvalidFileException(string reason, string? where = null)
     : Exception(where == null ? reason : $"{reason} ({where})")
 {
     public string Reason { get; } = reason;
@@ -32,16 +32,16 @@ public static class Zip
     public static void CheckArchive(ZipArchive zip, long maxTotal)
     {
         if (zip.Entries.Count > Limits.MaxEntries)
-            throw new FormatException2(Loc.S("Слишком много файлов в архиве."));
+            throw new InvalidFileException(Loc.S("Слишком много файлов в архиве."));
         long total = 0;
         foreach (var e in zip.Entries)
         {
             var n = e.FullName;
             if (n.Contains("..") || n.StartsWith("/") || n.StartsWith("\\") || n.Contains(':') || n.Contains('\\'))
-                throw new FormatException2(Loc.S("Недопустимый путь внутри файла."), n);
+                throw new InvalidFileException(Loc.S("Недопустимый путь внутри файла."), n);
             total += e.Length;
             if (total > maxTotal)
-                throw new FormatException2(Loc.S("Содержимое файла слишком велико."));
+                throw new InvalidFileException(Loc.S("Содержимое файла слишком велико."));
         }
     }
 }
@@ -93,11 +93,11 @@ public class ProjectFile
     /// content-addressed: the same image added twice is stored once.
     public MediaRef AddMedia(byte[] data, string name)
     {
-        if (data.Length == 0) throw new FormatException2(Loc.S("Файл пустой."), name);
+        if (data.Length == 0) throw new InvalidFileException(Loc.S("Файл пустой."), name);
         if (data.Length > Limits.MaxMediaBytes)
-            throw new FormatException2(Loc.F("Изображение больше {0} МБ.", 10L), name);
+            throw new InvalidFileException(Loc.F("Изображение больше {0} МБ.", 10L), name);
         var (mime, _) = ImageSniffer.Detect(data)
-            ?? throw new FormatException2(Loc.S("Допустимы только изображения PNG, JPEG, GIF, BMP, WebP."), name);
+            ?? throw new InvalidFileException(Loc.S("Допустимы только изображения PNG, JPEG, GIF, BMP, WebP."), name);
         var sha = Ids.Sha256Hex(data);
         var id = "m" + sha[..14];
         // Content-addressed dedupe: the same bytes can be referenced by many questions
@@ -197,8 +197,8 @@ public class ProjectFile
     public static ProjectFile Load(string path)
     {
         var info = new FileInfo(path);
-        if (!info.Exists) throw new FormatException2(Loc.S("Файл не найден."), path);
-        if (info.Length > Limits.MaxProjectBytes) throw new FormatException2(Loc.S("Файл проекта слишком большой."), path);
+        if (!info.Exists) throw new InvalidFileException(Loc.S("Файл не найден."), path);
+        if (info.Length > Limits.MaxProjectBytes) throw new InvalidFileException(Loc.S("Файл проекта слишком большой."), path);
         try
         {
             using var zip = ZipFile.OpenRead(path);
@@ -206,11 +206,11 @@ public class ProjectFile
             var pf = new ProjectFile { Path = path };
             zip.GetEntry("meta.json"); // may be missing in old files - not fatal
             var proj = zip.GetEntry("project.json")
-                       ?? throw new FormatException2(Loc.S("Это не файл проекта: нет project.json."), path);
+                       ?? throw new InvalidFileException(Loc.S("Это не файл проекта: нет project.json."), path);
             pf.Project = Json.De<Project>(Zip.Read(proj))
-                         ?? throw new FormatException2(Loc.S("project.json повреждён."), path);
+                         ?? throw new InvalidFileException(Loc.S("project.json повреждён."), path);
             if (pf.Project.SchemaVersion > 1)
-                throw new FormatException2(
+                throw new InvalidFileException(
                     Loc.F("Проект создан более новой версией программы (схема {0}). " +
                     "Обновите программу.", pf.Project.SchemaVersion), path);
             foreach (var e in zip.Entries)
@@ -238,11 +238,11 @@ public class ProjectFile
         }
         catch (InvalidDataException ex)
         {
-            throw new FormatException2(Loc.S("Файл повреждён или это не проект: ") + ex.Message, path);
+            throw new InvalidFileException(Loc.S("Файл повреждён или это не проект: ") + ex.Message, path);
         }
         catch (JsonException ex)
         {
-            throw new FormatException2(Loc.S("Содержимое файла повреждено: ") + ex.Message, path);
+            throw new InvalidFileException(Loc.S("Содержимое файла повреждено: ") + ex.Message, path);
         }
     }
 
@@ -322,18 +322,18 @@ public static class PackageIO
     public static ExePayload Read(byte[] data)
     {
         if (data.Length > Limits.MaxPackageBytes)
-            throw new FormatException2(Loc.S("Пакет слишком большой."));
+            throw new InvalidFileException(Loc.S("Пакет слишком большой."));
         try
         {
             using var zip = new ZipArchive(new MemoryStream(data), ZipArchiveMode.Read);
             Zip.CheckArchive(zip, Limits.MaxPackageBytes);
             if (zip.GetEntry("manifest.json") == null)
-                throw new FormatException2(Loc.S("Нет manifest.json — это не пакет публикации."));
+                throw new InvalidFileException(Loc.S("Нет manifest.json — это не пакет публикации."));
             var pub = Json.De<Publication>(Zip.Read(
-                          zip.GetEntry("publication.json") ?? throw new FormatException2(Loc.S("Нет publication.json.")))
-                      ) ?? throw new FormatException2(Loc.S("publication.json повреждён."));
+                          zip.GetEntry("publication.json") ?? throw new InvalidFileException(Loc.S("Нет publication.json.")))
+                      ) ?? throw new InvalidFileException(Loc.S("publication.json повреждён."));
             if (pub.Project.SchemaVersion > 1)
-                throw new FormatException2(Loc.F("Публикация создана более новой версией (схема {0}).",
+                throw new InvalidFileException(Loc.F("Публикация создана более новой версией (схема {0}).",
                     pub.Project.SchemaVersion));
             var payload = new ExePayload { Publication = pub };
             var cfge = zip.GetEntry("exe.json");
@@ -341,28 +341,28 @@ public static class PackageIO
             foreach (var e in zip.Entries.Where(e => e.FullName.StartsWith("media/") && e.Name.Length > 0))
             {
                 if (!System.Text.RegularExpressions.Regex.IsMatch(e.Name, "^[A-Za-z0-9_]{1,40}$"))
-                    throw new FormatException2(Loc.S("Недопустимое имя ресурса."), e.FullName);
+                    throw new InvalidFileException(Loc.S("Недопустимое имя ресурса."), e.FullName);
                 if (e.Length > Limits.MaxMediaBytes)
-                    throw new FormatException2(Loc.S("Ресурс слишком большой."), e.FullName);
+                    throw new InvalidFileException(Loc.S("Ресурс слишком большой."), e.FullName);
                 var bytes = Zip.Read(e);
                 if (ImageSniffer.Detect(bytes) == null)
-                    throw new FormatException2(Loc.S("Ресурс не является допустимым изображением."), e.FullName);
+                    throw new InvalidFileException(Loc.S("Ресурс не является допустимым изображением."), e.FullName);
                 var expected = pub.Project.Media.FirstOrDefault(m => m.Id == e.Name);
                 if (expected == null || !string.Equals(expected.Sha256, Ids.Sha256Hex(bytes), StringComparison.OrdinalIgnoreCase))
-                    throw new FormatException2(Loc.S("Контрольная сумма ресурса не совпала — пакет повреждён."), e.FullName);
+                    throw new InvalidFileException(Loc.S("Контрольная сумма ресурса не совпала — пакет повреждён."), e.FullName);
                 payload.Media[e.Name] = bytes;
             }
             if (!pub.StudentView && StudentView.ComputeHash(pub.Project) != pub.Hash)
-                throw new FormatException2(Loc.S("Контрольная сумма публикации не совпала — пакет повреждён."));
+                throw new InvalidFileException(Loc.S("Контрольная сумма публикации не совпала — пакет повреждён."));
             return payload;
         }
         catch (InvalidDataException ex)
         {
-            throw new FormatException2(Loc.S("Файл повреждён: ") + ex.Message);
+            throw new InvalidFileException(Loc.S("Файл повреждён: ") + ex.Message);
         }
         catch (JsonException ex)
         {
-            throw new FormatException2(Loc.S("Содержимое повреждено: ") + ex.Message);
+            throw new InvalidFileException(Loc.S("Содержимое повреждено: ") + ex.Message);
         }
     }
 }

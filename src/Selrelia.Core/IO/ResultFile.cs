@@ -140,42 +140,42 @@ public static class ResultIO
     public static (ResultPackage Package, Dictionary<string, byte[]> Attachments) Read(byte[] data, string? fileName = null)
     {
         if (data.Length > Limits.MaxResultBytes)
-            throw new FormatException2(Loc.S("Файл результата слишком большой."), fileName);
+            throw new InvalidFileException(Loc.S("Файл результата слишком большой."), fileName);
         try
         {
             using var zip = new ZipArchive(new MemoryStream(data), ZipArchiveMode.Read);
             Zip.CheckArchive(zip, Limits.MaxResultBytes);
-            var entry = zip.GetEntry("result.json") ?? throw new FormatException2(Loc.S("Нет result.json — это не файл результата."), fileName);
-            var r = Json.De<ResultPackage>(Zip.Read(entry)) ?? throw new FormatException2(Loc.S("result.json повреждён."), fileName);
-            if (r.Format != "tmres") throw new FormatException2(Loc.S("Неизвестный формат файла."), fileName);
-            if (r.Schema > 1) throw new FormatException2(Loc.F("Файл создан более новой версией программы (схема {0}). Обновите конструктор.", r.Schema), fileName);
+            var entry = zip.GetEntry("result.json") ?? throw new InvalidFileException(Loc.S("Нет result.json — это не файл результата."), fileName);
+            var r = Json.De<ResultPackage>(Zip.Read(entry)) ?? throw new InvalidFileException(Loc.S("result.json повреждён."), fileName);
+            if (r.Format != "tmres") throw new InvalidFileException(Loc.S("Неизвестный формат файла."), fileName);
+            if (r.Schema > 1) throw new InvalidFileException(Loc.F("Файл создан более новой версией программы (схема {0}). Обновите конструктор.", r.Schema), fileName);
             if (string.IsNullOrEmpty(r.PublicationHash) || string.IsNullOrEmpty(r.ResultId))
-                throw new FormatException2(Loc.S("В результате не указана публикация или идентификатор."), fileName);
+                throw new InvalidFileException(Loc.S("В результате не указана публикация или идентификатор."), fileName);
 
             var atts = new Dictionary<string, byte[]>();
             var count = 0;
             foreach (var e in zip.Entries.Where(e => e.FullName.StartsWith("attachments/") && e.Name.Length > 0))
             {
-                if (++count > Limits.MaxAttachmentsPerResult) throw new FormatException2(Loc.S("Слишком много вложений."), fileName);
+                if (++count > Limits.MaxAttachmentsPerResult) throw new InvalidFileException(Loc.S("Слишком много вложений."), fileName);
                 var m = AttName.Match(e.FullName);
-                if (!m.Success) throw new FormatException2(Loc.S("Недопустимое имя вложения."), e.FullName);
-                if (e.Length > Limits.MaxMediaBytes) throw new FormatException2(Loc.S("Вложение больше допустимого размера."), e.FullName);
+                if (!m.Success) throw new InvalidFileException(Loc.S("Недопустимое имя вложения."), e.FullName);
+                if (e.Length > Limits.MaxMediaBytes) throw new InvalidFileException(Loc.S("Вложение больше допустимого размера."), e.FullName);
                 var bytes = Zip.Read(e);
                 if (ImageSniffer.Detect(bytes) is null)
-                    throw new FormatException2(Loc.S("Вложение не является допустимым изображением."), e.FullName);
+                    throw new InvalidFileException(Loc.S("Вложение не является допустимым изображением."), e.FullName);
                 atts[m.Groups[1].Value] = bytes;
             }
             foreach (var a in r.Attachments)
             {
                 if (!atts.TryGetValue(a.Id, out var bytes))
-                    throw new FormatException2(Loc.F("Вложение {0} указано в результате, но отсутствует в файле.", a.Name), fileName);
+                    throw new InvalidFileException(Loc.F("Вложение {0} указано в результате, но отсутствует в файле.", a.Name), fileName);
                 if (!string.IsNullOrEmpty(a.Sha256) && !string.Equals(a.Sha256, Ids.Sha256Hex(bytes), StringComparison.OrdinalIgnoreCase))
-                    throw new FormatException2(Loc.F("Вложение {0} повреждено (контрольная сумма).", a.Name), fileName);
+                    throw new InvalidFileException(Loc.F("Вложение {0} повреждено (контрольная сумма).", a.Name), fileName);
             }
             return (r, atts);
         }
-        catch (InvalidDataException ex) { throw new FormatException2(Loc.S("Файл повреждён: ") + ex.Message, fileName); }
-        catch (JsonException ex) { throw new FormatException2(Loc.S("Содержимое результата повреждено: ") + ex.Message, fileName); }
+        catch (InvalidDataException ex) { throw new InvalidFileException(Loc.S("Файл повреждён: ") + ex.Message, fileName); }
+        catch (JsonException ex) { throw new InvalidFileException(Loc.S("Содержимое результата повреждено: ") + ex.Message, fileName); }
     }
 }
 
@@ -300,7 +300,7 @@ public class ResultStore
             Save(rec);
             report.ResultId = rec.Id;
         }
-        catch (FormatException2 ex) { report.Outcome = ImportOutcome.Failed; report.Message = ex.Reason; }
+        catch (InvalidFileException ex) { report.Outcome = ImportOutcome.Failed; report.Message = ex.Reason; }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         { report.Outcome = ImportOutcome.Failed; report.Message = Loc.S("Не удалось прочитать файл: ") + ex.Message; }
         return report;

@@ -209,11 +209,11 @@ public sealed class PlaySession
     {
         if (Finished) throw new InvalidOperationException(Loc.S("Попытка уже сдана."));
         var q = Pub.Project.Q(qid) ?? throw new ArgumentException(Loc.S("Нет такого вопроса."));
-        if (data.Length == 0) throw new FormatException2(Loc.S("Файл пустой."));
-        if (data.Length > Limits.MaxMediaBytes) throw new FormatException2(Loc.F("Файл больше {0} МБ.", 10L));
-        var sn = ImageSniffer.Detect(data) ?? throw new FormatException2(Loc.S("Допустимы только изображения PNG, JPEG, GIF, BMP, WebP."));
+        if (data.Length == 0) throw new InvalidFileException(Loc.S("Файл пустой."));
+        if (data.Length > Limits.MaxMediaBytes) throw new InvalidFileException(Loc.F("Файл больше {0} МБ.", 10L));
+        var sn = ImageSniffer.Detect(data) ?? throw new InvalidFileException(Loc.S("Допустимы только изображения PNG, JPEG, GIF, BMP, WebP."));
         if (S.Attachments.Count(a => a.QuestionId == qid) >= Math.Max(1, q.MaxAttachments))
-            throw new FormatException2(Loc.F("К этому заданию можно приложить не более {0} файл(ов).", Math.Max(1, q.MaxAttachments)));
+            throw new InvalidFileException(Loc.F("К этому заданию можно приложить не более {0} файл(ов).", Math.Max(1, q.MaxAttachments)));
         var a = new AttachmentRef
         {
             Id = Ids.New(), QuestionId = qid, Name = string.IsNullOrWhiteSpace(name) ? "screenshot." + sn.Ext : Path.GetFileName(name),
