@@ -79,7 +79,7 @@ namespace Selrelia.Core
                 if (line.Length == 0 || line.StartsWith("##")) continue;
                 var p = line.Split('\t');
                 if (p.Length < 3) continue;
-                d[Un(p[0])] = (Un(p[1]), Un(p[2]));
+                d[Unescape(p[0])] = (Unescape(p[1]), Unescape(p[2]));
             }
             return d;
         }
@@ -87,7 +87,7 @@ namespace Selrelia.Core
         // The TSV has no quoting: a real newline or tab inside a string would start
         // a new row, so multi-line text is stored with the two-character escapes
         // \n and \t and decoded here.
-        private static string Un(string s) =>
+        private static string Unescape(string s) =>
             !s.Contains('\\') ? s : s.Replace("\\n", "\n").Replace("\\t", "\t");
 
         /// <summary>Whether a Russian string has a catalog entry at all (debug/tests).</summary>

@@ -55,10 +55,10 @@ public static class DemoContent
         var qpin = new Question { Type = QuestionType.Pins, Text = "Поставьте метки на скриншоте окна «Параметры»: где находится каждый раздел?",
             Topic = "Интерфейс", Difficulty = 2, Points = 3, Scoring = ScoringMode.Partial, ImageId = m1.Id,
             Explanation = "«Система» — первый пункт списка, «Персонализация» — четвёртый, «Центр обновления Windows» — последний." };
-        foreach (var (idx, id) in new[] { (0, "Система"), (3, "Персонализация"), (10, "Центр обновления Windows") })
+        foreach (var (idx, label) in new[] { (0, "Система"), (3, "Персонализация"), (10, "Центр обновления Windows") })
         {
             var d = DemoLayout.NavItem(idx);
-            qpin.Regions.Add(new AreaRegion { X = d.X, Y = d.Y, W = d.W, H = d.H, Label = id });
+            qpin.Regions.Add(new AreaRegion { X = d.X, Y = d.Y, W = d.W, H = d.H, Label = label });
         }
         qs.Add(qpin);
         var qa2 = new Question { Type = QuestionType.Area, Text = "В окне «Проводник» нажмите кнопку создания нового файла или папки.",
@@ -227,8 +227,8 @@ public static class DemoContent
                         case QuestionType.Single:
                         {
                             var correct = q.Choices.First(c => c.Correct).Id;
-                            var w = item.V.Options.Where(o => o != correct).ToList();
-                            play.SetChoice(q.Id, good || w.Count == 0 ? correct : w[rng.Int(w.Count)], true, true);
+                            var wrong = item.V.Options.Where(o => o != correct).ToList();
+                            play.SetChoice(q.Id, good || wrong.Count == 0 ? correct : wrong[rng.Int(wrong.Count)], true, true);
                             break;
                         }
                         case QuestionType.Multiple:
@@ -281,12 +281,12 @@ public static class DemoContent
                     }
                 }
                 play.MarkSubmitted("submitted");
-                var (pkg2, media2) = play.BuildResult(sealKey);
-                pkg2.StartedAt = baseTime.AddMinutes(attempt * 90 + Array.IndexOf(Group, sp) * 2);
-                pkg2.SubmittedAt = pkg2.StartedAt.AddSeconds(420 + rng.Int(900) + (int)((1 - sp.Skill) * 400));
-                pkg2.DurationSec = (int)(pkg2.SubmittedAt - pkg2.StartedAt).TotalSeconds;
-                pkg2.Seal = pkg2.ComputeSeal(sealKey);
-                list.Add((pkg2, media2));
+                var (pkg, attachments) = play.BuildResult(sealKey);
+                pkg.StartedAt = baseTime.AddMinutes(attempt * 90 + Array.IndexOf(Group, sp) * 2);
+                pkg.SubmittedAt = pkg.StartedAt.AddSeconds(420 + rng.Int(900) + (int)((1 - sp.Skill) * 400));
+                pkg.DurationSec = (int)(pkg.SubmittedAt - pkg.StartedAt).TotalSeconds;
+                pkg.Seal = pkg.ComputeSeal(sealKey);
+                list.Add((pkg, attachments));
             }
         }
         return list;

@@ -56,7 +56,7 @@ public static class VariantBuilder
         // — поэтому перебираем варианты, а при неудаче говорим, чего не хватает.
         for (int attempt = 0; attempt < 1500; attempt++)
         {
-            var map = new Rng(setSeed + "#sel" + attempt);
+            var rng = new Rng(setSeed + "#sel" + attempt);
             var remaining = quotas.Select(q => q.Count).ToArray();
             int rest = filler;
             var taken = new List<Unit>();
@@ -82,7 +82,7 @@ public static class VariantBuilder
             if (!ok) throw new SelectionException(Loc.S("Закреплённые вопросы не помещаются в квоты или в общее число вопросов."), null);
 
             var free = units.Where(u => !u.Forced).ToList();
-            map.Shuffle(free);
+            rng.Shuffle(free);
             foreach (var u in free)
             {
                 if (remaining.All(r => r == 0) && rest == 0) break;
@@ -139,20 +139,20 @@ public static class VariantBuilder
         var v = new Variant { SetSeed = setSeed, OrderSeed = orderSeed };
 
         List<Question> chosen;
-        var static_ = new List<Question>();
+        var staticQuestions = new List<Question>();
 
         if (p.Kind == ProjectKind.Module)
         {
             var seen = new HashSet<string>();
             foreach (var s in p.Sections.Where(s => s.Kind != SectionKind.Final))
                 foreach (var id in s.QuestionIds)
-                    if (p.Q(id) is { } q && seen.Add(q.Id)) static_.Add(q);
+                    if (p.Q(id) is { } q && seen.Add(q.Id)) staticQuestions.Add(q);
             chosen = SelectQuestions(p.GradedPool().Where(q => !seen.Contains(q.Id)).ToList(), rules, setSeed);
         }
         else chosen = SelectQuestions(p.Questions, rules, setSeed);
 
         var ordered = OrderQuestions(chosen, rules, orderSeed);
-        var all = static_.Concat(ordered).ToList();
+        var all = staticQuestions.Concat(ordered).ToList();
         foreach (var q in all)
             v.Items.Add(new VariantItem { QuestionId = q.Id, Options = OrderOptions(pub, q, rules.ShuffleChoices, orderSeed) });
 
@@ -188,12 +188,12 @@ public static class VariantBuilder
     {
         var baseOpts = BaseOptions(pub, q);
         if (baseOpts.Count < 2) return baseOpts;
-        var map = new Rng(orderSeed + "#o" + q.Id);
+        var rng = new Rng(orderSeed + "#o" + q.Id);
 
         if (q.Type is QuestionType.Matching)
         {
             var sorted = baseOpts.OrderBy(x => x, StringComparer.Ordinal).ToList();
-            map.Shuffle(sorted);
+            rng.Shuffle(sorted);
             return sorted;
         }
 
@@ -204,7 +204,7 @@ public static class VariantBuilder
         var pinnedIdx = new HashSet<int>();
         for (int i = 0; i < q.Choices.Count; i++) if (q.Choices[i].Pinned) pinnedIdx.Add(i);
         var free = baseOpts.Where((_, i) => !pinnedIdx.Contains(i)).ToList();
-        map.Shuffle(free);
+        rng.Shuffle(free);
         var result = new List<string>();
         int k = 0;
         for (int i = 0; i < baseOpts.Count; i++)
