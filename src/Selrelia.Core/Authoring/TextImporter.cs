@@ -43,7 +43,7 @@ public static class TextImporter
 
         foreach (var letter in a.correctLetters)
         {
-            if (a.optLines.TryGetValue(letter, out var ch))
+            if (a.choiceByLetter.TryGetValue(letter, out var ch))
                 ch.Correct = true;
             else
                 Error(a.qLine, Loc.F("в «Ответ:» указан вариант «{0}», которого нет в списке вариантов.", letter), ref a);
@@ -98,7 +98,7 @@ public static class TextImporter
 
         a.res.Questions.Add(q);
         a.correctLetters.Clear();
-        a.optLines.Clear();
+        a.choiceByLetter.Clear();
         a.typeForced = a.hasEq = a.hasMatch = a.hasOrder = a.optionMarkedAny = false;
     }
 
@@ -221,7 +221,7 @@ public static class TextImporter
             q = null,
             qLine = 0,
             correctLetters = new List<string>(),
-            optLines = new Dictionary<string, Choice>(),
+            choiceByLetter = new Dictionary<string, Choice>(),
         };
         var lines = text.Replace("\r\n", "\n").Replace('\r', '\n').Split('\n');
 
@@ -339,7 +339,7 @@ public static class TextImporter
                 var ch = new Choice { Text = raw, Correct = correct };
                 q.Choices.Add(ch);
                 letter ??= ((char)('a' + Math.Min(q.Choices.Count - 1, 25))).ToString();
-                if (!ctx.optLines.TryAdd(letter, ch))
+                if (!ctx.choiceByLetter.TryAdd(letter, ch))
                     Error(ln, Loc.F("повторяется обозначение варианта «{0})».", letter), ref ctx);
                 if (correct) ctx.optionMarkedAny = true;
                 lastWasQuestion = false;
@@ -369,7 +369,7 @@ public static class TextImporter
         public Question? q;
         public bool typeForced, hasEq, hasMatch, hasOrder;
         public List<string> correctLetters;
-        public Dictionary<string, Choice> optLines;
+        public Dictionary<string, Choice> choiceByLetter;
         public int qLine;
         public bool optionMarkedAny;
     }
