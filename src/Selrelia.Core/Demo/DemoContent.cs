@@ -36,9 +36,9 @@ public static class DemoContent
         p.Difficulty = 2;
         p.Theme = new Theme { Accent = "#2F6FED", Style = "light", FontScale = 1 };
         var cover = pf.AddMedia(img("cover"), "cover.png"); p.CoverImageId = cover.Id;
-        var m1 = pf.AddMedia(img("settings"), "settings.png");
-        var m2 = pf.AddMedia(img("taskmgr"), "taskmgr.png");
-        var m3 = pf.AddMedia(img("explorer"), "explorer.png");
+        var settingsImage = pf.AddMedia(img("settings"), "settings.png");
+        var taskmgrImage = pf.AddMedia(img("taskmgr"), "taskmgr.png");
+        var explorerImage = pf.AddMedia(img("explorer"), "explorer.png");
 
         var qs = new List<Question>();
         var q1 = S("Как называется полоса значков в нижней части экрана Windows 11, где находятся кнопка «Пуск» и закреплённые приложения?", "Интерфейс", 1,
@@ -50,10 +50,10 @@ public static class DemoContent
         qs.Add(M("Выберите все способы сделать снимок экрана в Windows 11.", "Интерфейс", 2,
             ["Win+Shift+S", "PrtScn", "Ctrl+Alt+Del", "Alt+Tab"], [0, 1], "Win+Shift+S — выбор области, PrtScn — весь экран. Остальные сочетания не создают снимков.", 2));
         var qa = new Question { Type = QuestionType.Area, Text = "На скриншоте окна «Параметры» нажмите на раздел, где проверяют наличие обновлений системы.",
-            Topic = "Интерфейс", Difficulty = 2, Points = 2, ImageId = m1.Id, Explanation = "Обновления находятся в разделе «Центр обновления Windows» в самом низу списка." };
+            Topic = "Интерфейс", Difficulty = 2, Points = 2, ImageId = settingsImage.Id, Explanation = "Обновления находятся в разделе «Центр обновления Windows» в самом низу списка." };
         var ud = DemoLayout.UpdateItem; qa.Regions.Add(new AreaRegion { X = ud.X, Y = ud.Y, W = ud.W, H = ud.H }); qs.Add(qa);
         var qpin = new Question { Type = QuestionType.Pins, Text = "Поставьте метки на скриншоте окна «Параметры»: где находится каждый раздел?",
-            Topic = "Интерфейс", Difficulty = 2, Points = 3, Scoring = ScoringMode.Partial, ImageId = m1.Id,
+            Topic = "Интерфейс", Difficulty = 2, Points = 3, Scoring = ScoringMode.Partial, ImageId = settingsImage.Id,
             Explanation = "«Система» — первый пункт списка, «Персонализация» — четвёртый, «Центр обновления Windows» — последний." };
         foreach (var (idx, label) in new[] { (0, "Система"), (3, "Персонализация"), (10, "Центр обновления Windows") })
         {
@@ -62,13 +62,13 @@ public static class DemoContent
         }
         qs.Add(qpin);
         var qa2 = new Question { Type = QuestionType.Area, Text = "В окне «Проводник» нажмите кнопку создания нового файла или папки.",
-            Topic = "Интерфейс", Difficulty = 1, Points = 1, ImageId = m3.Id,
+            Topic = "Интерфейс", Difficulty = 1, Points = 1, ImageId = explorerImage.Id,
             Explanation = "Кнопка «Создать» расположена в левой части командной панели." };
-        var c2 = DemoLayout.ExplorerNew;
-        qa2.Regions.Add(new AreaRegion { X = c2.X, Y = c2.Y, W = c2.W, H = c2.H, Shape = "ellipse" }); qs.Add(qa2);
+        var newButton = DemoLayout.ExplorerNew;
+        qa2.Regions.Add(new AreaRegion { X = newButton.X, Y = newButton.Y, W = newButton.W, H = newButton.H, Shape = "ellipse" }); qs.Add(qa2);
         // Кейс с диспетчером задач
         pf.Project.Cases.Add(new CaseBlock { Id = "case-taskmgr", Title = "Кейс: компьютер тормозит",
-            Text = "Студент жалуется, что компьютер работает медленно. Он открыл диспетчер задач и прислал скриншот вкладки «Процессы».", ImageId = m2.Id });
+            Text = "Студент жалуется, что компьютер работает медленно. Он открыл диспетчер задач и прислал скриншот вкладки «Процессы».", ImageId = taskmgrImage.Id });
         var qk1 = S("Какой процесс сильнее всего нагружает процессор?", "Интерфейс", 2,
             ["TestoGame.exe", "Browser.exe", "Explorer.exe", "Антивирус (служба)"], 0, "У TestoGame.exe загрузка ЦП 38,1% — это максимум в таблице.");
         qk1.CaseId = "case-taskmgr"; qs.Add(qk1);
@@ -146,7 +146,7 @@ public static class DemoContent
         p.Instructions = "Проходите разделы по порядку. В упражнениях можно проверять себя сразу, мини-тест проверяется в конце раздела. Итоговая проверка определяет зачёт (порог 70%).";
         p.PassPercent = 70; p.Theme = new Theme { Accent = "#1F9D57", Style = "light" };
         var cover = pf.AddMedia(img("cover"), "cover.png"); p.CoverImageId = cover.Id;
-        var m1 = pf.AddMedia(img("settings"), "settings.png");
+        var settingsImage = pf.AddMedia(img("settings"), "settings.png");
 
         Question get(string text, string? topic = null) =>
             CloneModuleQuestion(test.Project.Questions.First(q => q.Text.StartsWith(text)), test, pf, topic);
@@ -172,7 +172,7 @@ public static class DemoContent
                 "После входа в Windows 11 вы попадаете на **рабочий стол**. Внизу находится **панель задач**: кнопка «Пуск», поиск и значки приложений.\n\n" +
                 "## Меню «Пуск»\n- открывает список закреплённых приложений;\n- позволяет найти любой файл или программу;\n- содержит кнопку питания: сон, перезагрузка, выключение.\n\n" +
                 "Чтобы быстро вернуться на рабочий стол, нажмите **Win+D**." },
-            new() { Title = "Пример: окно «Параметры»", Kind = SectionKind.Example, ImageIds = { m1.Id }, Body =
+            new() { Title = "Пример: окно «Параметры»", Kind = SectionKind.Example, ImageIds = { settingsImage.Id }, Body =
                 "Откройте «Пуск» → «Параметры». Слева — разделы настроек, справа — их содержимое. В самом низу списка находится **Центр обновления Windows**: именно там проверяют и устанавливают обновления." },
             new() { Title = "Упражнения: интерфейс", Kind = SectionKind.Exercises, QuestionIds = { q_desktop.Id, q_taskmgr.Id, q_winD.Id } },
             new() { Title = "Файлы и Проводник", Kind = SectionKind.Explanation, Body =
