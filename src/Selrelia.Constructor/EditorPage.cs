@@ -155,12 +155,12 @@ public sealed class EditorPage : IPage
         var tabs = Wrap(
             Tab("question", Loc.S("Вопрос")), Tab("settings", Loc.S("О тесте")), Tab("rules", Loc.S("Выбор и перемешивание")),
             Tab("theme", Loc.S("Оформление")), Tab("sections", Loc.S("Разделы модуля")), Tab("check", Loc.S("Проверка")));
-        var head2 = V(Wrap(saveBtn, preview, _validBtn, bulk, versions, publish, copy), M(tabs, 0, 4, 0, 0));
-        head2.Margin = new Thickness(8, 16, 16, 8);
+        var centerHead = V(Wrap(saveBtn, preview, _validBtn, bulk, versions, publish, copy), M(tabs, 0, 4, 0, 0));
+        centerHead.Margin = new Thickness(8, 16, 16, 8);
 
         var centerDock = new DockPanel();
-        DockPanel.SetDock(head2, Dock.Top);
-        centerDock.Children.Add(head2);
+        DockPanel.SetDock(centerHead, Dock.Top);
+        centerDock.Children.Add(centerHead);
         centerDock.Children.Add(_center);
         Grid.SetColumn(centerDock, 1);
         _root.Children.Add(centerDock);
@@ -213,17 +213,17 @@ public sealed class EditorPage : IPage
     /// <summary>Блоки кейсов лежат непрерывно (сборка варианта опирается на это).</summary>
     private void Normalize()
     {
-        var fixed_ = new List<Question>();
+        var ordered = new List<Question>();
         var seen = new HashSet<string>();
         foreach (var q in P.Questions)
         {
-            if (string.IsNullOrEmpty(q.CaseId)) { fixed_.Add(q); continue; }
+            if (string.IsNullOrEmpty(q.CaseId)) { ordered.Add(q); continue; }
             if (!seen.Add(q.CaseId))
                 continue;
-            fixed_.AddRange(P.Questions.Where(x => x.CaseId == q.CaseId));
+            ordered.AddRange(P.Questions.Where(x => x.CaseId == q.CaseId));
         }
         P.Questions.Clear();
-        P.Questions.AddRange(fixed_);
+        P.Questions.AddRange(ordered);
     }
 
     // ================= Список =================
@@ -249,7 +249,7 @@ public sealed class EditorPage : IPage
         }
         _list.Children.Clear();
         _titles.Clear();
-        var q0 = _search.Text.Trim().ToLowerInvariant();
+        var query = _search.Text.Trim().ToLowerInvariant();
         var topic = _fTopic.SelectedIndex > 0 ? _fTopic.SelectedItem as string : null;
         var diff = _fDiff.SelectedIndex;
         var type = _fType.SelectedIndex <= 0 ? (QuestionType?)null : Enum.GetValues<QuestionType>()[_fType.SelectedIndex - 1];
@@ -259,8 +259,8 @@ public sealed class EditorPage : IPage
         foreach (var q in P.Questions)
         {
             total++;
-            if (q0.Length > 0 && !q.Text.ToLowerInvariant().Contains(q0) && !q.Topic.ToLowerInvariant().Contains(q0)
-                && !q.Tags.Any(t => t.ToLowerInvariant().Contains(q0)) && !(q.Explanation ?? "").ToLowerInvariant().Contains(q0))
+            if (query.Length > 0 && !q.Text.ToLowerInvariant().Contains(query) && !q.Topic.ToLowerInvariant().Contains(query)
+                && !q.Tags.Any(t => t.ToLowerInvariant().Contains(query)) && !(q.Explanation ?? "").ToLowerInvariant().Contains(query))
                 continue;
             if (topic != null && q.Topic != topic)
                 continue;
@@ -654,11 +654,11 @@ public sealed class EditorPage : IPage
         body.Children.Add(CaseCard(q));
 
         // Изображение вопроса
-        var isSelect = q.Type is QuestionType.Area or QuestionType.Pins;
+        var imageRequired = q.Type is QuestionType.Area or QuestionType.Pins;
         body.Children.Add(M(Card(ImagePicker(
             q.Type == QuestionType.Area ? Loc.S("Изображение для выбора области (обязательно)")
             : q.Type == QuestionType.Pins ? Loc.S("Изображение для меток (обязательно)") : Loc.S("Изображение или скриншот к вопросу (необязательно)"),
-            q.ImageId, v => { q.ImageId = v; ShowTab("question"); }, 140, isSelect), 16), 0, 0, 0, 12));
+            q.ImageId, v => { q.ImageId = v; ShowTab("question"); }, 140, imageRequired), 16), 0, 0, 0, 12));
 
         // Вкладки вариантов по типу вопроса
         body.Children.Add(M(Card(AnswerEditor(q)), 0, 0, 0, 12));
@@ -1250,20 +1250,20 @@ public sealed class EditorPage : IPage
             {
                 var idx = i;
                 var s = p.Sections[i];
-                var b = Btn($"{i + 1}. {s.Title}  ·  {(new[] { Loc.S("пояснение"), Loc.S("пример"), Loc.S("упражнения"), Loc.S("мини-тест"), Loc.S("итог") })[(int)s.Kind]}", () => { _secIdx = idx; Redraw(); tb(); }, idx == _secIdx ? "primary" : "secondary");
+                var b = Btn($"{i + 1}. {s.Title}  ·  {(new[] { Loc.S("пояснение"), Loc.S("пример"), Loc.S("упражнения"), Loc.S("мини-тест"), Loc.S("итог") })[(int)s.Kind]}", () => { _secIdx = idx; Redraw(); ShowSection(); }, idx == _secIdx ? "primary" : "secondary");
                 b.HorizontalContentAlignment = HorizontalAlignment.Left;
                 b.Margin = new Thickness(0, 0, 0, 4);
                 left.Children.Add(b);
             }
             left.Children.Add(M(Wrap(
-                Btn(Loc.S("＋ Раздел"), () => { p.Sections.Add(new Section { Title = Loc.S("Новый раздел") }); _secIdx = p.Sections.Count - 1; Mark(); Redraw(); tb(); }, "secondary"),
+                Btn(Loc.S("＋ Раздел"), () => { p.Sections.Add(new Section { Title = Loc.S("Новый раздел") }); _secIdx = p.Sections.Count - 1; Mark(); Redraw(); ShowSection(); }, "secondary"),
                 Btn("▲", () => { if (_secIdx > 0) { (p.Sections[_secIdx], p.Sections[_secIdx - 1]) = (p.Sections[_secIdx - 1], p.Sections[_secIdx]); _secIdx--; Mark(); Redraw(); } }, "secondary"),
                 Btn("▼", () => { if (_secIdx < p.Sections.Count - 1) { (p.Sections[_secIdx], p.Sections[_secIdx + 1]) = (p.Sections[_secIdx + 1], p.Sections[_secIdx]); _secIdx++; Mark(); Redraw(); } }, "secondary"),
-                Btn(Loc.S("Удалить"), () => { if (p.Sections.Count > 0 && Ask(Loc.S("Удалить раздел?"), Loc.S("Раздел"), _w)) { p.Sections.RemoveAt(_secIdx); _secIdx = 0; Mark(); Redraw(); tb(); } }, "danger")
+                Btn(Loc.S("Удалить"), () => { if (p.Sections.Count > 0 && Ask(Loc.S("Удалить раздел?"), Loc.S("Раздел"), _w)) { p.Sections.RemoveAt(_secIdx); _secIdx = 0; Mark(); Redraw(); ShowSection(); } }, "danger")
             ), 0, 8, 0, 0));
         }
 
-        void tb()
+        void ShowSection()
         {
             if (p.Sections.Count == 0)
             {
@@ -1274,7 +1274,7 @@ public sealed class EditorPage : IPage
             var panel = V(
                 Field(Loc.S("Название раздела"), Input(s.Title, t => { s.Title = t; Mark(); }, false, 420)),
                 Field(Loc.S("Тип раздела"), Combo([Loc.S("Пояснение"), Loc.S("Пример"), Loc.S("Упражнения (с проверкой сразу)"), Loc.S("Мини-тест"), Loc.S("Итоговая проверка (определяет зачёт)")],
-                    (int)s.Kind, i => { s.Kind = (SectionKind)i; Mark(); Redraw(); tb(); }, 360)));
+                    (int)s.Kind, i => { s.Kind = (SectionKind)i; Mark(); Redraw(); ShowSection(); }, 360)));
             if (s.Kind is SectionKind.Explanation or SectionKind.Example)
             {
                 panel.Children.Add(Field(Loc.S("Текст раздела"), Input(s.Body, t => { s.Body = t; Mark(); }, true, null,
@@ -1289,7 +1289,7 @@ public sealed class EditorPage : IPage
                         if (v is null)
                         {
                             s.ImageIds.RemoveAt(pos);
-                            tb();
+                            ShowSection();
                         }
                         else
                             s.ImageIds[pos] = v;
@@ -1306,7 +1306,7 @@ public sealed class EditorPage : IPage
                         {
                             s.ImageIds.Add(PF.AddMedia(File.ReadAllBytes(dlg.FileName), dlg.FileName).Id);
                             Mark();
-                            tb();
+                            ShowSection();
                         }
                         catch (Exception ex) when (ex is InvalidFileException or IOException)
                         {
@@ -1340,7 +1340,7 @@ public sealed class EditorPage : IPage
         }
 
         Redraw();
-        tb();
+        ShowSection();
         var container = new Grid();
         container.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(300) });
         container.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
