@@ -93,9 +93,8 @@ public sealed class EditorPage : IPage
         var addMenu = new ContextMenu();
         foreach (var t in Enum.GetValues<QuestionType>())
         {
-            var qt = t;
             var mi = new MenuItem { Header = QuestionTypeInfo.Title(t) };
-            mi.Click += (_, _) => AddQuestion(qt);
+            mi.Click += (_, _) => AddQuestion(t);
             addMenu.Items.Add(mi);
         }
         var addBtn = Btn(Loc.S("＋ Добавить ▾"), null, "primary");
@@ -300,10 +299,9 @@ public sealed class EditorPage : IPage
             item.SetResourceReference(Border.BorderBrushProperty, q.Id == _selId ? "Accent" : q.CaseId != null ? "Warn" : "Line");
             if (q.CaseId is not null)
                 item.ToolTip = Loc.S("Связанный вопрос: ") + (P.Cases.FirstOrDefault(c => c.Id == q.CaseId)?.Title ?? Loc.S("кейс"));
-            var qq = q;
             item.MouseLeftButtonUp += (_, _) =>
             {
-                this._selId = qq.Id;
+                this._selId = q.Id;
                 this._tab = "question";
                 this.RenderList();
                 this.ShowTab("question");
@@ -1204,9 +1202,8 @@ public sealed class EditorPage : IPage
         var colors = Wrap();
         foreach (var c in new[] { "#2F6FED", "#1F9D57", "#D1561F", "#8A3FD1", "#C2185B", "#00897B", "#455A64", "#E0A030" })
         {
-            var col = c;
             var b = new Button { Width = 40, Height = 40, Margin = new Thickness(0, 0, 8, 8), Background = B(c), BorderThickness = new Thickness(th.Accent == c ? 3 : 1), ToolTip = c };
-            b.Click += (_, _) => { th.Accent = col; Mark(); ShowTab("theme"); };
+            b.Click += (_, _) => { th.Accent = c; Mark(); ShowTab("theme"); };
             colors.Children.Add(b);
         }
         var custom = Input(th.Accent, v => { if (System.Text.RegularExpressions.Regex.IsMatch(v, "^#[0-9A-Fa-f]{6}$")) { th.Accent = v; Mark(); } }, false, 110);
@@ -1322,15 +1319,14 @@ public sealed class EditorPage : IPage
                     panel.Children.Add(M(Muted(Loc.S("К вопросам итоговой проверки применяются правила выбора и перемешивания; балл модуля — только за итоговую проверку."), 12), 0, 0, 0, 6));
                 foreach (var q in p.Questions)
                 {
-                    var qq = q;
                     var cb = Check(Snip(q) + "  ·  " + QuestionTypeInfo.Title(q.Type), s.QuestionIds.Contains(q.Id), v =>
                     {
                         if (v)
                         {
-                            if (!s.QuestionIds.Contains(qq.Id)) s.QuestionIds.Add(qq.Id);
+                            if (!s.QuestionIds.Contains(q.Id)) s.QuestionIds.Add(q.Id);
                         }
                         else
-                            s.QuestionIds.Remove(qq.Id);
+                            s.QuestionIds.Remove(q.Id);
                         Mark();
                     });
                     panel.Children.Add(cb);

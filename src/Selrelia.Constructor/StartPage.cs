@@ -46,9 +46,8 @@ public sealed class StartPage : IPage
         var recent = Recent.Load().Where(r => File.Exists(r.Path)).ToList();
         var right = Ui.V(Ui.M(Ui.T(Loc.S("Недавние проекты"), 16, true, "Ink"), 0, 0, 0, 8));
         if (recent.Count == 0) right.Children.Add(Ui.Muted(Loc.S("Пока пусто. Создайте тест или откройте демо.")));
-        foreach (var rr in recent)
+        foreach (var item in recent)
         {
-            var item = rr;
             var b = new Button { Style = Ui.S("GhostButton"), HorizontalContentAlignment = HorizontalAlignment.Left, Padding = new Thickness(10, 8, 10, 8), Margin = new Thickness(0, 0, 0, 2) };
             b.Content = Ui.V(Ui.T(item.Title, 14, true, "Ink"), Ui.Muted(item.Path + " · " + item.At.ToString("dd.MM.yyyy HH:mm"), 11));
             b.Click += (_, _) => _w.OpenProject(item.Path);
