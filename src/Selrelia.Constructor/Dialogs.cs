@@ -65,18 +65,18 @@ public sealed class BulkImportWindow : DialogBase{
         }
         _add.IsEnabled = r.Ok && r.Questions.Count>0;
     }
-    private bool ImageFound(string name) { return _imageDir != null && Directory.EnumerateFiles(_imageDir).Any(f => string.Equals(Path.GetFileName(f.ToString()), name, StringComparison.OrdinalIgnoreCase)); }
+    private bool ImageFound(string name) { return _imageDir != null && Directory.EnumerateFiles(_imageDir).Any(f => string.Equals(Path.GetFileName(f), name, StringComparison.OrdinalIgnoreCase)); }
     private void AddToProject(){
         if (_res is not { Ok:true }) return;
         var f = _w.WS.File; var missing = new List<string>();
         foreach (Question q in _res.Questions) {
             if (q.ImageId?.StartsWith("@") == true) {
                 string name = q.ImageId.Substring(1); q.ImageId = null;
-                string? path = _imageDir == null ? null : Directory.EnumerateFiles(_imageDir).FirstOrDefault(p => string.Equals(Path.GetFileName(p.ToString()), name, StringComparison.OrdinalIgnoreCase));
+                string? path = _imageDir == null ? null : Directory.EnumerateFiles(_imageDir).FirstOrDefault(p => string.Equals(Path.GetFileName(p), name, StringComparison.OrdinalIgnoreCase));
                 if (path != null) { try { q.ImageId = f.AddMedia(File.ReadAllBytes(path), path).Id; } catch (Exception ex) when (ex is Selrelia.Core.IO.InvalidFileException || ex is System.IO.IOException) { missing.Add(name + ": " + ex.Message); } }
                 else missing.Add(name + Loc.S(" (файл не найден)"));
             }
-            if (!string.IsNullOrEmpty(q.CaseId) && _w.WS.P.Cases.All(c => c.Id != q.CaseId)) { var blk = new Selrelia.Core.Model.CaseBlock { Id = q.CaseId, Title = q.CaseId }; _w.WS.P.Cases.Add(blk); }
+            if (!string.IsNullOrEmpty(q.CaseId) && _w.WS.P.Cases.All(c => c.Id != q.CaseId)) _w.WS.P.Cases.Add(new Selrelia.Core.Model.CaseBlock { Id = q.CaseId, Title = q.CaseId });
             _w.WS.P.Questions.Add(q);
         }
         FirstAddedId = _res.Questions.FirstOrDefault()?.Id;
