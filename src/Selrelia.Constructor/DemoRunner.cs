@@ -33,27 +33,27 @@ public static class DemoRunner
         store.SavePublication(pub, media);
         var sims = DemoContent.SimulateResults(pub, media, "control", "demo-seal", DateTime.UtcNow.AddHours(-3),
             () => DemoImages.Make("settings"));
-        var dir2 = Path.Combine(outDir, "results");
-        Directory.CreateDirectory(dir2);
+        var resultsDir = Path.Combine(outDir, "results");
+        Directory.CreateDirectory(resultsDir);
         var files = new List<string>();
         foreach (var (pkg, attach) in sims)
         {
-            var file = Path.Combine(dir2, $"{pkg.Participant.Code}-попытка{pkg.AttemptNumber}.tmres");
+            var file = Path.Combine(resultsDir, $"{pkg.Participant.Code}-попытка{pkg.AttemptNumber}.tmres");
             File.WriteAllBytes(file, ResultIO.Write(pkg, attach));
             files.Add(file);
         }
-        store.ImportMany([dir2], false);
+        store.ImportMany([resultsDir], false);
         // у части открытых ответов выставим оценку, у части оставим на проверку — аналитика покажет «проверено/нет»
-        var rnd = 0;
+        var rowIndex = 0;
         foreach (var r in store.All().Where(r => r.ProjectId == pub.ProjectId).OrderBy(r => r.ParticipantCode).ThenBy(r => r.AttemptNumber))
         {
             foreach (var q in pub.Project.Questions.Where(q => QuestionTypeInfo.NeedsManualReview(q.Type)))
             {
-                if (!r.Answers.TryGetValue(q.Id, out var a) || a.IsEmpty || rnd % 2 != 0) continue;
+                if (!r.Answers.TryGetValue(q.Id, out var a) || a.IsEmpty || rowIndex % 2 != 0) continue;
                 r.Manual[q.Id] = new ManualGrade { QuestionId = q.Id, Points = (a.Text?.Length ?? 0) > 12 ? q.Points : q.Points / 2, Comment = "Проверено (демо)", Reviewer = "Демо-преподаватель" };
             }
             store.Save(r);
-            rnd++;
+            rowIndex++;
         }
         return (files, store);
     }
@@ -128,12 +128,12 @@ public static class DemoRunner
         log($"повторный импорт: дубликатов {re.Count(r => r.Outcome == ImportOutcome.Duplicate)} из {re.Count}");
 
         // ---------- аналитика + экспорт ----------
-        var pub2 = pf.Publications.Last();
-        var res2 = AnalyticsEngine.Compute(pub2, store.All(), new AnalyticsFilter { Rule = RetakeRule.All });
-        log($"аналитика: участников {res2.Participants}, стартов {res2.Starts}, учтено {res2.Submitted}, зачёт {res2.PassRate}%, средний {res2.Mean}%, медиана {res2.Median}%, ждут проверки {res2.PendingReview}");
-        AnalyticsEngine.WriteCsv(Path.Combine(outDir, "попытки.csv"), AnalyticsEngine.AttemptsTable(res2, true));
-        AnalyticsEngine.WriteCsv(Path.Combine(outDir, "вопросы.csv"), AnalyticsEngine.QuestionsTable(res2));
-        ChartExport.SavePdf(Path.Combine(outDir, "сводка.pdf"), ReportBuilder.Pages(res2, pub2.Title, true), "Сводка: " + pub2.Title);
+        var testPub = pf.Publications.Last();
+        var analytics = AnalyticsEngine.Compute(testPub, store.All(), new AnalyticsFilter { Rule = RetakeRule.All });
+        log($"аналитика: участников {analytics.Participants}, стартов {analytics.Starts}, учтено {analytics.Submitted}, зачёт {analytics.PassRate}%, средний {analytics.Mean}%, медиана {analytics.Median}%, ждут проверки {analytics.PendingReview}");
+        AnalyticsEngine.WriteCsv(Path.Combine(outDir, "попытки.csv"), AnalyticsEngine.AttemptsTable(analytics, true));
+        AnalyticsEngine.WriteCsv(Path.Combine(outDir, "вопросы.csv"), AnalyticsEngine.QuestionsTable(analytics));
+        ChartExport.SavePdf(Path.Combine(outDir, "сводка.pdf"), ReportBuilder.Pages(analytics, testPub.Title, true), "Сводка: " + testPub.Title);
         log("CSV и PDF сохранены");
 
         // ---------- скриншоты интерфейса ----------
@@ -265,7 +265,7 @@ public static class DemoRunner
         Play(iCh, "10-участник-вопрос", check: true);
         Play(Find(QuestionType.Area), "11-участник-область");
         var iPin = Find(QuestionType.Pins);
-        if (iPin < 0) { var q6 = pub.Project.Questions.FirstOrDefault(x => x.Type == QuestionType.Pins); if (q6 != null) { s.Items.Add(new PlayItem { Q = q6, V = new VariantItem { QuestionId = q6.Id }, Index = s.Items.Count }); iPin = s.Items.Count - 1; } }
+        if (iPin < 0) { var pinsQ = pub.Project.Questions.FirstOrDefault(x => x.Type == QuestionType.Pins); if (pinsQ != null) { s.Items.Add(new PlayItem { Q = pinsQ, V = new VariantItem { QuestionId = pinsQ.Id }, Index = s.Items.Count }); iPin = s.Items.Count - 1; } }
         if (iPin >= 0)
         {
             var q = s.Items[iPin].Q; var dq = pub.Project.Q(q.Id); var n = dq.Regions.Count;
