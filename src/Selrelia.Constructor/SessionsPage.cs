@@ -11,7 +11,7 @@ using Selrelia.UI;
 namespace Selrelia.Constructor;
 
 /// <summary>«Сессии и сервер»: подключение (личный компьютер, свой сервер по адресу или LAN-сервер конструктора),
-/// список и управление сессиями, участники, попытки, сигналы, аудит (спецификация §9, §15.8; implementation_proposal §7,§8).</summary>
+/// список и управление сессиями, участники, попытки, сигналы, аудит.</summary>
 public sealed class SessionsPage : IPage
 {
     private readonly MainWindow _w;
@@ -121,7 +121,7 @@ public sealed class SessionsPage : IPage
 
     private static string StateName(string s) => s switch { "open" => Loc.S("открыта"), "entry_closed" => Loc.S("вход закрыт"), "finished" => Loc.S("завершена"), _ => s };
 
-    // ===== LAN (§9.3) =====
+    // ===== LAN =====
 
     private UIElement LanPanel()
     {
@@ -490,7 +490,7 @@ public sealed class SessionsPage : IPage
         return box;
     }
 
-    // ===== проверка ответов (спецификация §6A.3) =====
+    // ===== проверка ответов =====
 
     private async Task<UIElement> Grade(SessionView s)
     {
@@ -503,7 +503,7 @@ public sealed class SessionsPage : IPage
             if (!string.IsNullOrWhiteSpace(it.Rubric)) left.Children.Add(Ui.Muted(Loc.S("Критерии: ") + it.Rubric, 12));
             if (!string.IsNullOrWhiteSpace(it.Text)) left.Children.Add(Ui.M(Ui.Card(Ui.T(it.Text), 8, "Bg", 6), 0, 4, 0, 4));
 
-            // изображения: условие и скриншоты участника (§14), без них нельзя выставить оценку вслепую
+            // изображения: условие и скриншоты участника, без них нельзя выставить оценку вслепую
             var imgs = Ui.V();
             if (it.QuestionImageId != null)
             {
@@ -540,7 +540,7 @@ public sealed class SessionsPage : IPage
         return root;
     }
 
-    // ===== закрытый раздел проверки нарушений (§15.8) =====
+    // ===== закрытый раздел проверки нарушений =====
 
     private async Task<UIElement> Review(SessionView s)
     {
@@ -598,7 +598,7 @@ public sealed class SessionsPage : IPage
 
     private void Tour(SessionView s, string a) => Run(async () => { await _c!.TournamentAsync(s.Id, a); await LoadSessions(); Render(); });
 
-    // ===== журнал (спецификация §15.8) =====
+    // ===== журнал =====
 
     private async Task<UIElement> Audit(SessionView s)
     {
