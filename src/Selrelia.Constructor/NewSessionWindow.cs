@@ -14,7 +14,7 @@ public sealed class NewSessionWindow : DialogBase
 {
     public Core.Model.Publication? Pub;
     public SessionSettings Settings;
-    public string Title2, Group;
+    public string SessionTitle, Group;
 
     public NewSessionWindow(MainWindow w) : base(Loc.S("Новая сессия"), 860, 860)
     {
@@ -23,12 +23,12 @@ public sealed class NewSessionWindow : DialogBase
         bool fbTouched = false;
         CheckBox? nick = null;
         Pub = pf.Publications.OrderByDescending(p => p.VersionNo).First();
-        Title2 = Pub.Title;
+        SessionTitle = Pub.Title;
         var stack = V(H(Loc.S("Новая сессия"), 22));
         stack.Children.Add(Field(Loc.S("Публикация"), Combo(pf.Publications.OrderByDescending(p => p.VersionNo).Select(p => $"v{p.VersionNo} · {p.Notes} · {p.CreatedAt.ToLocalTime():dd.MM.yyyy}"),
             0, i => Pub = pf.Publications.OrderByDescending(p => p.VersionNo).ElementAt(i), width: 520)));
         stack.Children.Add(Wrap(
-            M(Field(Loc.S("Название сессии"), Input(Title2, t => Title2 = t, width: 320)), 0, right: 12),
+            M(Field(Loc.S("Название сессии"), Input(SessionTitle, t => SessionTitle = t, width: 320)), 0, right: 12),
             Field(Loc.S("Группа (необязательно)"), Input("", t => Group = string.IsNullOrWhiteSpace(t) ? null : t, width: 200))));
         stack.Children.Add(Wrap(
             M(Field(Loc.S("Режим"), Combo(new[] { Loc.S("Контрольная (зачёт)"), Loc.S("Тренировка"), Loc.S("Турнир") }, 0, i =>

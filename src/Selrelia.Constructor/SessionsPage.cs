@@ -247,7 +247,7 @@ public sealed class SessionsPage : IPage
         if (dlg.ShowDialog() != true) return;
         var pub = dlg.Pub;
         var settings = dlg.Settings;
-        var title = dlg.Title2;
+        var title = dlg.SessionTitle;
         var group = dlg.Group;
 
         Run(async () =>
