@@ -262,7 +262,7 @@ public sealed class MainWindow : Window
         if (!ConfirmDiscard()) return;
         try
         {
-            if (WS.TryRestoreDraft(path) && Ui.Ask(Loc.S("Найден более свежий автосохранённый черновик этого проекта (возможно, программа закрылась неожиданно). Восстановить его?"), Loc.S("Черновик"), this))
+            if (WS.HasNewerDraft(path) && Ui.Ask(Loc.S("Найден более свежий автосохранённый черновик этого проекта (возможно, программа закрылась неожиданно). Восстановить его?"), Loc.S("Черновик"), this))
                 WS.OpenDraftOf(path);
             else
                 WS.Open(path);

@@ -90,7 +90,7 @@ public sealed class Workspace
         File = f; Dirty = false; Changed?.Invoke();
     }
     /// <summary>Новее ли черновик файла (подсказка «есть несохранённые изменения»).</summary>
-    public bool TryRestoreDraft(string path)
+    public bool HasNewerDraft(string path)
     {
         try { var f = CIo.ProjectFile.Load(path); var draft = System.IO.Path.Combine(Paths.Drafts, f.Project.Id + ".tmproj"); return System.IO.File.Exists(draft) && System.IO.File.GetLastWriteTimeUtc(draft) > System.IO.File.GetLastWriteTimeUtc(path); }
         catch (CIo.InvalidFileException) { return false; }
