@@ -132,8 +132,6 @@ public sealed class ResultsPage : IPage
             Btn(L.S("PDF-сводка…"), ExportPdf, "primary"));
         sp.Children.Add(M(Card(V(fil, chk), 14, radius: 12), 0, 8, 0, 12));
 
-        string Fd(double s) => UiFmt(s);
-
         if (anyPub is null)
             sp.Children.Add(M(Banner(L.S("Для этих результатов не найдена публикация теста. Откройте проект-источник (.tmproj) — результаты будут оценены автоматически."), "Err"), 0, 0, 0, 12));
         if (!string.IsNullOrEmpty(res.Note))
@@ -147,7 +145,7 @@ public sealed class ResultsPage : IPage
             Kpi(L.S("Прошли порог"), res.Submitted == 0 ? "—" : $"{res.PassRate:0.#}%", L.F("{0} из {1} проверенных", res.Passed, res.Submitted - res.PendingReview)),
             Kpi(L.S("Средний балл"), res.Submitted == 0 ? "—" : $"{res.Mean:0.#}%"),
             Kpi(L.S("Медиана"), res.Submitted == 0 ? "—" : $"{res.Median:0.#}%"),
-            Kpi(L.S("Время (ср./мед.)"), res.AvgDurationSec == 0 ? "—" : Fd(res.AvgDurationSec) + " / " + Fd(res.MedianDurationSec)));
+            Kpi(L.S("Время (ср./мед.)"), res.AvgDurationSec == 0 ? "—" : ShortDuration(res.AvgDurationSec) + " / " + ShortDuration(res.MedianDurationSec)));
         if (res.PendingReview > 0) kpis.Children.Add(Kpi(L.S("Ждут проверки"), res.PendingReview.ToString(), L.S("итог неполный")));
         sp.Children.Add(M(kpis, 0, 0, 0, 10));
 
@@ -211,11 +209,11 @@ public sealed class ResultsPage : IPage
                 Variant = r.Rec.Variant.SetId,
                 Version = "v" + r.Rec.VersionNo,
                 Row = r
-            }).ToList() as IEnumerable<AttemptVm>;
-        var w = Hs(H(L.S("Попытки"), 18), _histBin >= 0 ? (UIElement)M(Btn(L.F("Фильтр: {0}–{1}% ✕", _histBin * 10, _histBin == 9 ? 100 : _histBin * 10 + 10), () => { _histBin = -1; Render(); }), 14, 0, 0, 0) : new Border());
+            }).ToList();
+        var attemptsHead = Hs(H(L.S("Попытки"), 18), _histBin >= 0 ? (UIElement)M(Btn(L.F("Фильтр: {0}–{1}% ✕", _histBin * 10, _histBin == 9 ? 100 : _histBin * 10 + 10), () => { _histBin = -1; Render(); }), 14, 0, 0, 0) : new Border());
         var grid = new DG
         {
-            AutoGenerateColumns = false, IsReadOnly = true, ItemsSource = rows.ToList(), HeadersVisibility = DataGridHeadersVisibility.Column,
+            AutoGenerateColumns = false, IsReadOnly = true, ItemsSource = rows, HeadersVisibility = DataGridHeadersVisibility.Column,
             GridLinesVisibility = DataGridGridLinesVisibility.Horizontal, MaxHeight = 360, FontSize = 13, RowHeight = 28,
             CanUserAddRows = false, SelectionMode = DataGridSelectionMode.Single, Background = System.Windows.Media.Brushes.Transparent,
             BorderThickness = new Thickness(0), AlternatingRowBackground = (Brush)Application.Current.FindResource("Bg")
@@ -230,7 +228,7 @@ public sealed class ResultsPage : IPage
         {
             if (ev.Key == System.Windows.Input.Key.Enter && grid.SelectedItem is AttemptVm vm) new AttemptDetailWindow(_w, vm.Row, Resolve(vm.Row!.Rec.PublicationHash)) { Owner = _w }.ShowDialog();
         };
-        sp.Children.Add(M(Card(V(w, M(Muted(L.S("Двойной щелчок или Enter по строке — подробный разбор попытки. Невключённые в итог (повторы, аннулированные, незавершённые) помечены «Учтена: нет»."), 12), 0, 2, 0, 8), grid), 16, radius: 12), 0, 8, 0, 12));
+        sp.Children.Add(M(Card(V(attemptsHead, M(Muted(L.S("Двойной щелчок или Enter по строке — подробный разбор попытки. Невключённые в итог (повторы, аннулированные, незавершённые) помечены «Учтена: нет»."), 12), 0, 2, 0, 8), grid), 16, radius: 12), 0, 8, 0, 12));
 
         // ── per-question table + selected question detail
         var qrows = res.Questions.OrderBy(s => s.CorrectOfShown).Select(s => new QuestionVm
@@ -261,7 +259,7 @@ public sealed class ResultsPage : IPage
         _root.Content = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Content = new Border { Padding = new Thickness(28, 20, 28, 28), Child = sp } };
     }
 
-    private static string UiFmt(double sec) => sec >= 3600 ? L.F("{0}ч {1}м", (int)(sec / 3600), (int)(sec % 3600 / 60)) :
+    private static string ShortDuration(double sec) => sec >= 3600 ? L.F("{0}ч {1}м", (int)(sec / 3600), (int)(sec % 3600 / 60)) :
         sec >= 60 ? L.F("{0}м {1}с", (int)(sec / 60), (int)(sec % 60)) : L.F("{0}с", (int)sec);
     private static string Cut(string s, int n) => s.Length > n ? s[..n] + "…" : s;
 
