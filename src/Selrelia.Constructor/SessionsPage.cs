@@ -86,11 +86,10 @@ public sealed class SessionsPage : IPage
         var listInner = Ui.V(Ui.M(Ui.Btn(Loc.S("＋ Новая сессия…"), NewSession, "primary"), 0, 0, 0, 8));
         foreach (var s in _sessions)
         {
-            var ss = s;
             var b = new Button { Style = Ui.S(_sel?.Id == s.Id ? "PrimaryButton" : "GhostButton"), HorizontalContentAlignment = System.Windows.HorizontalAlignment.Left, Margin = new System.Windows.Thickness(0, 0, 0, 3), Padding = new System.Windows.Thickness(10, 7, 10, 7) };
             var fg = _sel?.Id == s.Id ? "AccentInk" : "Ink";
             b.Content = Ui.V(Ui.T(s.Title, 13, true, fg), Ui.T(Loc.F("{0} · {1} · уч. {2}", s.Code, StateName(s.State), s.Participants), 11, false, fg));
-            b.Click += (_, _) => { _sel = ss; Render(); };
+            b.Click += (_, _) => { _sel = s; Render(); };
             listInner.Children.Add(b);
         }
         if (_sessions.Count == 0) listInner.Children.Add(Ui.Muted(Loc.S("Сессий пока нет.")));
@@ -272,7 +271,7 @@ public sealed class SessionsPage : IPage
         if (_sel == null) return Ui.Card(Ui.Muted(Loc.S("Выберите сессию слева или создайте новую.")), 20);
         var s = _sel;
 
-        var tabs = Ui.Wrap(T("overview", Loc.S("Обзор")), T("people", Loc.S("Участники")), T("attempts", Loc.S("Попытки")), T("grade", Loc.S("Проверка ответов")), T("review", Loc.S("Проверить 🔒")), T("tournament", Loc.S("Турнир")), T("audit", Loc.S("Журнал")));
+        var tabs = Ui.Wrap(TabButton("overview", Loc.S("Обзор")), TabButton("people", Loc.S("Участники")), TabButton("attempts", Loc.S("Попытки")), TabButton("grade", Loc.S("Проверка ответов")), TabButton("review", Loc.S("Проверить 🔒")), TabButton("tournament", Loc.S("Турнир")), TabButton("audit", Loc.S("Журнал")));
 
         var body = new ContentControl();
         // порядок вкладок: сначала кнопки управления (они синхронные), содержимое — после загрузки через сеть
@@ -286,7 +285,7 @@ public sealed class SessionsPage : IPage
         return Ui.Card(container, 16);
     }
 
-    private Button T(string key, string text) => Ui.Btn(text, () => { _tab = key; Render(); }, _tab == key ? "primary" : "ghost");
+    private Button TabButton(string key, string text) => Ui.Btn(text, () => { _tab = key; Render(); }, _tab == key ? "primary" : "ghost");
 
     private async Task<UIElement> TabContent(SessionView s) => _tab switch
     {
@@ -435,13 +434,12 @@ public sealed class SessionsPage : IPage
         box.Children.Add(Ui.M(Ui.T(Loc.S("Участники"), 15, true), 0, 12, 0, 4));
         foreach (var p in parts)
         {
-            var pp = p;
             box.Children.Add(Ui.M(Ui.Cols(
                 Ui.Star(Ui.T(Loc.F("{0}{1} · попыток {2}{3}", !string.IsNullOrEmpty(p.Name) ? p.Name : (p.Nickname ?? Loc.S("Аноним")), p.Code != null ? Loc.S(" · код ") + p.Code : "", p.Attempts, p.ExtraAttempts > 0 ? $" (+{p.ExtraAttempts})" : "")), 1),
                 Ui.Auto(Ui.Btn(Loc.S("Разрешить пересдачу"), () =>
                 {
                     var why = Ui.Prompt(Loc.S("Пересдача"), Loc.S("Причина (в журнал):"), "", _w);
-                    if (why != null) Run(async () => { await _c!.ExtraAttemptAsync(s.Id, pp.Id, why); Render(); Toast.Info(Loc.S("Пересдача разрешена")); });
+                    if (why != null) Run(async () => { await _c!.ExtraAttemptAsync(s.Id, p.Id, why); Render(); Toast.Info(Loc.S("Пересдача разрешена")); });
                 }, "secondary"))), 0, 0, 0, 3));
         }
         if (parts.Count == 0) box.Children.Add(Ui.Muted(Loc.S("Пока никто не вошёл.")));
@@ -468,21 +466,20 @@ public sealed class SessionsPage : IPage
         var box = Ui.V();
         foreach (var a in list)
         {
-            var att = a;
             var row = Ui.Cols(
                 Ui.Star(Ui.V(Ui.T(Loc.F("{0} · попытка {1}", a.Participant, a.Number), 13, true), Ui.Muted($"{a.State}{(a.Reason != null ? " (" + a.Reason + ")" : "")} · {a.Earned:0.#}/{a.Max:0.#}{(a.Pending ? Loc.S(" · ждёт проверки") : "")}", 12)), 1),
                 Ui.Auto(Ui.Hs(
                     Ui.Btn(Loc.S("Завершить попытку"), () =>
                     {
                         var why = Ui.Prompt(Loc.S("Завершить попытку"), Loc.S("Попытка будет закрыта, принятые ответы сохранятся. Причина:"), "", _w);
-                        if (why != null) Run(async () => { await _c!.AttemptActionAsync(s.Id, att.Id, "finish", why); Render(); });
+                        if (why != null) Run(async () => { await _c!.AttemptActionAsync(s.Id, a.Id, "finish", why); Render(); });
                     }, "secondary").Also(b => b.IsEnabled = a.State == "active"),
                     a.State == "voided"
-                        ? Ui.Btn(Loc.S("Восстановить"), () => Run(async () => { await _c!.AttemptActionAsync(s.Id, att.Id, "restore", Loc.S("восстановлено")); Render(); }), "secondary")
+                        ? Ui.Btn(Loc.S("Восстановить"), () => Run(async () => { await _c!.AttemptActionAsync(s.Id, a.Id, "restore", Loc.S("восстановлено")); Render(); }), "secondary")
                         : Ui.Btn(Loc.S("Аннулировать результат"), () =>
                         {
                             var why = Ui.Prompt(Loc.S("Аннулирование"), Loc.S("Результат исключается из статистики и не засчитывается. Причина обязательна (в журнал):"), "", _w);
-                            if (!string.IsNullOrWhiteSpace(why)) Run(async () => { await _c!.AttemptActionAsync(s.Id, att.Id, "void", why); Render(); });
+                            if (!string.IsNullOrWhiteSpace(why)) Run(async () => { await _c!.AttemptActionAsync(s.Id, a.Id, "void", why); Render(); });
                         }, "danger"))));
             box.Children.Add(Ui.M(Ui.Card(row, 10, "Surface", 12, "Line"), 0, 0, 0, 5));
         }
@@ -498,7 +495,6 @@ public sealed class SessionsPage : IPage
         var root = Ui.V(Ui.M(Ui.Muted(Loc.S("Очередь ручной проверки: открытые ответы и задания со скриншотом. Изображение показано рядом с условием."), 12), 0, 0, 0, 8));
         foreach (var it in q)
         {
-            var item = it;
             var left = Ui.V(Ui.T(it.Participant ?? "", 13, true), Ui.M(Ui.T(it.QuestionText), 0, 2, 0, 4));
             if (!string.IsNullOrWhiteSpace(it.Rubric)) left.Children.Add(Ui.Muted(Loc.S("Критерии: ") + it.Rubric, 12));
             if (!string.IsNullOrWhiteSpace(it.Text)) left.Children.Add(Ui.M(Ui.Card(Ui.T(it.Text), 8, "Bg", 6), 0, 4, 0, 4));
@@ -527,7 +523,7 @@ public sealed class SessionsPage : IPage
             var save = Ui.Btn(Loc.S("Сохранить оценку"), () =>
             {
                 if (!double.TryParse(pts.Text.Replace(',', '.'), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var p)) { Toast.Error(Loc.S("Введите число")); return; }
-                Run(async () => { await _c!.GradeAsync(s.Id, item.AttemptId, new GradeRequest { QuestionId = item.QuestionId, Points = p, Comment = cm.Text }); Toast.Info(Loc.S("Оценка сохранена")); Render(); });
+                Run(async () => { await _c!.GradeAsync(s.Id, it.AttemptId, new GradeRequest { QuestionId = it.QuestionId, Points = p, Comment = cm.Text }); Toast.Info(Loc.S("Оценка сохранена")); Render(); });
             }, "primary");
             var line = Ui.Hs(Ui.M(Ui.T(Loc.F("Баллы (0–{0:0.#}):", it.MaxPoints), 13, false, "Muted", false), 0, 6, 6, 0), pts, Ui.M(cm, 8, 0, 8, 0), save);
             if (it.Grade != null) line.Children.Add(Ui.M(Ui.Muted(Loc.F("  оценено: {0}, правок: {1}", it.Grade.Reviewer, it.Grade.History.Count), 11), 8, 6, 0, 0));
