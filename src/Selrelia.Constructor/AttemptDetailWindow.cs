@@ -152,8 +152,7 @@ public static class ReportBuilder
         static FrameworkElement Sheet(params UIElement[] c)
         {
             var inner = Ui.V(c);
-            var sheet = new Border { Width = PW, Height = PH, Background = Ui.R("Surface"), Padding = new Thickness(44, 40, 44, 40), Child = inner };
-            return sheet;
+            return new Border { Width = PW, Height = PH, Background = Ui.R("Surface"), Padding = new Thickness(44, 40, 44, 40), Child = inner };
         }
         void AddPage(params UIElement[] x)
         {
