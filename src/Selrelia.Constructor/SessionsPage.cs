@@ -19,7 +19,7 @@ public sealed class SessionsPage : IPage
     public UIElement Root => _root;
 
     private ServerProfile? _profile;
-    private TmClient? _c;
+    private TmClient? _client;
     private ServerInfo? _info;
     private string _status = "";
     private List<SessionView> _sessions = new();
@@ -35,13 +35,13 @@ public sealed class SessionsPage : IPage
     /// <summary>Клиент для выбранного профиля, если он подключён именно к нему.</summary>
     public TmClient? ClientFor(string url)
     {
-        if (_c == null || _c.Token == null) return null;
+        if (_client == null || _client.Token == null) return null;
         try
         {
             var a = ServerAddress.Parse(url, out _);
             bool Same(string u) { var b = ServerAddress.Parse(u, out _); return a.Host == b.Host && a.Port == b.Port; }
             // LAN-сервер: участники и EXE обращаются к нему по адресу в сети, а не по 127.0.0.1
-            return Same(_c.Base.ToString()) || (_profile?.Kind == "lan" && LanHost.Addresses().Any(Same)) ? _c : null;
+            return Same(_client.Base.ToString()) || (_profile?.Kind == "lan" && LanHost.Addresses().Any(Same)) ? _client : null;
         }
         catch { return null; }
     }
@@ -63,8 +63,8 @@ public sealed class SessionsPage : IPage
         var idx = Math.Max(0, profs.FindIndex(p => p.Id == _profile?.Id));
         var combo = Ui.Combo(profs.Select(p => p.Name + (p.Kind == "lan" ? "" : " · " + p.Url)), idx, i =>
         {
-            if (_c != LanHost.Client) _c?.Dispose();
-            _profile = profs[i]; _c = null; _info = null; _sessions.Clear(); _sel = null; Render();
+            if (_client != LanHost.Client) _client?.Dispose();
+            _profile = profs[i]; _client = null; _info = null; _sessions.Clear(); _sel = null; Render();
         }, 380);
         root.Children.Add(Ui.M(Ui.Card(Ui.V(Ui.Wrap(Ui.M(combo, 0, 0, 8, 0), Ui.Btn(Loc.S("Добавить сервер…"), AddProfile, "secondary"),
             Ui.Btn(Loc.S("Проверить связь"), CheckServer, "secondary"),
@@ -75,7 +75,7 @@ public sealed class SessionsPage : IPage
         if (_profile!.Kind == "lan") root.Children.Add(LanPanel());
         else root.Children.Add(Ui.M(Ui.Muted(Loc.S("Серверы: «сервер владельца» (адрес даёт администратор) или собственный — см. документ «Как создать свой сервер». Проверка TLS-сертификата всегда включена; http:// допустим только в локальной сети."), 12), 0, 0, 0, 10));
 
-        if (_c == null)
+        if (_client == null)
         {
             root.Children.Add(Ui.Banner(Loc.S("Нет подключения. Для LAN нажмите «Запустить LAN-сервер», для остальных — «Проверить связь» и «Войти…»."), "Warn"));
             _root.Content = Wrap(root);
@@ -132,7 +132,7 @@ public sealed class SessionsPage : IPage
             row.Children.Add(Ui.Hs(Ui.M(Ui.T(Loc.S("Порт:"), 13, false, "Muted", false), 0, 6, 6, 0), portBox,
                 Ui.M(Ui.Btn(Loc.S("Запустить LAN-сервер"), () =>
                 {
-                    if (LanHost.Start(_lanPort)) { _c = LanHost.Client; _profile = LanProfile; CheckServer(); }
+                    if (LanHost.Start(_lanPort)) { _client = LanHost.Client; _profile = LanProfile; CheckServer(); }
                     else Toast.Error(LanHost.Error ?? Loc.S("Не удалось запустить"));
                     Render();
                 }, "primary"), 12, 0, 0, 0)));
@@ -140,10 +140,10 @@ public sealed class SessionsPage : IPage
         }
         else
         {
-            _c ??= LanHost.Client;
+            _client ??= LanHost.Client;
             row.Children.Add(Ui.M(Ui.T(Loc.S("LAN-сервер запущен. Адреса для участников:"), 13, true), 0, 0, 0, 4));
             foreach (var a in LanHost.Addresses()) row.Children.Add(Ui.M(Ui.T(a, 15, true, "Accent"), 0, 0, 0, 2));
-            row.Children.Add(Ui.M(Ui.Hs(Ui.Btn(Loc.S("Остановить"), () => { LanHost.Stop(); _c = null; _sessions.Clear(); _sel = null; Render(); }, "danger")), 0, 8, 0, 0));
+            row.Children.Add(Ui.M(Ui.Hs(Ui.Btn(Loc.S("Остановить"), () => { LanHost.Stop(); _client = null; _sessions.Clear(); _sel = null; Render(); }, "danger")), 0, 8, 0, 0));
         }
         return Ui.M(Ui.Card(row, 14), 0, 0, 0, 10);
     }
@@ -167,22 +167,22 @@ public sealed class SessionsPage : IPage
         if (_profile!.Kind == "lan")
         {
             if (!LanHost.Running) { _status = Loc.S("LAN-сервер не запущен."); Render(); return; }
-            _c = LanHost.Client;
+            _client = LanHost.Client;
         }
         else
         {
-            _c?.Dispose();
-            _c = new TmClient(_profile.Url);
+            _client?.Dispose();
+            _client = new TmClient(_profile.Url);
             var saved = Profiles.Unprotect(_profile.TokenProtected);
-            if (saved != null && _profile.TokenUntil != null && _profile.TokenUntil > DateTime.UtcNow) _c.Token = saved;
+            if (saved != null && _profile.TokenUntil != null && _profile.TokenUntil > DateTime.UtcNow) _client.Token = saved;
         }
         try
         {
-            _info = await _c.InfoAsync();
+            _info = await _client.InfoAsync();
             _status = Loc.F("✓ {0} · API v{1} · сервер {2} · {3}", _info.Name, _info.ApiVersion, _info.ServerVersion, _info.Https ? "HTTPS" : Loc.S("без шифрования")) + (_info.LicenseNote != null ? " · " + _info.LicenseNote : "");
         }
-        catch (ClientException e) { _status = "✗ " + e.Message; if (_c != LanHost.Client) _c?.Dispose(); _c = null; }
-        if (_c != null && _c.Token != null) await LoadSessions();
+        catch (ClientException e) { _status = "✗ " + e.Message; if (_client != LanHost.Client) _client?.Dispose(); _client = null; }
+        if (_client != null && _client.Token != null) await LoadSessions();
         Render();
     });
 
@@ -204,8 +204,8 @@ public sealed class SessionsPage : IPage
         Run(async () =>
         {
             var p = _profile;   // профиль и клиент этого входа: пока ждём сервер, выбор в списке может смениться
-            _c?.Dispose();
-            var c = _c = new TmClient(p.Url);
+            _client?.Dispose();
+            var c = _client = new TmClient(p.Url);
             _info = await c.InfoAsync();
             var r = await c.LoginAsync(login, pw.Password);
             p.Login = login;
@@ -213,7 +213,7 @@ public sealed class SessionsPage : IPage
             p.TokenProtected = Profiles.Protect(r.Token);
             p.TokenUntil = DateTime.UtcNow.AddHours(11);
             Profiles.Save();
-            if (_c != c) return;
+            if (_client != c) return;
             _status = Loc.F("✓ Вход выполнен: {0} · {1}", r.DisplayName, r.OrgName);
             await LoadSessions();
             Render();
@@ -222,13 +222,13 @@ public sealed class SessionsPage : IPage
 
     private async Task LoadSessions()
     {
-        _sessions = await _c!.SessionsAsync();
+        _sessions = await _client!.SessionsAsync();
         if (_sel != null) _sel = _sessions.FirstOrDefault(s => s.Id == _sel.Id);
     }
 
     private void Refresh() => Run(async () =>
     {
-        if (_c == null) { CheckServer(); return; }
+        if (_client == null) { CheckServer(); return; }
         await LoadSessions();
         Render();
     });
@@ -254,8 +254,8 @@ public sealed class SessionsPage : IPage
             var gate = Licensing.CheckCreate(_w.WS.P, false, true);
             if (gate != null) throw new InvalidOperationException(gate);
             var file = _w.WS.File;
-            var up = await _c!.UploadPublicationAsync(PackageIO.Write(pub, file.MediaFor(pub)));
-            var s = await _c.CreateSessionAsync(new SessionCreate { PublicationId = up.Item1, Title = title, Group = group, Settings = settings });
+            var up = await _client!.UploadPublicationAsync(PackageIO.Write(pub, file.MediaFor(pub)));
+            var s = await _client.CreateSessionAsync(new SessionCreate { PublicationId = up.id, Title = title, Group = group, Settings = settings });
             _w.RegisterPublicationsForImport();
             await LoadSessions();
             _sel = _sessions.FirstOrDefault(x => x.Id == s.Id);
@@ -342,7 +342,7 @@ public sealed class SessionsPage : IPage
     {
         var reason = Ui.Prompt(Loc.S("Подтвердите действие"), warn + Loc.S("\n\nПричина (попадёт в журнал):"), "", _w, multiline: true);
         if (reason == null) return;
-        Run(async () => { await _c!.SessionActionAsync(s.Id, action, reason); await LoadSessions(); Render(); Toast.Info(Loc.S("Выполнено")); });
+        Run(async () => { await _client!.SessionActionAsync(s.Id, action, reason); await LoadSessions(); Render(); Toast.Info(Loc.S("Выполнено")); });
     }
 
     private void ExtendDeadline(SessionView s)
@@ -353,7 +353,7 @@ public sealed class SessionsPage : IPage
         if (!DateTime.TryParseExact(inNew, "dd.MM.yyyy HH:mm", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var d)) { Ui.Err(Loc.S("Не удалось разобрать дату."), null, _w); return; }
         var st = s.Settings;
         st.DeadlineAt = d.ToUniversalTime();
-        Run(async () => { await _c!.UpdateSettingsAsync(s.Id, st); await LoadSessions(); Render(); Toast.Info(Loc.S("Дедлайн изменён (записано в журнал)")); });
+        Run(async () => { await _client!.UpdateSettingsAsync(s.Id, st); await LoadSessions(); Render(); Toast.Info(Loc.S("Дедлайн изменён (записано в журнал)")); });
     }
 
     private void SaveInvite(SessionView s, string text, string link)
@@ -380,12 +380,12 @@ public sealed class SessionsPage : IPage
 
     private void PullResults(SessionView s) => Run(async () =>
     {
-        var (sv, recs) = await _c!.ExportAsync(s.Id);
-        var pub = await _c.SessionPublicationAsync(s.Id);
+        var (sv, recs) = await _client!.ExportAsync(s.Id);
+        var pub = await _client.SessionPublicationAsync(s.Id);
         var media = new Dictionary<string, byte[]>();
         foreach (var m in pub.Project.Media)
         {
-            var d = await _c.TeacherMediaAsync(s.Id, m.Id);
+            var d = await _client.TeacherMediaAsync(s.Id, m.Id);
             if (d != null) media[m.Id] = d;
         }
         _w.Store.SavePublication(pub, media);
@@ -395,7 +395,7 @@ public sealed class SessionsPage : IPage
             var atts = new Dictionary<string, byte[]>();
             foreach (var a in r.Attachments)
             {
-                var d = await _c.TeacherAttachmentAsync(s.Id, r.Id, a.Id);
+                var d = await _client.TeacherAttachmentAsync(s.Id, r.Id, a.Id);
                 if (d != null) atts[a.Id] = d;
             }
             if (atts.Count > 0) _w.Store.SaveAttachments(r.Id, atts);
@@ -409,15 +409,15 @@ public sealed class SessionsPage : IPage
 
     private async Task<UIElement> People(SessionView s)
     {
-        var parts = await _c!.ParticipantsAsync(s.Id);
-        var invites = await _c.InvitesAsync(s.Id);
+        var parts = await _client!.ParticipantsAsync(s.Id);
+        var invites = await _client.InvitesAsync(s.Id);
 
         var box = Ui.V(Ui.T(Loc.S("Приглашения"), 15, true));
         box.Children.Add(Ui.M(Ui.Btn(Loc.S("＋ Индивидуальное приглашение…"), () =>
         {
             var label = Ui.Prompt(Loc.S("Приглашение"), Loc.S("Для кого (метка, например фамилия):"), "", _w);
             if (label == null) return;
-            Run(async () => { var inv = await _c!.CreateInviteAsync(s.Id, label); System.Windows.Clipboard.SetText(ServerAddress.MakeInvite(ServerUrl, s.Code, inv.Token)); Toast.Info(Loc.S("Ссылка-приглашение скопирована (показывается один раз)")); Render(); });
+            Run(async () => { var inv = await _client!.CreateInviteAsync(s.Id, label); System.Windows.Clipboard.SetText(ServerAddress.MakeInvite(ServerUrl, s.Code, inv.Token)); Toast.Info(Loc.S("Ссылка-приглашение скопирована (показывается один раз)")); Render(); });
         }, "secondary"), 0, 4, 0, 6));
 
         foreach (var inv in invites)
@@ -427,7 +427,7 @@ public sealed class SessionsPage : IPage
                 Ui.Auto(Ui.Btn(Loc.S("Отозвать"), () =>
                 {
                     var end = Ui.Ask(Loc.S("Отозвать приглашение. Новые входы и старты по нему закроются.\n\nТакже завершить активную попытку этого участника?"), Loc.S("Отзыв приглашения"), _w);
-                    Run(async () => { await _c!.RevokeInviteAsync(s.Id, inv.Id, Loc.S("отозвано преподавателем"), end); Render(); });
+                    Run(async () => { await _client!.RevokeInviteAsync(s.Id, inv.Id, Loc.S("отозвано преподавателем"), end); Render(); });
                 }, "danger").Also(b => b.IsEnabled = inv.State == "active"))), 0, 0, 0, 4));
         }
 
@@ -439,7 +439,7 @@ public sealed class SessionsPage : IPage
                 Ui.Auto(Ui.Btn(Loc.S("Разрешить пересдачу"), () =>
                 {
                     var why = Ui.Prompt(Loc.S("Пересдача"), Loc.S("Причина (в журнал):"), "", _w);
-                    if (why != null) Run(async () => { await _c!.ExtraAttemptAsync(s.Id, p.Id, why); Render(); Toast.Info(Loc.S("Пересдача разрешена")); });
+                    if (why != null) Run(async () => { await _client!.ExtraAttemptAsync(s.Id, p.Id, why); Render(); Toast.Info(Loc.S("Пересдача разрешена")); });
                 }, "secondary"))), 0, 0, 0, 3));
         }
         if (parts.Count == 0) box.Children.Add(Ui.Muted(Loc.S("Пока никто не вошёл.")));
@@ -452,7 +452,7 @@ public sealed class SessionsPage : IPage
                 if (txt == null) return;
                 var people = txt.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
                     .Select(l => l.Split(';')).Where(x => x.Length == 2).Select(x => (x[0].Trim(), x[1].Trim())).ToList();
-                Run(async () => { await _c!.PreregisterAsync(s.Id, people); Render(); Toast.Info(Loc.F("Добавлено: {0}", people.Count)); });
+                Run(async () => { await _client!.PreregisterAsync(s.Id, people); Render(); Toast.Info(Loc.F("Добавлено: {0}", people.Count)); });
             }, "secondary"), 0, 8, 0, 0));
         }
         return box;
@@ -462,7 +462,7 @@ public sealed class SessionsPage : IPage
 
     private async Task<UIElement> Attempts(SessionView s)
     {
-        var list = await _c!.AttemptsAsync(s.Id);
+        var list = await _client!.AttemptsAsync(s.Id);
         var box = Ui.V();
         foreach (var a in list)
         {
@@ -472,14 +472,14 @@ public sealed class SessionsPage : IPage
                     Ui.Btn(Loc.S("Завершить попытку"), () =>
                     {
                         var why = Ui.Prompt(Loc.S("Завершить попытку"), Loc.S("Попытка будет закрыта, принятые ответы сохранятся. Причина:"), "", _w);
-                        if (why != null) Run(async () => { await _c!.AttemptActionAsync(s.Id, a.Id, "finish", why); Render(); });
+                        if (why != null) Run(async () => { await _client!.AttemptActionAsync(s.Id, a.Id, "finish", why); Render(); });
                     }, "secondary").Also(b => b.IsEnabled = a.State == "active"),
                     a.State == "voided"
-                        ? Ui.Btn(Loc.S("Восстановить"), () => Run(async () => { await _c!.AttemptActionAsync(s.Id, a.Id, "restore", Loc.S("восстановлено")); Render(); }), "secondary")
+                        ? Ui.Btn(Loc.S("Восстановить"), () => Run(async () => { await _client!.AttemptActionAsync(s.Id, a.Id, "restore", Loc.S("восстановлено")); Render(); }), "secondary")
                         : Ui.Btn(Loc.S("Аннулировать результат"), () =>
                         {
                             var why = Ui.Prompt(Loc.S("Аннулирование"), Loc.S("Результат исключается из статистики и не засчитывается. Причина обязательна (в журнал):"), "", _w);
-                            if (!string.IsNullOrWhiteSpace(why)) Run(async () => { await _c!.AttemptActionAsync(s.Id, a.Id, "void", why); Render(); });
+                            if (!string.IsNullOrWhiteSpace(why)) Run(async () => { await _client!.AttemptActionAsync(s.Id, a.Id, "void", why); Render(); });
                         }, "danger"))));
             box.Children.Add(Ui.M(Ui.Card(row, 10, "Surface", 12, "Line"), 0, 0, 0, 5));
         }
@@ -491,7 +491,7 @@ public sealed class SessionsPage : IPage
 
     private async Task<UIElement> Grade(SessionView s)
     {
-        var q = await _c!.ReviewQueueAsync(s.Id);
+        var q = await _client!.ReviewQueueAsync(s.Id);
         var root = Ui.V(Ui.M(Ui.Muted(Loc.S("Очередь ручной проверки: открытые ответы и задания со скриншотом. Изображение показано рядом с условием."), 12), 0, 0, 0, 8));
         foreach (var it in q)
         {
@@ -503,13 +503,13 @@ public sealed class SessionsPage : IPage
             var imgs = Ui.V();
             if (it.QuestionImageId != null)
             {
-                var qi = await _c.TeacherMediaAsync(s.Id, it.QuestionImageId);
+                var qi = await _client.TeacherMediaAsync(s.Id, it.QuestionImageId);
                 if (qi != null) imgs.Children.Add(Ui.T(Loc.S("Условие"), 11, true, "Muted"));
                 if (qi != null) imgs.Children.Add(Ui.Picture(qi, Loc.S("Условие"), 150));
             }
             foreach (var a in it.Attachments)
             {
-                var data = await _c.TeacherAttachmentAsync(s.Id, it.AttemptId, a.Id);
+                var data = await _client.TeacherAttachmentAsync(s.Id, it.AttemptId, a.Id);
                 if (data != null)
                 {
                     imgs.Children.Add(Ui.M(Ui.T(Loc.S("Скриншот участника"), 11, true, "Muted"), 0, 4, 0, 0));
@@ -523,7 +523,7 @@ public sealed class SessionsPage : IPage
             var save = Ui.Btn(Loc.S("Сохранить оценку"), () =>
             {
                 if (!double.TryParse(pts.Text.Replace(',', '.'), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var p)) { Toast.Error(Loc.S("Введите число")); return; }
-                Run(async () => { await _c!.GradeAsync(s.Id, it.AttemptId, new GradeRequest { QuestionId = it.QuestionId, Points = p, Comment = cm.Text }); Toast.Info(Loc.S("Оценка сохранена")); Render(); });
+                Run(async () => { await _client!.GradeAsync(s.Id, it.AttemptId, new GradeRequest { QuestionId = it.QuestionId, Points = p, Comment = cm.Text }); Toast.Info(Loc.S("Оценка сохранена")); Render(); });
             }, "primary");
             var line = Ui.Hs(Ui.M(Ui.T(Loc.F("Баллы (0–{0:0.#}):", it.MaxPoints), 13, false, "Muted", false), 0, 6, 6, 0), pts, Ui.M(cm, 8, 0, 8, 0), save);
             if (it.Grade != null) line.Children.Add(Ui.M(Ui.Muted(Loc.F("  оценено: {0}, правок: {1}", it.Grade.Reviewer, it.Grade.History.Count), 11), 8, 6, 0, 0));
@@ -540,7 +540,7 @@ public sealed class SessionsPage : IPage
 
     private async Task<UIElement> Review(SessionView s)
     {
-        var v = await _c!.ReviewAsync(s.Id);
+        var v = await _client!.ReviewAsync(s.Id);
         var box = Ui.V();
         box.Children.Add(Ui.M(Ui.Banner(Loc.S("Закрытый раздел: виден только вам и ведущим этой сессии. Участники, рейтинг, публичные API и стандартные выгрузки его не содержат. Сигналы не меняют баллы и ничего не аннулируют автоматически."), "Warn"), 0, 0, 0, 8));
         box.Children.Add(Ui.M(Ui.Muted(v.Limits, 12), 0, 0, 0, 10));
@@ -558,7 +558,7 @@ public sealed class SessionsPage : IPage
                 Ui.Auto(Ui.Btn(Loc.S("Отметить разобранным"), () =>
                 {
                     var note = Ui.Prompt(Loc.S("Сигнал"), Loc.S("Заметка (необязательно):"), "", _w) ?? "";
-                    Run(async () => { await _c!.ResolveSignalAsync(s.Id, sig.Id, note); Render(); });
+                    Run(async () => { await _client!.ResolveSignalAsync(s.Id, sig.Id, note); Render(); });
                 }, "secondary").Also(b => b.IsEnabled = !sig.Resolved)));
             box.Children.Add(Ui.M(Ui.Card(srow, 10, "Surface", 12, "Line"), 0, 4, 0, 0));
         }
@@ -571,7 +571,7 @@ public sealed class SessionsPage : IPage
     private async Task<UIElement> Tournament(SessionView s)
     {
         if (s.Settings.Mode != "tournament") return Ui.Muted(Loc.S("Эта сессия не турнир."));
-        var b = await _c!.HostBoardAsync(s.Id);
+        var b = await _client!.HostBoardAsync(s.Id);
         var box = Ui.V(Ui.M(Ui.T(Loc.F("Состояние: {0} · зарегистрировано {1} · идут {2} · завершили {3}", b.State, b.Registered, b.Running, b.Finished), 14, true), 0, 0, 0, 8));
         box.Children.Add(Ui.Wrap(
             Ui.Btn(Loc.S("▶ Общий старт"), () => Tour(s, "start"), "primary").Also(x => x.IsEnabled = s.TournamentState == "registration"),
@@ -592,13 +592,13 @@ public sealed class SessionsPage : IPage
         return box;
     }
 
-    private void Tour(SessionView s, string a) => Run(async () => { await _c!.TournamentAsync(s.Id, a); await LoadSessions(); Render(); });
+    private void Tour(SessionView s, string a) => Run(async () => { await _client!.TournamentAsync(s.Id, a); await LoadSessions(); Render(); });
 
     // ===== журнал =====
 
     private async Task<UIElement> Audit(SessionView s)
     {
-        var log = await _c!.AuditAsync(s.Id);
+        var log = await _client!.AuditAsync(s.Id);
         var box = Ui.V();
         foreach (var e in log)
             box.Children.Add(Ui.M(Ui.T($"{e.At.ToLocalTime():dd.MM HH:mm:ss} · {e.Actor} · {e.Action} · {e.Detail}", 12), 0, 0, 0, 2));
