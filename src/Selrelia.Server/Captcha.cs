@@ -13,7 +13,7 @@ namespace Selrelia.Server;
 /// <summary>Результат проверки выданного клиентом капча-токена.</summary>
 public record CaptchaResult(bool Ok, bool ProviderFailed, string? Error);
 
-/// <summary>Проверка капчи (ТЗ §30): Cloudflare Turnstile — основной провайдер, локальная капча —
+/// <summary>Проверка капчи: Cloudflare Turnstile — основной провайдер, локальная капча —
 /// запасной и адаптивный. Проверку нельзя обойти изменением приложения: токен проверяется здесь.</summary>
 public class Captcha
 {
@@ -100,7 +100,7 @@ public class Captcha
         }
     }
 
-    // --------------------------------------------- отдельная запасная страница (§30.3)
+    // --------------------------------------------- отдельная запасная страница
 
     /// <summary>Создаёт журнальную запись проверки: её id идёт в ссылку на отдельную страницу.</summary>
     public (string id, string url, DateTime expiresAt) Begin(string purpose, string? sessionCode,
@@ -151,7 +151,7 @@ public class Captcha
         var r = await VerifyTokenAsync(token, ip, ch.Data?.Split('|').FirstOrDefault());
         if (r.ProviderFailed)
         {
-            // Политика §30.5: запасной вариант — ограниченный режим, только если он включён в настройках.
+            // Политика: запасной вариант — ограниченный режим, только если он включён в настройках.
             if (_app.Opt.CaptchaOnProviderFailure == "allow_limited")
             {
                 using var conn = _app.Db.Open();

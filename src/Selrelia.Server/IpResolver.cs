@@ -59,7 +59,7 @@ public class IpResolver
         return remote;
     }
 
-    /// <summary>The IP group for §30: IPv4 as-is, IPv6 — the /64 prefix.</summary>
+    /// <summary>The IP group: IPv4 as-is, IPv6 — the /64 prefix.</summary>
     public static string Canonical(IPAddress ip)
     {
         ip = Norm(ip);

@@ -28,7 +28,7 @@ public static class Sec
         return CryptographicOperations.FixedTimeEquals(pbkdf2, Convert.FromBase64String(p[3]));
     }
 
-    /// <summary>Trim and collapse a name. Wording on a 422 is the entry's (§26.9c).</summary>
+    /// <summary>Trim and collapse a name. Wording on a 422 is the entry's.</summary>
     public static (bool ok, string value, string error) CleanName(string? raw, bool required, string what = "Имя")
         => NameRules.Clean(raw, required, what);
 }

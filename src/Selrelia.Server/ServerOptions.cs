@@ -9,7 +9,7 @@ public class ServerOptions
     public string Name { get; set; } = "Тестограф";             // shown in the white label
     public string[] Urls { get; set; } = ["http://0.0.0.0:5280"];
 
-    /// <summary>Informational only: the package zip lying next to Testograf.exe is the client update source of truth (§4.27); the server does not manage client packages.</summary>
+    /// <summary>Informational only: the package zip lying next to Testograf.exe is the client update source of truth; the server does not manage client packages.</summary>
     public string? ModulesDir { get; set; }
     public bool Lan { get; set; }                               // bind to all interfaces
     /// <summary>Proxies whose X-Forwarded-For is trusted; everything else is taken directly.</summary>
@@ -33,7 +33,7 @@ public class ServerOptions
     public string? LicensePublicKeyPem { get; set; }
     public string? InstallationLicenseFile { get; set; }
     public int LeaseDays { get; set; } = 14;                    // server-signed lease of the bot key
-    public int SubscriptionGraceDays { get; set; } = 3;         // §35.11 — the lease holds through grace, then the key dims on subscription
+    public int SubscriptionGraceDays { get; set; } = 3;         // the lease holds through grace, then the key dims on subscription
     public int IpFullMaxHours { get; set; } = 24;               // "IP got the full version" ceiling
     public string? LicenseSigningKeyFile { get; set; }          // only the store keeps the private key
 
