@@ -139,7 +139,7 @@ public partial class App
         }
         var displayName = st.Anonymous ? "" : name.value!;
         var nickname = st.AllowNickname || st.Mode == "tournament" ? nick.value : null;
-        var number = codePart.value!.Length > 0 ? codePart.value : null;
+        var participantCode = codePart.value!.Length > 0 ? codePart.value : null;
         if (st.Anonymous)
         {
             nickname = null;
@@ -153,19 +153,19 @@ public partial class App
             throw new ApiException(400, "bad_name", "Для турнира укажите псевдоним или имя.");
         }
         var ident = inviteId != null ? "i:" + inviteId
-            : number != null ? "c:" + number.ToLowerInvariant()
+            : participantCode != null ? "c:" + participantCode.ToLowerInvariant()
             : CleanClientKey(req.ClientKey) is { } k ? "k:" + k : "r:" + Ids.Long();
         if (!Limiter.Allow("join:" + session.Id + ":" + ident, 15, TimeSpan.FromMinutes(1), out retry))
         {
             throw new ApiException(429, "rate_limited", "Слишком частые попытки входа для этого участника.", retry);
         }
         PartRow? existing;
-        bool wasRegistered;
+        bool hasActiveAttempt;
         using (var c = Db.Open())
         {
             existing = c.QueryFirstOrDefault<PartRow>("SELECT * FROM participants WHERE session_id=@s AND ident=@i",
                 new { s = session.Id, i = ident });
-            wasRegistered = existing != null && c.ExecuteScalar<long>(
+            hasActiveAttempt = existing != null && c.ExecuteScalar<long>(
                 "SELECT COUNT(*) FROM attempts WHERE participant_id=@p AND state='active'", new { p = existing.Id }) > 0;
         }
 
@@ -186,7 +186,7 @@ public partial class App
         {
             throw new ApiException(403, "entry_closed", "Окно входа закончилось.");
         }
-        if (inviteId == null && !wasRegistered && Captcha.Required(session, group))
+        if (inviteId == null && !hasActiveAttempt && Captcha.Required(session, group))
         {
             if (string.IsNullOrEmpty(req.CaptchaPass))
             {
@@ -217,7 +217,7 @@ public partial class App
                     new
                     {
                         i = partId, s = session.Id, id = ident, n = displayName,
-                        nk = nickname, c = number,
+                        nk = nickname, c = participantCode,
                         inv = inviteId, r = st.Mode == "tournament" ? 1 : 0, t = now, g = group
                     });
                 if (inviteId != null)
@@ -228,7 +228,7 @@ public partial class App
             else
             {
                 // Переподключение: обновляем отображаемые данные (если нет активной попытки).
-                if (!wasRegistered)
+                if (!hasActiveAttempt)
                 {
                     c.Execute("UPDATE participants SET display_name=COALESCE(NULLIF(@n,''),display_name), nickname=COALESCE(@nk,nickname) WHERE id=@i",
                         new { n = displayName, nk = nickname, i = partId });
@@ -249,7 +249,7 @@ public partial class App
         {
             Token = token,
             ParticipantId = partId,
-            DisplayName = !string.IsNullOrEmpty(displayName) ? displayName : nickname ?? number ?? "Участник",
+            DisplayName = !string.IsNullOrEmpty(displayName) ? displayName : nickname ?? participantCode ?? "Участник",
             Registered = st.Mode == "tournament",
             Session = PublicInfo(code)
         };
