@@ -167,15 +167,15 @@ public partial class App
         var ordered = tieBreak == "by_time"
             ? rows.OrderByDescending(r => r.Score).ThenBy(r => r.DurationSec).ToList()
             : rows.OrderByDescending(r => r.Score).ToList();
-        int place = 0, ties = 0;
+        int place = 0, position = 0;
         double? prev = null;
         foreach (var r in ordered)
         {
-            ties++;
+            position++;
             if (tieBreak == "by_time")
-                place = ties;   // время тоже различает: место идёт строго по порядку
+                place = position;   // время тоже различает: место идёт строго по порядку
             else if (prev == null || Math.Abs(r.Score - prev.Value) > 1e-9)
-                place = ties;  // место — позиция в таблице
+                place = position;  // место — позиция в таблице
             prev = r.Score;
             r.Place = place;
         }
@@ -223,7 +223,7 @@ public partial class App
             });
         }
 
-        var statusOf = settings.Tournament;
+        var tournament = settings.Tournament;
         var finished = rows.Where(r => r.Status != "Ждёт старта").ToList();
         var noStart = rows.Where(r => r.Status == "Ждёт старта").ToList();
         finished = Rank(finished, settings.Tournament.TieBreak);
@@ -244,7 +244,7 @@ public partial class App
         else
         {
             bool show = s.TournamentPublished != 0
-                        || (statusOf.ShowPreliminary && s.TournamentState is "running" or "finished");
+                        || (tournament.ShowPreliminary && s.TournamentState is "running" or "finished");
             if (show)
                 board.Rows = finished;
             else
