@@ -78,12 +78,12 @@ public partial class App {
         if(v.IpSignalsEnabled){
             var cutoff=Now().AddMinutes(-Math.Max(settings.IpWindowMinutes,1));
             var events=c.Query<(string ipg,string? pid,string? aid,string kind)>("SELECT ip_group, participant_id, attempt_id, kind FROM ip_events WHERE session_id=@s AND at>@t",new{s=sessionId,t=cutoff}).ToList();
-            var full=s.IpFullUntil is {} u2&&u2>Now()?c.Query<(string ipg,string ip)>("SELECT ip_group, ip FROM ip_full WHERE session_id=@s AND expires_at>@t",new{s=sessionId,t=Now()}).GroupBy(x=>x.ipg).ToDictionary(g=>g.Key,g=>g.Select(x=>x.ip).Distinct().First()):new Dictionary<string,string>();
+            var full=s.IpFullUntil is {} fullUntil&&fullUntil>Now()?c.Query<(string ipg,string ip)>("SELECT ip_group, ip FROM ip_full WHERE session_id=@s AND expires_at>@t",new{s=sessionId,t=Now()}).GroupBy(x=>x.ipg).ToDictionary(g=>g.Key,g=>g.Select(x=>x.ip).Distinct().First()):new Dictionary<string,string>();
             int assigned=0;
-            foreach(var kv in events.GroupBy(e=>e.ipg).OrderByDescending(g=>g.Select(e=>e.pid).Where(p=>p!=null).Distinct().Count())){
+            foreach(var ipGroup in events.GroupBy(e=>e.ipg).OrderByDescending(g=>g.Select(e=>e.pid).Where(p=>p!=null).Distinct().Count())){
                 assigned++;
-                var participants=kv.Where(e=>e.pid!=null).Select(e=>e.pid!).Distinct().ToList();
-                v.IpGroups.Add(new IpGroupView{Label=$"Адрес-группа {assigned}",Participants=participants.Count,Attempts=kv.Where(e=>e.aid!=null).Select(e=>e.aid).Distinct().Count(),Starts=kv.Count(e=>e.kind=="start"),Submits=kv.Count(e=>e.kind=="submit"),Registrations=kv.Count(e=>e.kind=="register"),Joins=kv.Count(e=>e.kind=="join"),WindowMinutes=settings.IpWindowMinutes,OverThreshold=participants.Count>=settings.IpParticipantThreshold,FullIp=full.GetValueOrDefault(kv.Key),ParticipantIds=participants});
+                var participants=ipGroup.Where(e=>e.pid!=null).Select(e=>e.pid!).Distinct().ToList();
+                v.IpGroups.Add(new IpGroupView{Label=$"Адрес-группа {assigned}",Participants=participants.Count,Attempts=ipGroup.Where(e=>e.aid!=null).Select(e=>e.aid).Distinct().Count(),Starts=ipGroup.Count(e=>e.kind=="start"),Submits=ipGroup.Count(e=>e.kind=="submit"),Registrations=ipGroup.Count(e=>e.kind=="register"),Joins=ipGroup.Count(e=>e.kind=="join"),WindowMinutes=settings.IpWindowMinutes,OverThreshold=participants.Count>=settings.IpParticipantThreshold,FullIp=full.GetValueOrDefault(ipGroup.Key),ParticipantIds=participants});
             }
         }
         return v;

@@ -23,7 +23,7 @@ public partial class App
         res["ip_full"] = c.Execute("DELETE FROM ip_full WHERE expires_at<@n", new { n = now });
         res["captcha"] = c.Execute("DELETE FROM captcha_challenges WHERE expires_at<@n", new { n = now.AddHours(-1) });
         res["tokens"] = c.Execute("DELETE FROM tokens WHERE expires_at<@n", new { n = now });
-        int ipE = 0, inE = 0, sig = 0, att = 0, att2 = 0;
+        int ipE = 0, inE = 0, sig = 0, attachments = 0, attempts = 0;
         foreach (var s in c.Query<SessionRow>("SELECT * FROM sessions").ToList())
         {
             var st = s.Settings;
@@ -36,7 +36,7 @@ public partial class App
                 foreach (var a in c.Query<(string id, string path)>("SELECT id, path FROM attachments WHERE attempt_id IN (SELECT id FROM attempts WHERE session_id=@s)", new { s = s.Id }))
                 {
                     try { File.Delete(a.path); } catch { if (File.Exists(a.path)) continue; }   // файл не удалён (занят, нет прав) — запись остаётся до следующей очистки
-                    c.Execute("DELETE FROM attachments WHERE id=@i", new { i = a.id }); att++;
+                    c.Execute("DELETE FROM attachments WHERE id=@i", new { i = a.id }); attachments++;
                 }
             }
             if (now > fin.AddDays(st.ResultsRetentionDays) && s.State == "finished")
@@ -46,11 +46,11 @@ public partial class App
                     c.Execute("DELETE FROM answers WHERE attempt_id=@i", new { i = a });
                     c.Execute("DELETE FROM manual_grades WHERE attempt_id=@i", new { i = a });
                 }
-                att2 += c.Execute("DELETE FROM attempts WHERE session_id=@s", new { s = s.Id });
+                attempts += c.Execute("DELETE FROM attempts WHERE session_id=@s", new { s = s.Id });
                 c.Execute("DELETE FROM participants WHERE session_id=@s", new { s = s.Id });
             }
         }
-        res["ip_events"] = ipE; res["input_events"] = inE; res["signals"] = sig; res["attachments"] = att; res["attempts"] = att2;
+        res["ip_events"] = ipE; res["input_events"] = inE; res["signals"] = sig; res["attachments"] = attachments; res["attempts"] = attempts;
         Limiter.Sweep();
         return res;
     }
