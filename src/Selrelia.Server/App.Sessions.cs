@@ -138,7 +138,7 @@ public partial class App
     {
         var s = c.QueryFirst<SessionRow>("SELECT * FROM sessions WHERE id=@i", new { i = id });
         var pub = c.QueryFirst<PubRow>("SELECT * FROM publications WHERE id=@p", new { p = s.PublicationId });
-        var v = new SessionView
+        return new SessionView
         {
             Id = s.Id, Code = FormatCode(s.Code), Title = s.Title, Group = s.GroupName, State = s.State, TournamentState = s.TournamentState,
             TournamentPublished = s.TournamentPublished != 0, ResultsReleased = s.ResultsReleased != 0,
@@ -151,7 +151,6 @@ public partial class App
             Voided = (int)c.ExecuteScalar<long>("SELECT COUNT(*) FROM attempts WHERE session_id=@i AND state='voided'", new { i = id }),
             IpFullUntil = s.IpFullUntil is { } fu && fu > Now() ? fu.ToString("O") : null,
         };
-        return v;
     }
 
     public List<SessionView> ListSessions(UserCtx u)
@@ -173,9 +172,9 @@ public partial class App
     public SessionPublic PublicInfo(string code)
     {
         var s = SessionByCode(code);
-        using var _c = Db.Open();
-        Dapper.SqlMapper.QueryFirst<PubRow>(_c, "SELECT * FROM publications WHERE id=@p", new { p = s.PublicationId });
-        var c = GetPub(s.PublicationId);
+        using var conn = Db.Open();
+        conn.QueryFirst<PubRow>("SELECT * FROM publications WHERE id=@p", new { p = s.PublicationId });
+        var pub = GetPub(s.PublicationId);
         var st = s.Settings;
         var msg = "";
         var now = Now();
@@ -188,10 +187,10 @@ public partial class App
             Code = FormatCode(s.Code), Title = s.Title, State = s.State, Mode = st.Mode, Admission = st.Admission,
             Settings = PublicSettings(st),
             Notice = DataNotice.Build(st, Opt.Lan || st.Lan ? "компьютер преподавателя (локальная сеть)" : "сервер «" + Opt.Name + "»"),
-            ProjectTitle = c.Full.Project.Title, Description = c.Full.Project.Description, Instructions = c.Full.Project.Instructions,
+            ProjectTitle = pub.Full.Project.Title, Description = pub.Full.Project.Description, Instructions = pub.Full.Project.Instructions,
             Questions = st.Mode != "practice"
-                ? (c.Full.Project.Rules.TakeN ?? c.Full.Project.GradedPool().Count())
-                : c.Full.Project.GradedPool().Count(),
+                ? (pub.Full.Project.Rules.TakeN ?? pub.Full.Project.GradedPool().Count())
+                : pub.Full.Project.GradedPool().Count(),
             CaptchaRequired = Captcha.Configured && st.Captcha == "always" && !st.Lan,
             ServerName = Opt.Name,
             Message = msg,
