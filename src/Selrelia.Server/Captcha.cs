@@ -43,10 +43,10 @@ public class Captcha
             "SELECT COUNT(*) FROM ip_events WHERE session_id=@s AND ip_group=@g AND kind IN ('join','register') AND at>@t",
             new { s = s.Id, g = ipGroup, t = now.AddMinutes(-10) });
         if (recent >= _app.Opt.CaptchaAdaptiveJoinsPerGroup) return true;
-        var session = conn.ExecuteScalar<long>(
+        var sessionJoins = conn.ExecuteScalar<long>(
             "SELECT COUNT(*) FROM ip_events WHERE session_id=@s AND kind IN ('join','register') AND at>@t",
             new { s = s.Id, t = now.AddMinutes(-5) });
-        return session >= _app.Opt.CaptchaAdaptiveJoinsPerSession;
+        return sessionJoins >= _app.Opt.CaptchaAdaptiveJoinsPerSession;
     }
 
     /// <summary>Проверяет токен у провайдера. Один и тот же токен нельзя использовать дважды.</summary>
@@ -165,11 +165,11 @@ public class Captcha
             return (false, "Сервис проверки временно недоступен. Попросите у преподавателя индивидуальное приглашение — для него капча не нужна.");
         }
         if (!r.Ok) return (false, r.Error ?? "Проверка не пройдена.");
-        var pass2 = Sec.RandomToken(16);               // пропуск уходит в приложение через poll
+        var appPass = Sec.RandomToken(16);             // пропуск уходит в приложение через poll
         using (var conn = _app.Db.Open())
             if (conn.Execute("UPDATE captcha_challenges SET state='passed', pass_hash=@h WHERE id=@i AND state='pending'",
-                new { h = Sec.Hash(pass2), i = id }) == 0) return (false, "Эта проверка уже завершена.");
-        _lastPass[id] = pass2;
+                new { h = Sec.Hash(appPass), i = id }) == 0) return (false, "Эта проверка уже завершена.");
+        _lastPass[id] = appPass;
         return (true, "Проверка пройдена. Можно вернуться в приложение.");
     }
 

@@ -106,8 +106,8 @@ public static partial class Endpoints
         });
         web.MapGet("/api/v1/captcha/{id}/status", (string id) =>
         {
-            var (st, token) = app.Captcha.Status(id);
-            return J(new { state = st, pass = token });
+            var (st, pass) = app.Captcha.Status(id);
+            return J(new { state = st, pass });
         });
         web.MapPost("/captcha/{id}/complete", async (string id, HttpContext c) =>
         {
