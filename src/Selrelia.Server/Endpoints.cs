@@ -64,7 +64,7 @@ public static partial class Endpoints
                 await ctx.Response.WriteAsync(Json.Ser(new ApiError { Code = ae.Code, Message = ae.Message, RetryAfter = ae.RetryAfter }));
             }
             // Диск/БД: короткий понятный ответ вместо внутренней ошибки.
-            catch (SqliteException sx) when (sx.SqliteErrorCode is 10 /*IOERR*/ or 13 /*FULL*/ or 14 /*CANTOPEN*/)
+            catch (SqliteException sx) when (sx.SqliteErrorCode is SQLitePCL.raw.SQLITE_IOERR or SQLitePCL.raw.SQLITE_FULL or SQLitePCL.raw.SQLITE_CANTOPEN)
             {
                 if (ctx.Response.HasStarted) return;
                 ctx.Response.StatusCode = 507;
