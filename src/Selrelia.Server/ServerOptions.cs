@@ -14,11 +14,11 @@ public class ServerOptions
     public bool Lan { get; set; }                               // bind to all interfaces
     /// <summary>Proxies whose X-Forwarded-For is trusted; everything else is taken directly.</summary>
     public string[] TrustedProxies { get; set; } = [];
-    public string CaptchaProvider { get; set; } = "none";       // none | turnstile | off
+    public string CaptchaProvider { get; set; } = "none";       // none | local | turnstile
     public string? TurnstileSiteKey { get; set; }
     public string? TurnstileSecret { get; set; }
     public string TurnstileVerifyUrl { get; set; } = "https://challenges.cloudflare.com/turnstile/v0/siteverify";
-    public string CaptchaOnProviderFailure { get; set; } = "deny";  // deny | adaptive_only
+    public string CaptchaOnProviderFailure { get; set; } = "deny";  // deny | allow_limited
     public int CaptchaAdaptiveJoinsPerGroup { get; set; } = 80;
     public int CaptchaAdaptiveJoinsPerSession { get; set; } = 400;
     public string? PublicUrl { get; set; }
