@@ -8,8 +8,8 @@ public class ApiException : Exception
     public int Status { get; }
     public string Code { get; }
     public int? RetryAfter { get; }
-    /// <summary>Response already committed via <see cref="Http.Json"/> before throwing — caller
-    /// must fire background tasks without writing a second response body.</summary>
+    /// <summary><see cref="Db.Tx{T}"/> commits its transaction before rethrowing — what was
+    /// written before the throw (the attempt just closed) is kept.</summary>
     public bool CommitFirst { get; init; }
     public ApiException(int status, string code, string message, int? retryAfter = null) : base(message)
     { Status = status; Code = code; RetryAfter = retryAfter; }
