@@ -6,7 +6,6 @@ using Microsoft.AspNetCore.Http.Features;
 using Selrelia.Core.Engine;
 using Selrelia.Core.Model;
 using Selrelia.Core.Protocol;
-using static Selrelia.Server.Db;
 
 namespace Selrelia.Server;
 
