@@ -214,7 +214,7 @@ public partial class App
     /// Печать файла и версия теста обязательно проверяются. Повторная отправка того же результата
     /// не создаёт вторую попытку.
     /// </summary>
-    public ValueTuple<string, bool> UploadOfflineResult(string code, byte[] data, System.Net.IPAddress? ip)
+    public (string, bool) UploadOfflineResult(string code, byte[] data, System.Net.IPAddress? ip)
     {
         var s = SessionByCode(code);
         string group = IpGroup(s.Id, ip);
