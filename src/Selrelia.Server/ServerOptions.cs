@@ -11,7 +11,7 @@ public class ServerOptions
 
     /// <summary>Informational only: the package zip lying next to Testograf.exe is the client update source of truth; the server does not manage client packages.</summary>
     public string? ModulesDir { get; set; }
-    public bool Lan { get; set; }                               // bind to all interfaces
+    public bool Lan { get; set; }                               // local network audience: no captcha, no IP signals
     /// <summary>Proxies whose X-Forwarded-For is trusted; everything else is taken directly.</summary>
     public string[] TrustedProxies { get; set; } = [];
     public string CaptchaProvider { get; set; } = "none";       // none | local | turnstile
