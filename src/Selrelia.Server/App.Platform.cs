@@ -32,7 +32,7 @@ public partial class App
         Audit(conn, null, sessionId, owner.Login, "ip_full.allow", $"{hours} ч");
     }
 
-    // ------------------------------------------------- лицензии ботов (§33.5)
+    // ------------------------------------------------- лицензии ботов
 
     static readonly TimeSpan LeaseWindow = TimeSpan.FromMinutes(10);
     public static readonly TimeSpan TransferWindow = TimeSpan.FromDays(30);

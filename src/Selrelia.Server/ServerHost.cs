@@ -297,8 +297,8 @@ public static class ServerHost
                     foreach (var k in app.ListActivationKeys())
                     {
                         // Срок либо фиксирован, либо задаётся с первой активации.
-                        var srok = k.ExpiresAt is { } until ? $"до {until:yyyy-MM-dd}" : $"срок {k.Days} дн. с активации";
-                        @out.WriteLine($"{k.Id}  {k.Kind,-10} {k.State,-8} {k.Licensee}  {srok}  устройств ≤{k.MaxDevices}  {k.Note}");
+                        var validity = k.ExpiresAt is { } until ? $"до {until:yyyy-MM-dd}" : $"срок {k.Days} дн. с активации";
+                        @out.WriteLine($"{k.Id}  {k.Kind,-10} {k.State,-8} {k.Licensee}  {validity}  устройств ≤{k.MaxDevices}  {k.Note}");
                     }
 
                     return 0;
